@@ -85,21 +85,21 @@ sealed partial class Browser : Window {
             settings.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             if (tabs.Items.Count != 2 || tabs.SelectedItem != settingsTab || ActiveCore != null)
                 throw new InvalidOperationException("As configurações não abriram numa aba única.");
-            await CheckSettingsControls(originalWebView);
+            await RunSettingsInteractionTest(originalWebView);
             CheckResetBrowserPreferences();
-            await CheckProtection();
-            await CheckYouTubeProtection();
-            string securityText = await CheckPageSecurity(core);
+            await TestProtectionShield();
+            await RunContentProtectionTest();
+            string securityText = await RunSecurityTestAsync(core);
             CheckLocalDataProtection();
             await CheckHomeCustomization();
             await CheckHomeWidgets();
             if (settingsTab != null) CloseTabItem(settingsTab);
             await CheckAddressSuggestions();
-            await CheckTabRecovery();
+            await VerifyTabRecovery();
             await CheckBrowserTools();
             CheckPersonalSetup();
-            await CheckProfileIsolation();
-            await CheckPrivateProfile();
+            await VerifyProfileIsolation();
+            await VerifyPrivateWindow();
             CheckUpdateFixture();
 
             CoreWebView2 second = await OpenTab(null, true, false);

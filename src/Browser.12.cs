@@ -186,7 +186,7 @@ internal sealed partial class Browser : System.Windows.Window
         try
         {
             // The startup pages must finish opening before tab count, selection and zoom are read.
-            await OpenStartupPages();
+            await OpenStartupPagesAsync();
             // The stored zoom 110 means a factor of 1.1 on every web tab, compared within 0.001.
             if (tabs.Items.Count != 2 || tabs.SelectedIndex != 0 || ReadZoom() != 110
                 || WebTabs().Any(view => Math.Abs(view.ZoomFactor - 1.1) > 0.001))
@@ -195,7 +195,7 @@ internal sealed partial class Browser : System.Windows.Window
                 || !KeepSiteActive("https://sub.exemplo.pt/", Lines(preferences.Get("NeverSuspendHosts", ""))))
                 throw new InvalidOperationException("A aba fixada ou a exceção de suspensão não foi restaurada.");
             if (TranslationLanguage() != "es" || !tabGroups.TryGetValue((TabItem)tabs.Items[0], out var group)
-                || group.Name != "Trabalho" || group.Color != TabGroupColor.Red || !group.Collapsed)
+                || group.Name != "Trabalho" || group.Color != 2 || !group.Collapsed)
                 throw new InvalidOperationException("O grupo de abas ou o idioma de tradução não foi restaurado.");
 
             // Simulates a settings click before the settings controls are read below.

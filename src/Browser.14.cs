@@ -137,10 +137,10 @@ internal sealed partial class Browser : System.Windows.Window {
     } catch(InvalidOperationException) {} catch(COMException) {}
   }
 
-  private async Task RefreshProtection(string host) {
+  private async Task RefreshYouTubeSetupAndReload(string host) {
     // A snapshot is taken because pages can open or close during the awaits.
     KeyValuePair<Microsoft.Web.WebView2.Wpf.WebView2, ProtectionPage>[] pages = protectionPages.ToArray();
-    await Task.WhenAll(pages.Select(pair => ApplyPageProtection(pair)));
+    await Task.WhenAll(pages.Select(pair => QueueProtectionSetup(pair)));
     ReloadProtectedTabs(host);
   }
 

@@ -37,7 +37,7 @@ internal sealed partial class Browser : Window
         try
         {
             var profile = core.Profile;
-            var existing = (await profile.GetNonDefaultPermissionSettingsAsync()).FirstOrDefault(s => s.PermissionKind == kind && !s.Origin.EndsWith("/*", StringComparison.Ordinal));
+            var existing = (await profile.GetNonDefaultPermissionSettingsAsync()).FirstOrDefault(s => s.PermissionKind == kind && !s.PermissionOrigin.EndsWith("/*", StringComparison.Ordinal));
             // The tab may have closed, navigated or changed origin during the await. If so, return
             // and leave the request denied.
             if (!WebTabs().Contains(view) || SecurePermissionOrigin(core.Source) != origin || (page != null && page.NavigationId != navigation)) return;
@@ -57,7 +57,7 @@ internal sealed partial class Browser : Window
                     var active = await profile.GetNonDefaultPermissionSettingsAsync();
                     if (!WebTabs().Contains(view) || !ReferenceEquals(ActiveCore, core) || SecurePermissionOrigin(core.Source) != origin || (page != null && page.NavigationId != navigation)) return;
                     // A Deny set while the prompt was open wins over the user's Yes.
-                    if (!active.Any(s => s.PermissionKind == kind && s.PermissionState == CoreWebView2PermissionState.Deny && !s.Origin.EndsWith("/*", StringComparison.Ordinal)))
+                    if (!active.Any(s => s.PermissionKind == kind && s.PermissionState == CoreWebView2PermissionState.Deny && !s.PermissionOrigin.EndsWith("/*", StringComparison.Ordinal)))
                         request.State = CoreWebView2PermissionState.Allow;
                 }
             }
@@ -73,7 +73,7 @@ internal sealed partial class Browser : Window
             catch (COMException) { }
         }
     }
-    private async Task ApplyPermissionStateAsync(CoreWebView2Profile profile, string origin, CoreWebView2PermissionKind kind, CoreWebView2PermissionState state)
+    private async Task ChangeSitePermission(CoreWebView2Profile profile, string origin, CoreWebView2PermissionKind kind, CoreWebView2PermissionState state)
     {
         await profile.SetPermissionStateAsync(kind, origin, state);
         // Any state other than Allow reloads every open tab of that origin.

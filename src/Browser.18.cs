@@ -104,7 +104,7 @@ internal sealed partial class Browser : Window {
             toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
         var sliders = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.OfType<Slider>(SettingControls(panel)), item => AutomationProperties.GetName(item));
-        Action<string> saveSettings = ActivateSetting;
+        Action<string> saveSettings = caption => SelectColorSetting(panel, caption);
         sliders["Camada cinzenta sobre a imagem (0% desliga)"].Value = 0;
         saveSettings("Aplicar camada do fundo");
         // The settings tab must be shown and laid out, or the canvas ActualWidth and ActualHeight
@@ -166,6 +166,6 @@ internal sealed partial class Browser : Window {
         SaveHomeShortcuts(originalShortcutOrder);
         CloseTabItem(originalTabItem);
         preferences.Set("shortcuts", originalShortcutPreference);
-        await CheckWallpaperRotation();
+        await CheckHomeWallpaperRotation();
     }
 }

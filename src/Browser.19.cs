@@ -75,7 +75,7 @@ internal sealed partial class Browser : Window {
         if (offeredUpdate == null) await CheckForUpdates();
         if (offeredUpdate != null) await InstallOfferedUpdate();
     }
-    private async Task RestoreClosedWindow(ClosedWindow snapshot, int[] selected) {
+    private async Task RestoreWindowTabs(ClosedWindow snapshot, int[] selected = null) {
         // Indexed by position in the snapshot, not restore order, so Pinned and Active indices
         // still match when only some pages are selected; skipped pages stay null.
         var restored = new TabItem[snapshot.Pages.Length];

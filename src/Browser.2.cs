@@ -214,7 +214,7 @@ sealed partial class Browser : Window
         toggle.Click += delegate
         {
             // Saved before apply runs, so apply reads the new value from preferences.
-            preferences.Set(key, toggle.IsChecked == true);
+            preferences.Set(key, (toggle.IsChecked == true).ToString());
             if (apply != null) apply();
             Feedback("Preferência guardada.");
         };
@@ -268,15 +268,15 @@ sealed partial class Browser : Window
         SettingButton(buttons, "Abrir histórico", OpenHistory);
         SettingButton(buttons, "Limpar histórico", async delegate
         {
-            await ClearData(CoreWebView2BrowsingDataKinds.BrowsingHistory, "Histórico de navegação limpo.");
+            await ClearData(CoreWebView2BrowsingDataKinds.BrowsingHistory, "o histórico de navegação e a lista de sites mais visitados");
         });
         SettingButton(buttons, "Limpar cookies", async delegate
         {
-            await ClearData(CoreWebView2BrowsingDataKinds.Cookies, "Cookies limpos. Pode terminar sessões em sites.");
+            await ClearData(CoreWebView2BrowsingDataKinds.Cookies, "os cookies de todos os sites deste perfil. Podes ter de voltar a iniciar sessão");
         });
         SettingButton(buttons, "Limpar cache", async delegate
         {
-            await ClearData(CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.AllDomStorage | CoreWebView2BrowsingDataKinds.CacheStorage, "Cache limpa.");
+            await ClearData(CoreWebView2BrowsingDataKinds.DiskCache | CoreWebView2BrowsingDataKinds.AllDomStorage | CoreWebView2BrowsingDataKinds.CacheStorage, "a cache de disco, a cache offline e o armazenamento local dos sites deste perfil");
         });
         SettingsHeading(panel, "Permissões dos sites");
         var siteBox = Field(panel, "Origem segura do site (ex.: https://exemplo.pt)", "");
@@ -321,41 +321,11 @@ sealed partial class Browser : Window
             if (split < 0) return;
             var pair = selected.Substring(0, split).Split(new[] { " · " }, StringSplitOptions.None);
             string[] parts = { pair[0], StoredPermissionKind(pair[1]) };
-            preferences.Remove("SiteReset:" + parts[0] + ":" + parts[1]);
+            preferences.ResetOptions(new[] { "SiteReset:" + parts[0] + ":" + parts[1] });
             RefreshSitePermissions();
             ApplyActiveSitePermissions(parts[0]);
             Feedback("Cada permissão passa a ser pedida de novo neste site; abas abertas recarregam para perder o acesso anterior.");
         });
-    }
-
-    /// <summary>
-    /// Does nothing until the privacy section has created the list. Otherwise it rebuilds the list
-    /// entirely from keys prefixed "SitePermission:".
-    /// </summary>
-    void RefreshSitePermissions()
-    {
-        if (sitePermissions == null) return;
-        sitePermissions.Items.Clear();
-        var saved = new List<string>();
-        foreach (var item in preferences.Snapshot())
-        {
-            if (!item.Key.StartsWith("SitePermission:", StringComparison.Ordinal)) continue;
-            var parts = item.Key.Split(new[] { ':' }, 3);
-            if (parts.Length == 3) saved.Add(parts[1] + " · " + PermissionLabel(parts[2]) + " = " + PermissionStateLabel(item.Value));
-        }
-        // Sorted with the current culture, ignoring case, so the order does not depend on
-        // preference storage order.
-        saved.Sort(StringComparer.CurrentCultureIgnoreCase);
-        foreach (var item in saved) sitePermissions.Items.Add(item);
-    }
-
-    async Task ClearData(CoreWebView2BrowsingDataKinds kind, string details)
-    {
-        var active = Profile();
-        // Without an active profile nothing is cleared and no feedback is shown.
-        if (active == null) return;
-        await active.ClearBrowsingDataAsync(kind);
-        Feedback(details);
     }
 
     void BuildStartup(ListBox navigation)

@@ -127,7 +127,7 @@ sealed partial class Browser : Window
 		// entry is selected.
 		if(selected!=null&&downloadsList.Items.Contains(selected))downloadsList.SelectedItem=selected;
 		else if(downloadsList.Items.Count>0)downloadsList.SelectedIndex=0;
-		downloadsEmptyCard.Visibility=downloadsEmpty.Visibility=downloads.Count==0?Visibility.Visible:Visibility.Collapsed;
+		downloadsEmptyCard.Visibility=downloads.Count==0?Visibility.Visible:Visibility.Collapsed;
 		downloadsList.Visibility=downloads.Count==0?Visibility.Collapsed:Visibility.Visible;
 		downloadsMessage.Visibility=string.IsNullOrEmpty(downloadsMessage.Text)?Visibility.Collapsed:Visibility.Visible;
 		UpdateDownloadActions();
@@ -159,7 +159,7 @@ sealed partial class Browser : Window
 			else if(entry.State==CoreWebView2DownloadState.Interrupted&&entry.InterruptReason!=CoreWebView2DownloadInterruptReason.UserCanceled)ShowBrowserNotice("Download interrompido","Ver opções",()=>ShowDownloadEntry(entry));
 			// The panel is refreshed only while the popup is visible; the timer covers it
 			// otherwise.
-			if(downloadsPopup.IsOpen&&refreshDownloadPanel!=null)refreshDownloadPanel();
+			if(downloadsPopup.IsOpen)RefreshDownloadPanel();
 		};
 	}
 
@@ -284,20 +284,6 @@ sealed partial class Browser : Window
 		// Restores only if the same page is still full screen and no element inside it remains
 		// full screen.
 		if(fullScreenPage==page&&!page.ContainsFullScreenElement)RestoreFromPageFullScreen();
-	}
-
-	async Task ToggleBrowserFullScreen()
-	{
-		if(fullScreenPage!=null)
-		{
-			await ExitPageFullScreen();
-			return;
-		}
-		CoreWebView2 page=ActiveCore;
-		if(page==null)return;
-		EnterPageFullScreen(page);
-		// Marked manual only if EnterPageFullScreen actually set fullScreenPage.
-		manualFullScreen=fullScreenPage!=null;
 	}
 
 	/// <summary>

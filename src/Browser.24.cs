@@ -15,9 +15,9 @@ using Microsoft.Web.WebView2.Core;
 
 
 internal sealed partial class Browser : Window {
-    async void widgetPositionSecurityTest() {
-        string shortcutsWereEnabled = preferences.Get(nameof(shortcuts), "True");
-        preferences.Set(nameof(shortcuts), "True");
+    async System.Threading.Tasks.Task CheckHomeWidgets() {
+        string shortcutsWereEnabled = preferences.Get("shortcuts", "True");
+        preferences.Set("shortcuts", "True");
         // Records whether settings were already open, so the tab is closed afterwards only when
         // this test opened it.
         bool settingsWereOpen = settingsTab != null;
@@ -166,7 +166,7 @@ internal sealed partial class Browser : Window {
         } finally {
             CloseTabItem(tab);
             // Puts back the shortcuts preference that was forced to True at the start.
-            preferences.Set(nameof(shortcuts), shortcutsWereEnabled);
+            preferences.Set("shortcuts", shortcutsWereEnabled);
         }
     }
     /// <summary>For isolated widget tests, wait until the live page has a known consistent value.</summary>

@@ -317,7 +317,7 @@ internal sealed partial class Browser : Window {
 	}
 	System.Threading.Tasks.Task QueueYouTubeSetup(WebView2 view, ProtectionPage page) {
 		// The previous setup task is passed in, and the page always keeps the newest one.
-		page.YouTubeSetup=ConfigureYouTubePlayer(view, page, page.YouTubeSetup);
+		page.YouTubeSetup=InstallYouTubeFilter(view, page, page.YouTubeSetup);
 		return page.YouTubeSetup;
 	}
 	static string RuleRequestType(CoreWebView2WebResourceContext context) {

@@ -195,60 +195,6 @@ sealed partial class Browser : Window
    return true;
   }
 
-  async Task CheckForUpdates()
-  {
-   checkingUpdates = true;
-   updateStatus = "A verificar atualizações...";
-   RefreshUpdateControls();
-   try
-   {
-    updateChannel = UpdateService.ReadChannel(preferences, AppDomain.CurrentDomain.BaseDirectory);
-    if (updateChannel == null)
-    {
-     updateStatus = "As atualizações online ainda não estão disponíveis nesta edição.";
-     return;
-    }
-    UpdateService.HttpsUrl(updateChannel.Url);
-    if (string.IsNullOrWhiteSpace(updateChannel.PublicKey))
-     throw new InvalidDataException("A chave de verificação não está disponível.");
-    // The key must decode to exactly 32 bytes. It is then re-encoded so the stored form is
-    // canonical Base64.
-    var key = Convert.FromBase64String(updateChannel.PublicKey);
-    if (key.Length != 32) throw new InvalidDataException("A chave de verificação é inválida.");
-    updateChannel.PublicKey = Convert.ToBase64String(key);
-    string envelope;
-    string headers = RemoteHeaders(updateChannel.Url, "");
-    using (var network = new WebClient())
-    {
-     if (!string.IsNullOrEmpty(headers)) network.Headers[HttpRequestHeader.UserAgent] = headers;
-     envelope = await network.DownloadStringTaskAsync(new Uri(updateChannel.Url));
-    }
-    var offer = UpdateService.VerifyManifest(envelope, updateChannel.PublicKey);
-    // An offer that is not newer clears both the in-memory and the stored offer, so the banner
-    // hides.
-    if (new Version(offer.Version) <= UpdateService.CurrentVersion)
-    {
-     offeredUpdate = null;
-     offeredManifest = null;
-     updateStatus = "O Horizonte está atualizado.";
-     preferences.Set("UpdateOffer", "");
-     return;
-    }
-    offeredUpdate = offer;
-    offeredManifest = envelope;
-    preferences.Set("UpdateOffer", envelope);
-    updateStatus = "Está disponível a versão " + offer.Version + ".";
-   }
-   catch (Exception failure)
-   {
-    // Any failure drops the offer, which also hides the banner.
-    offeredUpdate = null;
-    offeredManifest = null;
-    updateStatus = "Não foi possível procurar atualizações agora. " + failure.GetBaseException().Message;
-   }
-   finally { checkingUpdates = false; RefreshUpdateControls(); }
-  }
-
   void RefreshUpdateControls()
   {
    if (updateBanner != null)
@@ -276,44 +222,6 @@ sealed partial class Browser : Window
    updateButton = SettingButton(panel, "Atualizar Horizonte", async () => await InstallOfferedUpdate());
    AutomationProperties.SetHelpText(updateButton, "update atualização atualizar versão instalar");
    RefreshUpdateControls();
-  }
-
-  async Task InstallOfferedUpdate()
-  {
-   // Blocks a second install started while the first is still running.
-   if (installingUpdate) return;
-   try
-   {
-    installingUpdate = true;
-    updateButton.IsEnabled = false;
-    string packageFile = Path.GetFileName(new Uri(offeredUpdate.Package).AbsolutePath);
-    string packagePath = Path.Combine(updateProfile, "Transferencias", packageFile);
-    updateStatus = "A transferir " + offeredUpdate.Version + "...";
-    RefreshUpdateControls();
-    if (File.Exists(packagePath))
-    {
-     try { UpdateService.VerifyCachedPackage(packagePath, offeredUpdate); }
-     catch (InvalidDataException) { File.Delete(packagePath); }
-    }
-    if (!File.Exists(packagePath))
-     await UpdateService.DownloadPackageAsync(new Uri(offeredUpdate.Package), packagePath, offeredUpdate);
-    updateStatus = "A preparar " + offeredUpdate.Version + "...";
-    RefreshUpdateControls();
-    string prepared = InstallPreparedUpdate(offeredUpdate.Version, updateChannel);
-    // This must be set before Close, or the Closing handler cancels the close.
-    restartForUpdate = true;
-    LaunchBrowser(prepared, ProfileArgument(browserProfile));
-    await Task.Delay(250);
-    Close();
-   }
-   catch (Exception failure)
-   {
-    // Reset both flags so the window can close again and the button becomes enabled again.
-    installingUpdate = false;
-    restartForUpdate = false;
-    updateStatus = "A atualização não foi aplicada. " + failure.GetBaseException().Message;
-    RefreshUpdateControls();
-   }
   }
 
   string InstallPreparedUpdate(string version, UpdateChannel channel)

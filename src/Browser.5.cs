@@ -15,23 +15,6 @@ using Microsoft.Web.WebView2.Wpf;
 
 partial class Browser : Window
 {
-    async Task CheckTabRecovery()
-    {
-        SessionSnapshot s=settings.LoadSessionSnapshot();
-        // A snapshot is offered only when the last session was not clean and SelectedTab points
-        // inside Urls.
-        if(s.Clean || s.Urls.Length<s.SelectedTab+1)return;
-        await LimitWindowHost();
-        await CultureBind();
-        await TranslationBind();
-        await ExtensionsBind();
-        Modal recovery=new Modal(AppText.Recovery,new[]{new ModalAction(AppText.Restore,true),new ModalAction(AppText.Skip)},1);
-        // Any result other than Restore, including dismissing the dialog, deletes the snapshot.
-        bool restore=ShowModal(recovery)==0;
-        if(!restore)settings.RemoveSessionSnapshot();
-        if(restore)Restore(s);
-    }
-
     void OpenPrivateWindow()
     {
         try{LaunchBrowser(Assembly.GetEntryAssembly().Location,"--privada "+ProfileArgument(browserProfile));}
@@ -133,7 +116,7 @@ partial class Browser : Window
             // In a private window every profile, including the one it was started from, can be
             // opened. Elsewhere the current profile is an inert row.
             if(!privateWindow&&profile.Id==browserProfile.Id)AddProfileMenuRow(options,profile.Name,"Em uso",null);
-            else AddProfileMenuRow(options,profile.Name,"",()=>OpenProfile(profile));
+            else AddProfileMenuRow(options,profile.Name,"",new ProfileOpener{profile=profile,owner=this}.Open);
         }
         profileMenu.Children.Add(new Border{Height=1,Background=Brush("#484848"),Margin=new Thickness(3,8,3,6)});
         Button newPrivate=AddProfileMenuRow(profileMenu,"Nova janela privada","Ctrl+Shift+N",OpenPrivateWindow);
@@ -171,8 +154,8 @@ partial class Browser : Window
         TextBox name=Field(p,"Nome do novo perfil","",false);
         WrapPanel actions=new WrapPanel();
         p.Children.Add(actions);
-        SettingButton(actions,"Criar perfil",delegate{CreateProfile(name.Text);name.Text="";});
-        SettingButton(actions,"Abrir perfil",delegate{if(profiles.SelectedItem!=null)OpenProfile((BrowserProfile)profiles.SelectedItem);});
+        SettingButton(actions,"Criar perfil",new ProfileListActions{profiles=profiles,name=name,owner=this}.Create);
+        SettingButton(actions,"Abrir perfil",new ProfileListActions{profiles=profiles,name=name,owner=this}.OpenSelected);
         if(!privateWindow)
         {
             SettingButton(actions,"Abrir assistente de primeira utilização",OpenFirstRun);
@@ -184,82 +167,11 @@ partial class Browser : Window
         }
     }
 
-    async Task CheckPrivateProfile()
-    {
-        // Any failure in inspection or backup ends as feedback instead of stopping startup.
-        try
-        {
-            PrivateProfileInspection i=new PrivateProfileInspection(autoWebView).Inspect(browserProfile.Path);
-            if(i.Files.Length==0)return;
-            await LimitWindowHost();
-            await CultureBind();
-            await TranslationBind();
-            await ExtensionsBind();
-            string[] names=i.Files.Select(Path.GetFileName).ToArray();
-            string list=string.Join(", ",names.Take(4).ToArray());
-            // Shows the first four names, then a count: seven files give "a, b, c, d, +3".
-            if(names.Length>4)list+=", +"+(names.Length-4);
-            Modal log=new Modal(AppText.PrivateLogTitle,new[]{new ModalAction(AppText.PrivateDelete,true),new ModalAction(AppText.PrivateKeep,false),new ModalAction(AppText.PrivateBackup,false)},1);
-            log.Add(AppText.PrivateLogBody+" "+list,true);
-            int choice=ShowModal(log);
-            // The timestamp follows the name with no separator. Success is reported only if
-            // PackagePersonalData returns true.
-            if(choice==2){string z=Path.Combine(preferences.Folder,"Backups",(privateWindow?"Perfil privado":browserProfile.Name+" privado")+DateTime.Now.ToString("yyyyMMdd-HHmm")+".zip");if(PackagePersonalData(preferences.Folder,browserProfile.Path==preferences.Folder,z))Feedback(AppText.BackupCreated);}
-            else if(choice==0)Feedback(AppText.PrivateCheckSkipped);
-        }
-        catch(Exception ex){Feedback(AppText.PrivateCheckSkipped+" "+ex.Message);}
-    }
-
-    async Task CheckProfileIsolation()
-    {
-        if(profileCatalog.Incomplete.Count>0)
-        {
-            await CultureBind();
-            Modal profiles=new Modal(AppText.ProfileError,new[]{new ModalAction(AppText.OpenFirstRun,true),new ModalAction(AppText.Skip)},1);
-            profiles.Add(AppText.ProfileErrorBody);
-            if(ShowModal(profiles)==0)OpenFirstRun();
-        }
-        // A failed snapshot takes precedence over a backup, so at most one data-recovery prompt
-        // appears per run.
-        if(settings.FailedPath!=null)
-        {
-            await CultureBind();
-            Modal data=new Modal(AppText.DataRecoveryTitle,new[]{new ModalAction(AppText.UseCurrent,true),new ModalAction(AppText.Restore)},1);
-            data.Add(AppText.DataRecoveryBody);
-            if(ShowModal(data)==0)settings.RemoveFailedSnapshot();
-            else OpenRestore();
-        }
-        else if(settings.BackupPath!=null)
-        {
-            await CultureBind();
-            Modal data=new Modal(AppText.DataRecoveryTitle,new[]{new ModalAction(AppText.Restore,true),new ModalAction(AppText.UseCurrent)},0);
-            data.Add(AppText.DataRecoveryBody);
-            if(ShowModal(data)==0)OpenRestore();
-            else settings.RemoveBackup();
-        }
-    }
-
     void SettingsHeading(Panel panel,string title)
     {
         // The "SettingsGroup" tag marks a group start for GroupSettingsCards and keeps the heading
         // out of search results.
         panel.Children.Add(new TextBlock{Text=title,Tag="SettingsGroup",FontSize=17,FontWeight=FontWeights.SemiBold,TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,18,0,6)});
-    }
-
-    static IEnumerable<FrameworkElement> SettingControls(Panel panel)
-    {
-        for(int i=0;i<panel.Children.Count;i++)
-        {
-            FrameworkElement e=panel.Children[i] as FrameworkElement;
-            // Headings and hints are tagged rather than typed, so changing the Tag strings in
-            // SettingsHeading or elsewhere changes what search finds.
-            if(e==null||e is TextBox||e.Tag as string=="SettingsGroup"||e.Tag as string=="SettingsHint")continue;
-            yield return e;
-            StackPanel buttons=e as StackPanel;
-            // When a StackPanel starts with a TextBox, the element right after it is skipped and
-            // not indexed.
-            if(buttons!=null&&buttons.Children.Count>0&&buttons.Children[0] is TextBox)i++;
-        }
     }
 
     static void GroupSettingsCards(ListBox sections)
@@ -335,7 +247,7 @@ partial class Browser : Window
                 // Moves by the control's offset from the options panel, less 55 so it is not flush
                 // with the top. For offset 300 and Y 420 it scrolls to 665.
                 scroll.ScrollToVerticalOffset(scroll.VerticalOffset+match.Control.TranslatePoint(new Point(0,0),options).Y-55);
-                if(match.Control.IsKeyboardFocusable)match.Control.Focus();
+                if(match.Control.Focusable)match.Control.Focus();
             }
         };
         StackPanel popular=(StackPanel)page.FindName("SettingsPopular");
@@ -357,7 +269,6 @@ partial class Browser : Window
             {
                 SettingsSection entry=(SettingsSection)item.Tag;
                 Button link=SettingButton(quick,entry.Title,delegate{field.Text="";field.Focus();sections.SelectedItem=item;});
-                link.Tag=entry.Symbol;
                 link.MinHeight=32;
                 link.Margin=new Thickness(0,0,7,0);
             }
@@ -373,19 +284,19 @@ partial class Browser : Window
             popular.Visibility=query.Length==0?Visibility.Visible:Visibility.Collapsed;
             results.Visibility=query.Length==0?Visibility.Collapsed:Visibility.Visible;
             if(query.Length==0){sections.SelectedItem=null;return;}
-            IEnumerable<SettingMatch> matches=index.Where(match=>MatchesSetting(match.Label,query)||MatchesSetting(match.Target,query)||MatchesSetting(match.Description,query));
+            IEnumerable<SettingMatch> matches=index.Where(match=>MatchesSetting(match.Label,query)||MatchesSetting(match.SectionTitle,query)||MatchesSetting(match.Description,query));
             int count=0;
             foreach(SettingMatch match in matches.OrderBy(match=>match.Label))
             {
                 // At most six results are shown. count rises before the check, so it stays 0 only
                 // when nothing matched.
                 if(count++>=6)break;
-                Button result=new Button{Height=34,Margin=new Thickness(0,3,0,3),Tag=match.Symbol};
+                Button result=new Button{Height=34,Margin=new Thickness(0,3,0,3)};
                 StackPanel line=new StackPanel{Orientation=Orientation.Horizontal};
                 line.Children.Add(new TextBlock{Text=match.Label,FontWeight=FontWeights.SemiBold,Width=280,TextTrimming=TextTrimming.CharacterEllipsis});
-                line.Children.Add(new TextBlock{Text=match.Control==null?AppText.SettingsSectionShortcut:AppText.SettingInTwo+match.Target,Foreground=Brush("#808080"),Width=250,TextTrimming=TextTrimming.CharacterEllipsis});
+                line.Children.Add(new TextBlock{Text=match.Control==null?AppText.SettingsSectionShortcut:AppText.SettingInTwo+match.SectionTitle,Foreground=Brush("#808080"),Width=250,TextTrimming=TextTrimming.CharacterEllipsis});
                 result.Content=line;
-                result.ToolTip=match.Target;
+                result.ToolTip=match.SectionTitle;
                 result.Click+=delegate{jump(match);};
                 results.Children.Add(result);
             }

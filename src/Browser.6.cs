@@ -122,15 +122,6 @@ internal sealed partial class Browser : Window
         else status.Visibility = visibility;
     }
 
-    private async Task ExitPageFullScreen()
-    {
-        // Requires fullScreenPage to be non-null. The delay gives the page time to update
-        // ContainsFullScreenElement before the state is synced.
-        await fullScreenPage.ExecuteScriptAsync("document.exitFullscreen()");
-        await Task.Delay(100);
-        SyncPageFullScreen();
-    }
-
     private async Task ToggleBrowserFullScreen()
     {
         // Case 1: the page itself drove full screen, so ask it to exit and stop.
@@ -262,8 +253,8 @@ internal sealed partial class Browser : Window
             string site = needle.StartsWith("site:", StringComparison.Ordinal) ? needle.Substring(5).Trim() : null;
             var filtered = historyVisits.Where(item => site != null
                 ? String.Equals(new Uri(item.Url).Host, site, StringComparison.OrdinalIgnoreCase)
-                : item.Title.ToLowerInvariant().Contains(needle) || item.Url.ToLowerInvariant().Contains(needle)).ToList();
-            list.ItemsSource = filtered;
+                : MatchesSetting(item.Title + " " + item.Url, needle)).ToList();
+            list.ItemsSource = new System.Windows.Data.ListCollectionView(filtered) { GroupDescriptions = { new System.Windows.Data.PropertyGroupDescription("DayLabel") } };
             hint.Visibility = historyVisits.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
             clear.IsEnabled = historyVisits.Count > 0;
             count.Text = filtered.Count == 1 ? "1 visita" : filtered.Count + " visitas";
@@ -416,7 +407,7 @@ internal sealed partial class Browser : Window
         };
         SettingButton(actions, "Subir widget", delegate { move(-1); });
         SettingButton(actions, "Descer widget", delegate { move(1); });
-        SettingButton(actions, "Abrir Nova aba", async delegate{if(preferences.Get("RenderDiagnosticsPage",false)){await ShowHomeAsync();return;}((HomePageHost)ActiveTab!.Content).Host.Source=new Uri(HomePageScheme.HomeUrl);});
+        SettingButton(actions, "Abrir Nova aba", async delegate { await OpenTab(null, true, false); });
         refreshWidgetSettings = delegate {
             list.Items.Clear(); string[] order = HomeWidgetOrder();
             foreach (KeyValuePair<string, CheckBox> item in toggles) item.Value.IsChecked = order.Contains(item.Key);

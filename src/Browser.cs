@@ -245,7 +245,7 @@ sealed partial class Browser : Window {
     back = AddButton(toolbar, "M19,12 H5 M11,6 L5,12 11,18", "Voltar", () => ActiveCore.GoBack());
     forward = AddButton(toolbar, "M5,12 H19 M13,6 L19,12 13,18", "Avançar", () => ActiveCore.GoForward());
     reload = AddButton(toolbar, "M20,9 A8,8 0 1 0 20,15 M20,4 V9 H15", "Recarregar", () => ActiveCore.Reload());
-    AddButton(toolbar, "M4,11 L12,4 20,11 V20 H4 Z M10,20 V15 H14 V20", "Página inicial", async delegate { if (await EnterUncloggedModeAsync("HOME")) await RestorePageAsync(ActiveCore, HomePage); RefreshToolbar(true); });
+    AddButton(toolbar, "M4,11 L12,4 20,11 V20 H4 Z M10,20 V15 H14 V20", "Página inicial", async delegate { await OpenConfiguredHomeAsync(); RefreshToolbar(true); });
     settings = AddButton(toolbar, "M4,6 H20 M4,12 H20 M4,18 H20", "Configurações do navegador", () => OpenSettings());
     // Right-docked children stack inward from the right edge in the order they are added, so
     // Settings stays outermost, followed by Downloads, tab search, translation and the shield.
@@ -262,7 +262,7 @@ sealed partial class Browser : Window {
     shield.Content = new Image { Source = WindowLogo, Width = 24, Height = 24, IsHitTestVisible = false };
     DockPanel.SetDock(shield, Dock.Right);
     AddProfileButton(toolbar);
-    customizeHomeButton = AddButton(toolbar, "M4,7 H20 M4,12 H20 M4,17 H20 M8,5 V9 M15,10 V14 M10,15 V19", "Personalizar Nova aba", () => OpenHomeEditor());
+    customizeHomeButton = AddButton(toolbar, "M4,7 H20 M4,12 H20 M4,17 H20 M8,5 V9 M15,10 V14 M10,15 V19", "Personalizar Nova aba", () => ToggleHomeEditor());
     DockPanel.SetDock(customizeHomeButton, Dock.Right);
     InitializeAddressActions(toolbar);
 
@@ -344,17 +344,6 @@ sealed partial class Browser : Window {
         if (open) OpenTabSearch(); else CloseTabSearch(true);
         e.Handled = true; return;
       }
-      // Only top-row keys parse: "D3" trims to "3", but "NumPad3" keeps "umPad3" and fails.
-      // Accepted groups are 1 to 8.
-      if ((e.KeyboardDevice.Modifiers & ModifierKeys.Alt) != 0 && int.TryParse(e.Key.ToString().TrimStart('D', 'N'), out int group) && group >= 1 && group <= 8) {
-        PreferenceValues values = preferences.Values;
-        // Groups 3 to 5 map to ShortcutProfiles[0] to [2]; for example, Alt+4 uses
-        // ShortcutProfiles[1]. A shorter array, or any other group, falls back to "principal".
-        string shortcutProfile = group >= 3 && group <= 5 && values.ShortcutProfiles.Length > group - 3 ? values.ShortcutProfiles[group - 3] : "principal";
-        // Only the tagging depends on the awaited result; the toolbar refresh, Handled and return
-        // always run.
-        if (await EnterUncloggedModeAsync("MODE-" + shortcutProfile)) TagCore(ActiveCore, "CLEAN_V3_0_0_MODE"); RefreshToolbar(true); e.Handled = true; return;
-      }
       // Ctrl + digit, the convention of every browser: 1-9 select by position, 0 selects the last tab.
       if (control) {
         // NumPad0 is folded into D0 here, so the numeric-keypad branch below never sees it and a
@@ -391,7 +380,7 @@ sealed partial class Browser : Window {
     // Loaded can fire more than once; a populated panel means the buttons are already mounted.
     if (windowControls.Children.Count != 0) return;
     StackPanel newTabSlot = (StackPanel)tabs.Template.FindName("NewTabSlot", tabs);
-    Button tabButton = AddWindowButton(newTabSlot, "M5,12 H19 M12,5 V19", "Nova aba", async delegate { if (await EnterUncloggedModeAsync("NEW-TAB")) AddTab(true); });
+    Button tabButton = AddWindowButton(newTabSlot, "M5,12 H19 M12,5 V19", "Nova aba", async delegate { await OpenTab(null, true, false); });
     // The new-tab button is narrower than the window buttons.
     tabButton.Width = 32;
     AddWindowButton(windowControls, "M5,12 H19", "Minimizar", () => SystemCommands.MinimizeWindow(this));

@@ -436,7 +436,7 @@ internal sealed partial class Browser : Window
     };
     imageToggle.SetResourceReference(FrameworkElement.StyleProperty, "PreferenceToggle");
     imageToggle.Click += delegate {
-      Feedback(preferences.SetChecked("UseWallpaper", imageToggle.IsChecked == true)
+      Feedback(SaveOption("UseWallpaper", (imageToggle.IsChecked == true).ToString())
         ? "Alterações guardadas."
         : "Não foi possível guardar a alteração.");
       RefreshHomePages();

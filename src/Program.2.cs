@@ -119,6 +119,6 @@ sealed partial class Browser : Window
             if (core.Source != fixture.Address("localhost")) throw new InvalidOperationException("O endereço selecionado não carregou.");
             CloseTabItem(tab);
         }
-        CheckAddressGlyphs(); await CheckFrequentSiteSuggestions(); RefreshToolbar(false);
+        CheckAddressGlyphs(); await CheckFrequentSiteSuggestion(); RefreshToolbar(false);
     }
 }

@@ -9,7 +9,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 internal sealed partial class Browser : Window
 {
-    private async Task SuspendBackgroundTabsAsync()
+    private async Task SuspendInactiveTabs()
     {
         // Guards against overlapping passes, since the method awaits inside the loop and a later
         // call could start while one is still running.

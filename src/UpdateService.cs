@@ -280,4 +280,5 @@ internal static class UpdateService
         return Path.Combine(directory, "Horizonte.exe");
     }
 
+    internal static bool UpdateNotificationRequested { get { throw new NotImplementedException(); } }
 }

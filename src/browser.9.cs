@@ -7,7 +7,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 sealed partial class Browser : Window
 {
-    private async Task<CoreWebView2> OpenTabItemAt(string url, bool activate = false, bool askDownload = false)
+    private async Task<CoreWebView2> OpenTab(string url, bool activate = false, bool askDownload = false)
     {
         TabItem tab=null;
         var view=new WebView2();
@@ -38,12 +38,10 @@ sealed partial class Browser : Window
         ConfigureView(view,askDownload);
         await AttachProtection(view,env);
         if(!tabs.Items.Contains(tab))return null;
-        core.ContainsFullScreenElementChanged+=delegate{fullscreenExitButton.Visibility=core.ContainsFullScreenElement?Visibility.Visible:Visibility.Collapsed;};
+        core.ContainsFullScreenElementChanged+=delegate{SyncPageFullScreen();};
         core.DocumentTitleChanged+=delegate{UpdateTab(view);SaveHistory();RefreshToolbar(false);};
-        // Setting SelectedCommandId to -1 and Handled to true stops the built-in menu. Returning
-        // with Handled but no menu shows nothing at all.
         core.ContextMenuRequested+=delegate(object s,CoreWebView2ContextMenuRequestedEventArgs a)
-            {ContextMenu menu=BrowserContextMenu(core,a.Location);if(menu==null){a.Handled=true;return;}a.SelectedCommandId=-1;a.Handled=true;view.Dispatcher.BeginInvoke(new Action(delegate{menu.PlacementTarget=view;menu.IsOpen=true;}));};
+            {ShowPageContextMenu(view,a);};
         core.FaviconChanged+=delegate{UpdateTab(view);SaveHistory();};
         core.IsDocumentPlayingAudioChanged+=delegate{mediaTab=core;UpdateMediaControl();};
         core.IsMutedChanged+=delegate{UpdateMediaControl();};
@@ -87,11 +85,11 @@ sealed partial class Browser : Window
             SaveHistory();
             UpdateUserDark(view);
             if(a.IsSuccess)RevealWhenReady(view);
-            else if(a.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled)router=null;
+            else if(a.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled&&ParseHttp(attemptedSite)!=null)SetNavigationError(tab,new NavigationFailure{Site=ParseHttp(attemptedSite),Status=a.WebErrorStatus});
             RefreshToolbar(true);
             QueueSessionSnapshot();
             };
-        core.NewWindowRequested+=HandleNewWindowRequested;
+        core.NewWindowRequested+=OnNewWindowRequested;
         if(url==null)NavigateInternalHome(core);else core.Navigate(url);
         if(tabs.SelectedItem==tab){RefreshToolbar(false);if(url==null)address.Focus();}
         return core;

@@ -1,4 +1,3 @@
-namespace Horizonte {
   using System;
   using System.Collections.Generic;
   using System.Linq;
@@ -19,7 +18,7 @@ namespace Horizonte {
   using Microsoft.Web.WebView2.Wpf;
 
   internal sealed partial class Browser: Window {
-    private async Task<bool> LoadWallpaperFile(string file) {
+    private async Task<bool> ApplyHomeWallpaper(string file) {
       // Preparing the file runs off the UI thread; saving and settings resume on it afterwards.
       var data = await Task.Run(() => PrepareWallpaper(file));
       SaveWallpaper(data);
@@ -36,4 +35,3 @@ namespace Horizonte {
       SettingControls(panel).OfType<Button>().Single(button => AutomationProperties.GetName(button) == caption).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
     }
   }
-}

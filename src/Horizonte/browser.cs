@@ -8,8 +8,6 @@ using System.Windows.Controls.Primitives;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
-namespace Horizonte
-{
     internal sealed partial class Browser : Window
     {
         private async Task TestProtectionShield()
@@ -157,7 +155,6 @@ namespace Horizonte
         /// </summary>
         private async void ForwardPermissionRequest(WebView2 view, CoreWebView2PermissionRequestedEventArgs e)
         {
-            await HandleSitePermission(view, e);
+            await HandlePermissionRequestAsync(view, e);
         }
     }
-}
