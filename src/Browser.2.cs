@@ -428,14 +428,14 @@ sealed partial class Browser : Window
         var gaming = Toggle(panel, "Ativar modo Gaming", "GamingMode", false, async delegate
         {
             ApplyBrowserDensity();
-            foreach (var tab in Tabs()) { var web = tab.Content as WebView2; if (web != null) await ApplyGamingModeAsync(web); }
+            await SuspendInactiveTabs();
             Feedback(preferences.Enabled("GamingMode", false) ? "Modo Gaming ativado para as novas instruções e as páginas abertas." : "Modo Gaming desativado.");
         });
         AutomationProperties.SetHelpText(gaming, "jogos jogar desempenho Gaming");
         Label(panel, "Suspende abas inativas após dois minutos. Mantém ativas as abas fixadas, com áudio, com downloads ou de sites sempre ativos.");
         SettingsHeading(panel, "Suspensão de abas");
         Toggle(panel, "Suspender abas inativas após cinco minutos", "SuspendTabs", false,
-            async delegate { foreach (var tab in Tabs()) { var web = tab.Content as WebView2; if (web != null) await ApplySuspensionPreferenceAsync(web); } });
+            async delegate { await SuspendInactiveTabs(); });
         var exceptions = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
         SettingButton(panel, "Guardar sites sempre ativos", delegate
         {

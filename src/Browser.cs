@@ -332,6 +332,7 @@ sealed partial class Browser : Window {
     LoadHistory();
     InitializeBrowserPreferences();
     InitializeProtection(settingsFolder);
+    InitializeSuspension();
     if (!privateWindow) InitializeUpdates(settingsFolder);
     RefreshToolbar(false);
     PreviewKeyDown += async delegate(object sender, KeyEventArgs e) {

@@ -42,7 +42,7 @@ internal sealed partial class Browser : Window
                 // starts again once the exemption ends.
                 if (!enabled || host.IsVisible || tab == selected || (gaming && pinnedTabs.Contains(tab)) ||
                     core.IsDocumentPlayingAudio || KeepSiteActive(core.Source, neverHosts) ||
-                    downloads.Any(entry => entry.State == CoreWebView2DownloadState.InProgress && ReferenceEquals(entry.Core.Profile, core.Profile) && string.Equals(entry.Path, core.Source, StringComparison.OrdinalIgnoreCase)))
+                    downloads.Any(entry => entry.State == CoreWebView2DownloadState.InProgress && ReferenceEquals(entry.Core, core)))
                 {
                     inactiveSince.Remove(host);
                     if (core.IsSuspended)
