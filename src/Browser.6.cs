@@ -215,6 +215,7 @@ internal sealed partial class Browser : Window
         clear.Click += delegate {
             if (MessageBox.Show("Queres limpar o histórico de visitas?", "Limpar histórico", MessageBoxButton.YesNo, MessageBoxImage.None, MessageBoxResult.No) != MessageBoxResult.Yes) return;
             historyVisits.Clear();
+            SaveVisits();
             refreshHistory();
             Feedback("Histórico limpo.");
         };
@@ -231,6 +232,7 @@ internal sealed partial class Browser : Window
                 ? RemoveHistorySite(host)
                 : historyVisits.RemoveAll(item => String.Equals(item.Url, selected.Url, StringComparison.OrdinalIgnoreCase) && item.At == selected.At) > 0 ? 1 : 0;
             if (removed <= 0) return;
+            SaveVisits();
             refreshHistory();
             // Keeps the selection at the same position, clamped to the shortened list.
             if (list.Items.Count > 0) list.SelectedIndex = Math.Min(itemIndex, list.Items.Count - 1);

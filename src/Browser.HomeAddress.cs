@@ -150,7 +150,7 @@ internal sealed partial class Browser {
             // Adds visited URLs that start with the typed text, once at least two characters are
             // typed, most visited first, at most five.
             if (preferences.Enabled("Suggestions", false) && input.Length >= 2) {
-                foreach (string match in visits.Keys.Where(delegate(string key) { return key.StartsWith(input, StringComparison.OrdinalIgnoreCase); })
+                foreach (string match in visits.Keys.Where(delegate(string key) { return key.StartsWith(input, StringComparison.OrdinalIgnoreCase) && !AddressSuggestionHidden(key); })
                         .OrderByDescending(delegate(string key) { return visits[key]; }).Take(5))
                     addressResults.Items.Add(new AddressResult(match, match));
             }
@@ -203,10 +203,10 @@ internal sealed partial class Browser {
         private bool AddressSuggestionHidden(string value) {
             if (value == null) return false;
             Uri site = ParseHttp(value);
-            // Only entries equal to the host match, ignoring case. Null and non-HTTP values are
-            // never hidden.
+            // Entries equal to the host (ignoring case) or to the full URL match. Null and non-HTTP
+            // values are never hidden.
             return site != null && Lines(preferences.Get("HiddenAddressSuggestions", ""))
-                .Any(delegate(string line) { return string.Equals(line, site.IdnHost, StringComparison.OrdinalIgnoreCase); });
+                .Any(delegate(string line) { return string.Equals(line, site.IdnHost, StringComparison.OrdinalIgnoreCase) || string.Equals(line, site.AbsoluteUri, StringComparison.Ordinal); });
         }
 
         private void ForgetAddressSuggestion(string url) {
@@ -238,7 +238,7 @@ internal sealed partial class Browser {
                 // With no row selected, the inline completion is forgotten. A selected row is
                 // forgotten only if it came from visits or search choices, so the fixed
                 // open/search row is ignored.
-                if (url == null || selected != null && !visits.ContainsKey(url)
+                if (url == null || selected != null && !visits.Keys.Any(key => key.StartsWith(url, StringComparison.OrdinalIgnoreCase))
                         && !searchChoices.Values.Any(delegate(Dictionary<string, int> choices) {
                             return choices.ContainsKey(url);
                         }))
@@ -400,7 +400,7 @@ internal sealed partial class Browser {
             var grouped = visits.GroupBy(delegate(KeyValuePair<string, int> pair) {
                     Uri candidate = ParseHttp(pair.Key);
                     // Pages are grouped by origin, ignoring case.
-                    return candidate == null ? null : candidate.GetLeftPart(UriPartial.Authority);
+                    return candidate == null ? null : candidate.GetLeftPart(UriPartial.Authority) + "/";
                 }, StringComparer.OrdinalIgnoreCase)
                 .Where(delegate(IGrouping<string, KeyValuePair<string, int>> group) {
                     return group.Key != null
@@ -415,11 +415,12 @@ internal sealed partial class Browser {
         }
 
         private void TrackSearchClicks(CoreWebView2 core) {
+            string pendingSearch = null;
             core.NavigationStarting += delegate(object sender, CoreWebView2NavigationStartingEventArgs e) {
                 string query;
                 // Only a user-initiated navigation from a recognized search page sets the pending
                 // query.
-                if (e.IsUserInitiated && TrustedSearchNavigation(e.Uri) && SearchQuery(e.Uri, out query))
+                if (e.IsUserInitiated && TrustedSearchNavigation(core.Source) && SearchQuery(core.Source, out query))
                     pendingSearch = query;
             };
             core.NavigationCompleted += delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
