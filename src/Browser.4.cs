@@ -219,7 +219,7 @@ sealed partial class Browser : Window
    updateNavigationItem = (ListBoxItem)navigation.Items[navigation.Items.Count - 1];
    Label(panel, "Versão instalada: " + UpdateService.CurrentVersion);
    updateDetails = Label(panel, "");
-   updateButton = SettingButton(panel, "Atualizar Horizonte", async () => await InstallOfferedUpdate());
+   updateButton = SettingButton(panel, "Atualizar Horizonte", () => UpdateNowClicked(null, null));
    AutomationProperties.SetHelpText(updateButton, "update atualização atualizar versão instalar");
    RefreshUpdateControls();
   }

@@ -83,7 +83,7 @@ internal sealed partial class Browser : Window
     {
         var workspace = workspaceOnStart == null
             ? null
-            : Workspaces(WorkspaceStore()).FirstOrDefault(item => string.Equals(item.Name, workspaceOnStart, StringComparison.OrdinalIgnoreCase));
+            : Workspaces(WorkspaceStore()).FirstOrDefault(item => string.Equals(item.Id, workspaceOnStart, StringComparison.OrdinalIgnoreCase));
         var previous = workspace != null
             ? workspace.Window
             : restoreClosedWindowOnStart

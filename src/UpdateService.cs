@@ -280,5 +280,5 @@ internal static class UpdateService
         return Path.Combine(directory, "Horizonte.exe");
     }
 
-    internal static bool UpdateNotificationRequested { get { throw new NotImplementedException(); } }
+    internal static bool UpdateNotificationRequested => Environment.GetEnvironmentVariable("HORIZONTE_NOTIFICAR_ATUALIZACAO") == "1";
 }
