@@ -77,7 +77,7 @@ sealed partial class Browser : Window {
             CloseTabItem(realTab);
             tabs.SelectedItem = originalTab;
 
-            await CheckPageFullScreen();
+            await VerifyBrowserFullScreen();
 
             settings.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // The second click must reuse the settings tab, leaving two tabs: the original and

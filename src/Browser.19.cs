@@ -106,10 +106,10 @@ internal sealed partial class Browser : Window {
     /// </summary>
     private async Task CheckFrequentSiteSuggestion() {
         const string frequentSite = "https://www.youtube.com/";
-        // Two pages on one origin, with counts 1 and 2; the expected suggestion is the origin
+        // Two pages on one origin, with counts 8 and 9; the expected suggestion is the origin
         // root, not either page.
-        visits["https://www.youtube.com/watch?v=um"] = 1;
-        visits["https://www.youtube.com/watch?v=dois"] = 2;
+        visits["https://www.youtube.com/watch?v=um"] = 8;
+        visits["https://www.youtube.com/watch?v=dois"] = 9;
         address.Focus();
         address.Text = "youtub";
         if (!addressPopup.IsOpen || addressResults.Items.Count < 2 || ((AddressResult)addressResults.SelectedItem).Destination != frequentSite || !((AddressResult)addressResults.Items[1]).Label.StartsWith("Pesquisar por ", StringComparison.Ordinal))

@@ -110,7 +110,7 @@ sealed partial class Browser : Window
     else if (File.Exists(Path.Combine(Path.GetDirectoryName(testLog), "teste-atualizacoes",
      "manifesto.json"))) CheckUpdateFixture();
     else if (UpdateService.UpdateNotificationRequested) {
-     try { await CheckForUpdates(); ShowUpdateNotification(false); }
+     try { LoadUpdateChannel(); RestoreUpdateOffer(); await CheckForUpdates(); ShowUpdateNotification(false); }
      catch (Exception failure) { Write("Update error: " + failure.GetBaseException().Message); }
     }
     else if (File.Exists(Path.Combine(Path.GetDirectoryName(testLog),
