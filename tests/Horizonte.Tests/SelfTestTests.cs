@@ -1,0 +1,23 @@
+using System;
+using Xunit;
+
+/// <summary>selftest.md §7: the update notification of a test run is asked for by the environment.</summary>
+public class SelfTestTests
+{
+    [Fact]
+    public void UpdateNotificationIsRequestedOnlyByVariableSetToOne()
+    {
+        const string name = "HORIZONTE_NOTIFICAR_ATUALIZACAO";
+        string before = Environment.GetEnvironmentVariable(name);
+        try
+        {
+            Environment.SetEnvironmentVariable(name, "1");
+            Assert.True(UpdateService.UpdateNotificationRequested);
+            Environment.SetEnvironmentVariable(name, "0");
+            Assert.False(UpdateService.UpdateNotificationRequested);
+            Environment.SetEnvironmentVariable(name, null);
+            Assert.False(UpdateService.UpdateNotificationRequested);
+        }
+        finally { Environment.SetEnvironmentVariable(name, before); }
+    }
+}
