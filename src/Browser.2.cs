@@ -43,11 +43,8 @@ sealed partial class Browser : Window
             settingsOptions = (StackPanel)page.FindName("Options");
             settingsFeedback = (TextBlock)page.FindName("Feedback");
             var backToTab = (Button)page.FindName("SettingsNewTab");
-            // settingsTab is cleared before the await so the next OpenSettings builds a fresh page
-            // instead of reusing this one.
             backToTab.Click += async delegate
             {
-                settingsTab = null;
                 await MaterializeCurrentHomeAsync();
             };
             var navigation = (ListBox)page.FindName("Sections");
@@ -78,8 +75,7 @@ sealed partial class Browser : Window
                 {
                     var card = child as Border;
                     if (card == null) continue;
-                    var target = settingsOptions.TranslatePoint(new System.Windows.Point(0, 0), card).Y;
-                    card.Visibility = target <= 40 && target + card.ActualHeight >= -40 ? Visibility.Visible : Visibility.Collapsed;
+                    card.Visibility = card == section.Card ? Visibility.Visible : Visibility.Collapsed;
                 }
                 // Each section opens at its top rather than at the previous section's scroll
                 // offset.
@@ -321,7 +317,7 @@ sealed partial class Browser : Window
             if (split < 0) return;
             var pair = selected.Substring(0, split).Split(new[] { " · " }, StringSplitOptions.None);
             string[] parts = { pair[0], StoredPermissionKind(pair[1]) };
-            preferences.ResetOptions(new[] { "SiteReset:" + parts[0] + ":" + parts[1] });
+            ResetSitePermission_Click(null, null);
             RefreshSitePermissions();
             ApplyActiveSitePermissions(parts[0]);
             Feedback("Cada permissão passa a ser pedida de novo neste site; abas abertas recarregam para perder o acesso anterior.");
@@ -408,11 +404,11 @@ sealed partial class Browser : Window
     {
         var panel = Section(navigation, "Downloads e abas", "Downloads e abas", "Define onde guardar ficheiros e como o Horizonte abre e fecha abas.");
         var profile = Profile();
-        var folder = Label(panel, DownloadFolder(profile));
+        var folder = downloadFolder = Label(panel, DownloadFolder(profile));
         var folderButton = SettingButton(panel, "Escolher pasta", delegate
         {
-            var dialog = new Forms.FolderBrowserDialog { SelectedPath = DownloadFolder(Profile()) };
-            if (dialog.ShowDialog() != Forms.DialogResult.OK) return;
+            string before = folder.Text; ChooseDownloads_Click(null, null);
+            if (folder.Text == before) return;
             profile = Profile();
             ApplyProfile(profile);
             folder.Text = DownloadFolder(profile);
@@ -436,11 +432,10 @@ sealed partial class Browser : Window
         SettingsHeading(panel, "Suspensão de abas");
         Toggle(panel, "Suspender abas inativas após cinco minutos", "SuspendTabs", false,
             async delegate { foreach (var tab in Tabs()) { var web = tab.Content as WebView2; if (web != null) await ApplySuspensionPreferenceAsync(web); } });
-        var exceptions = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
+        var exceptions = hiddenExceptions = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
         SettingButton(panel, "Guardar sites sempre ativos", delegate
         {
-            preferences.Set("NeverSuspendHosts", exceptions.Text);
-            Feedback("Sites sempre ativos guardados.");
+            SaveHibernation_Click(null, null);
         });
     }
 

@@ -265,10 +265,9 @@ partial class Browser : Window
         Action sectionLinks=delegate
         {
             quick.Children.Clear();
-            foreach(ListBoxItem item in sections.Items)
+            foreach(TextBlock heading in SettingControls((Panel)((SettingsSection)((ListBoxItem)sections.SelectedItem).Tag).Card.Child).Where(IsSettingsHeading).Cast<TextBlock>())
             {
-                SettingsSection entry=(SettingsSection)item.Tag;
-                Button link=SettingButton(quick,entry.Title,delegate{field.Text="";field.Focus();sections.SelectedItem=item;});
+                Button link=SettingButton(quick,heading.Text,()=>heading.BringIntoView());
                 link.MinHeight=32;
                 link.Margin=new Thickness(0,0,7,0);
             }
@@ -291,7 +290,7 @@ partial class Browser : Window
                 // At most six results are shown. count rises before the check, so it stays 0 only
                 // when nothing matched.
                 if(count++>=6)break;
-                Button result=new Button{Height=34,Margin=new Thickness(0,3,0,3)};
+                Button result=new Button{Height=34,Margin=new Thickness(0,3,0,3)};AutomationProperties.SetName(result,match.Label);
                 StackPanel line=new StackPanel{Orientation=Orientation.Horizontal};
                 line.Children.Add(new TextBlock{Text=match.Label,FontWeight=FontWeights.SemiBold,Width=280,TextTrimming=TextTrimming.CharacterEllipsis});
                 line.Children.Add(new TextBlock{Text=match.Control==null?AppText.SettingsSectionShortcut:AppText.SettingInTwo+match.SectionTitle,Foreground=Brush("#808080"),Width=250,TextTrimming=TextTrimming.CharacterEllipsis});
@@ -482,7 +481,7 @@ partial class Browser : Window
         show=delegate(Button selected)
         {
             list.Items.Clear();
-            foreach(Button button in addressActionOrder)list.Items.Add(((hiddenAddressActions.Contains(button)?AppText.Hide+" · ":"")+button.ToolTip));
+            foreach(Button button in addressActionOrder)list.Items.Add(((hiddenAddressActions.Contains(button)?"Oculto · ":"")+button.ToolTip));
             if(selected!=null)
             {
                 list.SelectedIndex=addressActionOrder.IndexOf(selected);

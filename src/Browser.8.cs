@@ -323,7 +323,7 @@ internal sealed partial class Browser : Window
     /// Labels are matched by position in SiteKinds, so both arrays must keep the same order. A kind
     /// missing from SiteKinds gives index -1 and throws.
     /// </summary>
-    private sealed class PermissionRow { internal CoreWebView2PermissionSetting Setting; public override string ToString() { string k = new[] { "Câmara", "Microfone", "Localização", "Notificações" }[Array.IndexOf(SiteKinds, Setting.PermissionKind)]; return Setting.PermissionOrigin + " · " + k + " · " + (Setting.PermissionState == CoreWebView2PermissionState.Allow ? "Permitida" : "Bloqueada"); } }
+    private sealed class PermissionRow { internal CoreWebView2PermissionSetting Setting; public override string ToString() { string k = new[] { "Câmara", "Microfone", "Localização", "Notificações" }[Array.IndexOf(SiteKinds, Setting.PermissionKind)]; return Setting.PermissionOrigin + " · " + k + " = " + (Setting.PermissionState == CoreWebView2PermissionState.Allow ? "Sempre permitir" : "Bloquear"); } }
 
     private sealed class SettingsSection { internal readonly string Title, Description; internal readonly Border Card; internal SettingsSection(string title, string description, Border card) { Title = title; Description = description; Card = card; } }
 
