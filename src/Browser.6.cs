@@ -411,12 +411,12 @@ internal sealed partial class Browser : Window
         refreshWidgetSettings = delegate {
             list.Items.Clear(); string[] order = HomeWidgetOrder();
             foreach (KeyValuePair<string, CheckBox> item in toggles) item.Value.IsChecked = order.Contains(item.Key);
-            // Hidden widgets are listed first, followed by the visible ones in their saved order.
-            foreach (string widget in WidgetTypes.Where(value => !order.Contains(value)).Concat(order)) {
+            // Visible widgets first, in their saved order, then the hidden ones.
+            foreach (string widget in order.Concat(WidgetTypes.Where(value => !order.Contains(value)))) {
                 CheckBox toggle = new CheckBox { Content = names[widget], IsChecked = order.Contains(widget) }; toggle.SetResourceReference(FrameworkElement.StyleProperty, "PreferenceToggle"); toggle.Tag = widget;
                 toggle.Click += delegate { SaveWidgetOrder(list.Items.OfType<ListBoxItem>().Where(item => ((Panel)item.Content).Children.OfType<CheckBox>().First().IsChecked == true).Select(item => item.Tag as string).ToArray()); };
                 StackPanel wrapper = new StackPanel { Orientation = Orientation.Horizontal, Tag = widget }; wrapper.Children.Add(toggle);
-                TextBlock drag = new TextBlock { Text = Ic(59201), Style = (Style)Application.Current.FindResource("IconText") }; wrapper.Children.Add(drag);
+                TextBlock drag = new TextBlock { Text = Ic(59201) }; drag.SetResourceReference(FrameworkElement.StyleProperty, "IconText"); wrapper.Children.Add(drag);
                 list.Items.Add(new ListBoxItem { Content = wrapper, Tag = widget });
                 toggle.Unchecked += delegate { wrapper.Background = new SolidColorBrush(Color.FromRgb(244, 247, 252)); wrapper.Children.Add(new TextBlock { Text = "Hidden", Foreground = new SolidColorBrush(Color.FromRgb(68, 71, 82)) }); };
                 toggle.Checked += delegate { TextBlock hidden = wrapper.Children.OfType<TextBlock>().FirstOrDefault(item => item != drag); if (hidden != null) wrapper.Children.Remove(hidden); wrapper.Background = Brushes.Transparent; };

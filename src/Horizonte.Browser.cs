@@ -343,9 +343,8 @@ internal sealed partial class Browser : Window
     Action position = delegate {
       double surfaceWidth = Math.Max(1, surface.ActualWidth);
       double surfaceHeight = Math.Max(1, surface.ActualHeight);
-      // Before the first layout the handle has no width, so the slider percentage is used instead.
-      // The result is kept between 70 and the surface width.
-      double searchWidth = Math.Max(70, Math.Min(handle.ActualWidth > 0 ? handle.ActualWidth : surfaceWidth * width.Value / 100, surfaceWidth));
+      // The slider percentage of the surface, kept between 70 and the surface width.
+      double searchWidth = Math.Max(70, Math.Min(surfaceWidth * width.Value / 100, surfaceWidth));
       // This mirrors the page's CSS placement. With a surface of 400, a box of 200 and x of 0.25,
       // the centre is at 100 + 0.25 * 200 = 150, so the left edge is at 50.
       double left = searchWidth / 2 +
@@ -361,8 +360,8 @@ internal sealed partial class Browser : Window
       position();
     };
     handle.DragDelta += delegate(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e) {
-      // Pixel deltas are turned into fractions of the surface so they share units with x and y.
-      move(e.HorizontalChange / Math.Max(1, surface.ActualWidth), e.VerticalChange / Math.Max(1, surface.ActualHeight));
+      // Pixel deltas are turned into fractions of the free travel, the units position() places by.
+      move(e.HorizontalChange / Math.Max(1, surface.ActualWidth - handle.Width), e.VerticalChange / Math.Max(1, surface.ActualHeight - handle.Height));
     };
     handle.PreviewKeyDown += delegate(object sender, System.Windows.Input.KeyEventArgs key) {
       // Each arrow press moves the box by two percentage points.
@@ -388,11 +387,13 @@ internal sealed partial class Browser : Window
     panel.Children.Add(actions);
     SettingButton(actions, "Guardar posição da pesquisa", delegate {
       customSearch.IsChecked = true;
+      try {
       preferences.SetMany(
         new KeyValuePair<string, string>("HomeSearchCustom", "True"),
         new KeyValuePair<string, string>("HomeSearchWidth", Math.Round(width.Value).ToString()),
         new KeyValuePair<string, string>("HomeSearchX", Math.Round(x * 100).ToString()),
         new KeyValuePair<string, string>("HomeSearchY", Math.Round(y * 100).ToString()));
+      } catch (System.IO.IOException) { Feedback("Não foi possível guardar a posição."); return; } catch (UnauthorizedAccessException) { Feedback("Sem acesso às preferências."); return; }
       RefreshHomePages();
       Feedback("Pesquisa personalizada guardada.");
     });
@@ -489,7 +490,7 @@ internal sealed partial class Browser : Window
     Slider dim = HomeSlider(page, "Camada cinzenta sobre a imagem (0% desliga)", 0, 90, HomePercentage("HomeWallpaperDim", defaultDim, 0, 90));
     SettingButton(page, "Aplicar camada do fundo", delegate {
       // The slider only previews the value; it is stored when this button is pressed.
-      preferences.SetMany(new KeyValuePair<string, string>("HomeWallpaperDim", Math.Round(dim.Value).ToString()));
+      SaveOption("HomeWallpaperDim", Math.Round(dim.Value).ToString());
       RefreshHomePages();
     });
     ComboBox fit = Choice(page, "Enquadramento da imagem", new[] { "Preencher", "Ajustar" }, preferences.Get("HomeWallpaperFit", "Preencher"));
@@ -522,6 +523,7 @@ internal sealed partial class Browser : Window
       // The list index is used directly as an index into HomeShortcuts().
       string item = values[selected];
       int separator = item.IndexOf('\t');
+      if (separator < 0) return;
       name.Text = item.Substring(0, separator);
       site.Text = item.Substring(separator + 1);
     };
@@ -620,6 +622,7 @@ internal sealed partial class Browser : Window
       WallpaperAudit result = await RefreshManualWallpaperCollection();
       // Clamped at zero so a smaller collection after the refresh reports no additions.
       int added = Math.Max(0, result.AdditionalCount - before);
+      refresh();
       refreshWallpaperControls();
       Feedback(added == 0 ? "Não foram adicionadas imagens novas."
         : added == 1 ? "Foi adicionada 1 imagem à rotação."
@@ -639,7 +642,7 @@ internal sealed partial class Browser : Window
             System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning,
             System.Windows.MessageBoxResult.No) != System.Windows.MessageBoxResult.Yes) return;
         // Personal images are deleted from disk; bundled ones are only listed again.
-        if (!included) File.Delete(file);
+        if (!included) { try { File.Delete(file); } catch (IOException) { Feedback("Não foi possível remover a imagem."); return; } catch (UnauthorizedAccessException) { Feedback("Sem acesso à imagem guardada."); return; } }
         refresh();
         refreshWallpaperControls();
         Feedback("Imagem removida da rotação.");

@@ -20,9 +20,13 @@
   internal sealed partial class Browser: Window {
     private async Task<bool> ApplyHomeWallpaper(string file) {
       // Preparing the file runs off the UI thread; saving and settings resume on it afterwards.
+      // A bad or oversized image, a decoder error or a failed save returns false; the caller
+      // then asks for another image.
+      try {
       var data = await Task.Run(() => PrepareWallpaper(file));
       SaveWallpaper(data);
       preferences.SetMany(new KeyValuePair<string, string>("UseIncludedWallpapers", "False"), new KeyValuePair<string, string>("UseWallpaper", "True"));
+      } catch (System.IO.IOException) { return false; } catch (UnauthorizedAccessException) { return false; } catch (NotSupportedException) { return false; } catch (FormatException) { return false; }
       var result = this.WallpaperEnabled();
       // Start pages refresh only when wallpaper is still enabled.
       if (result) RefreshHomePages();
