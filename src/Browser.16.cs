@@ -37,7 +37,7 @@ internal sealed partial class Browser : Window
         try
         {
             var profile = core.Profile;
-            var existing = (await profile.GetNonDefaultPermissionSettingsAsync()).FirstOrDefault(s => s.PermissionKind == kind && !s.PermissionOrigin.EndsWith("/*", StringComparison.Ordinal));
+            var existing = (await profile.GetNonDefaultPermissionSettingsAsync()).FirstOrDefault(s => s.PermissionKind == kind && string.Equals(s.PermissionOrigin.TrimEnd('/'), origin, StringComparison.OrdinalIgnoreCase));
             // The tab may have closed, navigated or changed origin during the await. If so, return
             // and leave the request denied.
             if (!WebTabs().Contains(view) || SecurePermissionOrigin(core.Source) != origin || (page != null && page.NavigationId != navigation)) return;
@@ -49,7 +49,7 @@ internal sealed partial class Browser : Window
                 permissionPromptOpen = ownsPrompt = true;
                 var choice = testLog != null && testPermissionPrompt != null
                     ? await testPermissionPrompt(origin, kind)
-                    : await Dispatcher.InvokeAsync(() => Message("os quatro pontos", "Permitir que " + origin + " use a câmara durante esta sessão?", MessageBoxImage.Question, MessageBoxButton.YesNo));
+                    : await Dispatcher.InvokeAsync(() => Message("Permissão do site", "Permitir que " + origin + " " + new[] { "use a câmara", "use o microfone", "aceda à localização", "mostre notificações" }[Array.IndexOf(SiteKinds, kind)] + " durante esta sessão?", MessageBoxImage.Question, MessageBoxButton.YesNo));
                 // The user may have switched tabs or navigated while the dialog was open, so check
                 // again before allowing.
                 if (choice == MessageBoxResult.Yes && WebTabs().Contains(view) && ReferenceEquals(ActiveCore, core) && SecurePermissionOrigin(core.Source) == origin && (page == null || page.NavigationId == navigation))
@@ -57,7 +57,7 @@ internal sealed partial class Browser : Window
                     var active = await profile.GetNonDefaultPermissionSettingsAsync();
                     if (!WebTabs().Contains(view) || !ReferenceEquals(ActiveCore, core) || SecurePermissionOrigin(core.Source) != origin || (page != null && page.NavigationId != navigation)) return;
                     // A Deny set while the prompt was open wins over the user's Yes.
-                    if (!active.Any(s => s.PermissionKind == kind && s.PermissionState == CoreWebView2PermissionState.Deny && !s.PermissionOrigin.EndsWith("/*", StringComparison.Ordinal)))
+                    if (!active.Any(s => s.PermissionKind == kind && s.PermissionState == CoreWebView2PermissionState.Deny && string.Equals(s.PermissionOrigin.TrimEnd('/'), origin, StringComparison.OrdinalIgnoreCase)))
                         request.State = CoreWebView2PermissionState.Allow;
                 }
             }

@@ -496,6 +496,7 @@ sealed partial class Browser : Window
         catch (IOException) { Feedback("Não foi possível repor as configurações."); return; }
         catch (UnauthorizedAccessException) { Feedback("Sem acesso às preferências deste perfil."); return; }
         protectionExceptions.Clear();
+        _ = RefreshYouTubeSetupAndReload(null);
         hiddenAddressActions.Clear();
         addressActionOrder = new List<Button> { shield, translateButton, tabSearchButton, downloadsButton };
         RefreshAddressActions();

@@ -281,7 +281,7 @@ internal sealed partial class Browser : Window {
 		// timer and disposes the engine.
 		DispatcherTimer timer=new DispatcherTimer { Interval=TimeSpan.FromHours(6) };
 		timer.Tick += async (sender, e) => await UpdateFilters(false);
-		Loaded += delegate { timer.Start(); };
+		Loaded += delegate { timer.Start(); if (testLog == null) CheckFilterUpdates(); };
 		Closed += delegate { timer.Stop(); if(filterProcess!=null) filterProcess.Dispose(); };
 	}
 	void StartFilterProcess() {
