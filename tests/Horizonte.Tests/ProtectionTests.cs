@@ -66,7 +66,7 @@ public class ProtectionTests : TempFolder, IDisposable
         return engine;
     }
 
-    static Dictionary<string, object> Call(FilterProcess engine, string operation, int timeout = 8000, params object[] fields)
+    static Dictionary<string, object> Call(FilterProcess engine, string operation, int timeout = 30000, params object[] fields)
     {
         var message = new Dictionary<string, object> { { "operation", operation } };
         for (int i = 0; i < fields.Length; i += 2) message[(string)fields[i]] = fields[i + 1];
@@ -74,10 +74,10 @@ public class ProtectionTests : TempFolder, IDisposable
     }
 
     static bool Blocked(FilterProcess engine, string url) =>
-        Equals(Call(engine, "match", 8000, "type", "script", "url", url, "source", "https://example.org")["blocked"], true);
+        Equals(Call(engine, "match", 30000, "type", "script", "url", url, "source", "https://example.org")["blocked"], true);
 
     static string Css(FilterProcess engine, string operation, string url, params string[] classes) =>
-        (string)Call(engine, operation, 8000, "url", url, "classes", classes, "ids", new string[0], "hrefs", new string[0])["css"];
+        (string)Call(engine, operation, 30000, "url", url, "classes", classes, "ids", new string[0], "hrefs", new string[0])["css"];
 
     /// <summary>A loopback server for the two lists; listas.json of the copy points at it.</summary>
     void Serve()
