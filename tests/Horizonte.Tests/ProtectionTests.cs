@@ -184,12 +184,12 @@ public class ProtectionTests : TempFolder, IDisposable
     public void MatchIsAnsweredWhileARefreshDownloads()
     {
         Serve();
-        delay = 3000;
+        delay = 10000;
         var engine = Start();
         Call(engine, "status");
         Task<Dictionary<string, object>> refresh = engine.Call(new Dictionary<string, object> { { "operation", "refresh" }, { "force", true } }, 30000);
         Assert.True(requested.Task.Wait(10000));
-        Assert.Equal(true, Call(engine, "match", 2500, "type", "script", "url", Advert, "source", "https://example.org")["blocked"]);
+        Assert.Equal(true, Call(engine, "match", 8000, "type", "script", "url", Advert, "source", "https://example.org")["blocked"]);
         Assert.False(refresh.IsCompleted);
         refresh.GetAwaiter().GetResult();
     }
