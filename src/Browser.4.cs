@@ -106,7 +106,7 @@ sealed partial class Browser : Window
     if (installingUpdate && !restartForUpdate) e.Cancel = true;
    };
    Loaded += async (sender, e) => {
-    if (verifyRestart) CheckUpdateFixtureRestart();
+    if (testLog == null || verifyRestart) return;
     else if (File.Exists(Path.Combine(Path.GetDirectoryName(testLog), "teste-atualizacoes",
      "manifesto.json"))) CheckUpdateFixture();
     else if (UpdateService.UpdateNotificationRequested) {

@@ -337,8 +337,11 @@ sealed partial class Browser : Window {
     PreviewKeyDown += async delegate(object sender, KeyEventArgs e) {
       bool control = (e.KeyboardDevice.Modifiers & ModifierKeys.Control) != 0;
       if (control && e.Key == Key.J) { OpenDownloads(); e.Handled = true; return; }
+      bool shift = (e.KeyboardDevice.Modifiers & ModifierKeys.Shift) != 0;
+      if (control && shift && e.Key == Key.A) { OpenTabSearch(); e.Handled = true; return; }
+      if (control && shift && e.Key == Key.N) { OpenPrivateWindow(); e.Handled = true; return; }
       // Ctrl+F opens the tab search; Escape closes it.
-      if ((control && e.Key == Key.F) || e.Key == Key.Escape) {
+      if ((control && e.Key == Key.F) || (e.Key == Key.Escape && tabSearchPopup.IsOpen)) {
         // Ctrl+F toggles the tab search, while Escape always closes it.
         bool open = e.Key != Key.Escape && (tabSearchPopup == null || !tabSearchPopup.IsOpen);
         if (open) OpenTabSearch(); else CloseTabSearch(true);
@@ -362,6 +365,7 @@ sealed partial class Browser : Window {
         }
       }
     };
+    InitializeWindowLifetime(firstRun);
   }
 
   /// <summary>

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -43,6 +45,7 @@ sealed partial class Browser : Window
         core.ContextMenuRequested+=delegate(object s,CoreWebView2ContextMenuRequestedEventArgs a)
             {ShowPageContextMenu(view,a);};
         core.FaviconChanged+=delegate{UpdateTab(view);SaveHistory();};
+        core.FaviconChanged+=async delegate{try{await CacheWorkspaceIcon(core);}catch(COMException){}catch(InvalidOperationException){}catch(IOException){}};
         core.IsDocumentPlayingAudioChanged+=delegate{mediaTab=core;UpdateMediaControl();};
         core.IsMutedChanged+=delegate{UpdateMediaControl();};
         core.SourceChanged+=delegate(object s,CoreWebView2SourceChangedEventArgs a)
@@ -82,10 +85,10 @@ sealed partial class Browser : Window
         core.NavigationCompleted+=delegate(object s,CoreWebView2NavigationCompletedEventArgs a)
             {
             navigationErrors.Remove(tab);
-            SaveHistory();
             UpdateUserDark(view);
             if(a.IsSuccess)RevealWhenReady(view);
-            else if(a.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled&&ParseHttp(attemptedSite)!=null)SetNavigationError(tab,new NavigationFailure{Site=ParseHttp(attemptedSite),Status=a.WebErrorStatus});
+            else if((certificateRejected||a.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled)&&a.NavigationId==latestNavigation&&ParseHttp(attemptedSite)!=null)SetNavigationError(tab,new NavigationFailure{Site=ParseHttp(attemptedSite),Status=certificateRejected?CoreWebView2WebErrorStatus.CertificateIsInvalid:a.WebErrorStatus});
+            SaveHistory();
             RefreshToolbar(true);
             QueueSessionSnapshot();
             };
