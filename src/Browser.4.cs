@@ -110,7 +110,7 @@ sealed partial class Browser : Window
     else if (File.Exists(Path.Combine(Path.GetDirectoryName(testLog), "teste-atualizacoes",
      "manifesto.json"))) CheckUpdateFixture();
     else if (UpdateService.UpdateNotificationRequested) {
-     try { await CheckForUpdates(); ShowUpdateNotification(false); }
+     try { LoadUpdateChannel(); RestoreUpdateOffer(); await CheckForUpdates(); ShowUpdateNotification(false); }
      catch (Exception failure) { Write("Update error: " + failure.GetBaseException().Message); }
     }
     else if (File.Exists(Path.Combine(Path.GetDirectoryName(testLog),
@@ -219,7 +219,7 @@ sealed partial class Browser : Window
    updateNavigationItem = (ListBoxItem)navigation.Items[navigation.Items.Count - 1];
    Label(panel, "Versão instalada: " + UpdateService.CurrentVersion);
    updateDetails = Label(panel, "");
-   updateButton = SettingButton(panel, "Atualizar Horizonte", async () => await InstallOfferedUpdate());
+   updateButton = SettingButton(panel, "Atualizar Horizonte", () => UpdateNowClicked(null, null));
    AutomationProperties.SetHelpText(updateButton, "update atualização atualizar versão instalar");
    RefreshUpdateControls();
   }
