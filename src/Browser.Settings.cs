@@ -186,7 +186,6 @@ sealed partial class Browser : Window {
     }
 
     Task MaterializeCurrentHomeAsync() { return OpenTab(null, true, false); }
-    IEnumerable<TabItem> Tabs() { return tabs.Items.OfType<TabItem>(); }
     static string[] Lines(string text) { return (text ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray(); }
     static bool TryWebUrl(string value, out string url) { Uri uri = ParseHttp(value == null ? null : value.Trim()); url = uri != null && uri.UserInfo.Length == 0 ? uri.AbsoluteUri : null; return url != null; }
     static bool IsWebAddress(Uri uri) { return uri != null && uri.IsAbsoluteUri && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) && uri.Host.Length > 0; }
