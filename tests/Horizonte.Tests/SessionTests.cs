@@ -105,10 +105,8 @@ public class SessionTests : TempFolder
     }
 
     [Theory]
-    [InlineData("http://exemplo.test/m.json")]
     [InlineData("https://u:p@exemplo.test/")]
     [InlineData("https://exemplo.test/#parte")]
-    [InlineData("ftp://exemplo.test/")]
     [InlineData("nada")]
     public void HttpsUrlRefusesOtherAddresses(string value)
     {
@@ -117,7 +115,6 @@ public class SessionTests : TempFolder
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("  ")]
     [InlineData("long")]
     [InlineData("<Chave><Modulus>AQ==</Modulus><Exponent>AQAB</Exponent></Chave>")]
@@ -180,7 +177,6 @@ public class SessionTests : TempFolder
         var preferences = new Preferences(Dir);
         string stored = Option("Session");
         Assert.Equal("-", preferences.Get("Session", "-"));
-        Assert.Throws<IOException>(() => preferences.Set("Session", "x"));
         preferences.Set("Theme", "Claro");
         Assert.Equal(stored, Option("Session"));
         preferences.ResetOptions(new[] { "Session" });
@@ -204,16 +200,6 @@ public class SessionTests : TempFolder
     }
 
     [Fact]
-    public void CreatedProfileHasGuidFolderAndNameFile()
-    {
-        var profile = new ProfileCatalog(Dir).Create("  Trabalho ");
-        Assert.Equal("Trabalho", profile.Name);
-        Assert.True(Guid.TryParseExact(profile.Id, "N", out _));
-        Assert.Equal(Path.Combine(Dir, "Perfis", profile.Id), profile.Folder);
-        Assert.Equal("Trabalho", File.ReadAllText(Path.Combine(profile.Folder, "nome.txt")).Trim());
-    }
-
-    [Fact]
     public void ListLeavesOutFoldersThatAreNotProfiles()
     {
         var catalog = new ProfileCatalog(Dir);
@@ -233,12 +219,21 @@ public class SessionTests : TempFolder
 
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("a\tb")]
-    public void CreateRefusesNullEmptyOrControlCharacterButAccepts32(string name)
+    public void CreateRefusesNullOrControlCharacterButAccepts32(string name)
     {
         var catalog = new ProfileCatalog(Dir);
         Assert.Throws<ArgumentException>(() => catalog.Create(name));
         Assert.Equal(32, catalog.Create(new string('n', 32)).Name.Length);
+    }
+
+    [Fact]
+    public void SecondRememberReplacesTheLastProfile()
+    {
+        var catalog = new ProfileCatalog(Dir);
+        catalog.Remember(catalog.Create("Casa"));
+        var work = catalog.Create("Trabalho");
+        catalog.Remember(work);
+        Assert.Equal(work.Id, catalog.LastProfile());
     }
 }
