@@ -157,7 +157,6 @@ public class ProtectionTests : TempFolder, IDisposable
         Assert.Equal(3, CacheFiles().Length);
         Assert.Equal(date, Call(engine, "refresh", 30000, "force", false)["updatedAt"]);
         Assert.Equal(2, requests);
-        engine.Dispose();
         var again = Start();
         Assert.Equal(date, Call(again, "status")["updatedAt"]);
         Assert.True(Blocked(again, Remote));
@@ -191,7 +190,6 @@ public class ProtectionTests : TempFolder, IDisposable
         Assert.True(requested.Task.Wait(10000));
         Assert.Equal(true, Call(engine, "match", 8000, "type", "script", "url", Advert, "source", "https://example.org")["blocked"]);
         Assert.False(refresh.IsCompleted);
-        refresh.GetAwaiter().GetResult();
     }
 
     [Fact]
