@@ -15,6 +15,7 @@ using Xunit;
 /// The filter engine (filters/, bundled by the build) driven through FilterProcess, with node found
 /// as node.exe on PATH through a link in a temporary folder, as the app finds it.
 /// </summary>
+[Collection("Environment")]
 public class ProtectionTests : TempFolder, IDisposable
 {
     const string Advert = "https://pagead2.googlesyndication.com/pagead/js/adsbygoogle.js", Remote = "https://anuncio-remoto.example/x.js";

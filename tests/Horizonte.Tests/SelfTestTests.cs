@@ -2,6 +2,7 @@ using System;
 using Xunit;
 
 /// <summary>selftest.md §7: the update notification of a test run is asked for by the environment.</summary>
+[Collection("Environment")]
 public class SelfTestTests
 {
     [Fact]
@@ -21,3 +22,7 @@ public class SelfTestTests
         finally { Environment.SetEnvironmentVariable(name, before); }
     }
 }
+
+/// <summary>These tests change the process environment (PATH, variables): they run alone, after the others.</summary>
+[CollectionDefinition("Environment", DisableParallelization = true)]
+public class EnvironmentCollection { }
