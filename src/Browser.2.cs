@@ -507,6 +507,8 @@ sealed partial class Browser : Window
             {
                 var profile = web.CoreWebView2.Profile;
                 ApplyProfile(profile);
+                // The profile keeps a chosen folder across sessions; the reset puts back the default.
+                profile.DefaultDownloadFolderPath = DownloadFolder(null);
                 // Balanced is set explicitly after ApplyProfile, since "NativeTracking" no longer
                 // holds a saved choice.
                 profile.PreferredTrackingPreventionLevel = CoreWebView2TrackingPreventionLevel.Balanced;

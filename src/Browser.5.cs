@@ -155,7 +155,7 @@ partial class Browser : Window
         WrapPanel actions=new WrapPanel();
         p.Children.Add(actions);
         SettingButton(actions,"Criar perfil",new ProfileListActions{profiles=profiles,name=name,owner=this}.Create);
-        SettingButton(actions,"Abrir perfil",new ProfileListActions{profiles=profiles,name=name,owner=this}.OpenSelected);
+        SettingButton(actions,"Abrir perfil",delegate{if(profiles.SelectedItem!=null)OpenProfile((BrowserProfile)profiles.SelectedItem);});
         if(!privateWindow)
         {
             SettingButton(actions,"Abrir assistente de primeira utilização",OpenFirstRun);

@@ -420,7 +420,7 @@ internal sealed partial class Browser : Window
                 StackPanel wrapper = new StackPanel { Orientation = Orientation.Horizontal, Tag = widget }; wrapper.Children.Add(toggle);
                 TextBlock drag = new TextBlock { Text = Ic(59201) }; drag.SetResourceReference(FrameworkElement.StyleProperty, "IconText"); wrapper.Children.Add(drag);
                 list.Items.Add(new ListBoxItem { Content = wrapper, Tag = widget });
-                toggle.Unchecked += delegate { wrapper.Background = new SolidColorBrush(Color.FromRgb(244, 247, 252)); wrapper.Children.Add(new TextBlock { Text = "Hidden", Foreground = new SolidColorBrush(Color.FromRgb(68, 71, 82)) }); };
+                toggle.Unchecked += delegate { TextBlock hidden = new TextBlock { Text = "Oculto", Margin = new Thickness(8, 0, 0, 0) }; hidden.SetResourceReference(TextBlock.ForegroundProperty, "SettingsMuted"); wrapper.Children.Add(hidden); };
                 toggle.Checked += delegate { TextBlock hidden = wrapper.Children.OfType<TextBlock>().FirstOrDefault(item => item != drag); if (hidden != null) wrapper.Children.Remove(hidden); wrapper.Background = Brushes.Transparent; };
             }
         };

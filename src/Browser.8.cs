@@ -145,6 +145,8 @@ internal sealed partial class Browser : Window
         browserToolbar.Margin = compact ? new Thickness(12, 3, 12, 3) : new Thickness(12, 6, 12, 6);
         address.Height = compact ? 33 : 38;
         foreach (var button in browserToolbar.Children.OfType<Button>()) button.Height = compact ? 32 : 36;
+        // The shield, translation, tab search and downloads buttons live in addressActions.
+        if (addressActions != null) foreach (var button in addressActions.Children.OfType<Button>()) button.Height = compact ? 32 : 36;
         // Tab headers are resized too, since their sizes depend on the same preference.
         foreach (var tab in tabs.Items.OfType<TabItem>()) ResizeTabHeader(tab);
     }

@@ -185,6 +185,15 @@ sealed partial class Browser : Window {
         return index < 0 ? null : SiteKinds[index].ToString();
     }
 
+    /// <summary>
+    /// A private window may open its own profile as a normal window, as the profile menu allows.
+    /// </summary>
+    void OpenProfile(BrowserProfile profile) {
+        if (profile == null) return;
+        if (!privateWindow && profile.Id == browserProfile.Id) { Feedback("Este perfil já está aberto nesta janela."); return; }
+        new ProfileOpener { profile = profile, owner = this }.Open();
+    }
+
     Task MaterializeCurrentHomeAsync() { return OpenTab(null, true, false); }
     static string[] Lines(string text) { return (text ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray(); }
     static bool TryWebUrl(string value, out string url) { Uri uri = ParseHttp(value == null ? null : value.Trim()); url = uri != null && uri.UserInfo.Length == 0 ? uri.AbsoluteUri : null; return url != null; }
