@@ -138,6 +138,9 @@ sealed partial class Browser : Window {
             // The serializer refuses JSON longer than 4 MiB anyway; a bigger file is not read.
             if (new FileInfo(dialog.FileName).Length > 4 * 1024 * 1024) { Feedback("Seleciona uma cópia até 4 MB."); return; }
             ApplyPersonalBackup(FilterProcess.Serializer().Deserialize<PersonalBackup>(File.ReadAllText(dialog.FileName)), withFavorites, withLayout);
+            // The open settings lists index into the stored shortcuts and widgets, so they follow the import.
+            RefreshHomeShortcutList();
+            if (refreshWidgetSettings != null) refreshWidgetSettings();
             Feedback("Cópia importada.");
         }
         catch (InvalidDataException failure) { Feedback(failure.Message); }

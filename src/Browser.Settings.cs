@@ -28,6 +28,8 @@ sealed partial class Browser : Window {
     ProfileCatalog profileCatalog;
     TextBox customHomePagesText, customHomeUrlText, customSearchEndpoint, customSearchParameter, hiddenExceptions;
     TextBlock downloadFolder;
+    // Set by BuildWallpaperRotation; SelectWallpaperSource refreshes the list after a source change.
+    Action refreshWallpaperList;
     // The last permission write started by RememberSitePermission.
     Task sitePermissionWrite = Task.CompletedTask;
     // Parallel to SiteKinds: the same index gives the label shown in the settings.

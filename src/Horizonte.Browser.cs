@@ -580,6 +580,8 @@ internal sealed partial class Browser : Window
     if (included) values.Add(new KeyValuePair<string, string>("RotateHomeWallpapers", "True"));
     try {
       preferences.SetMany(values.ToArray());
+      // The rotation list shows the images of the chosen source; its rows index into them.
+      if (refreshWallpaperList != null) refreshWallpaperList();
       RefreshHomePages();
       Feedback(included ? "Paisagens do Horizonte ativadas." : "Imagens pessoais ativadas.");
       return true;
@@ -614,6 +616,7 @@ internal sealed partial class Browser : Window
       // Keeps the previous selection, clamped to the new length.
       if (list.HasItems) list.SelectedIndex = Math.Max(0, Math.Min(selected, list.Items.Count - 1));
     };
+    refreshWallpaperList = refresh;
     WrapPanel row = new WrapPanel();
     panel.Children.Add(row);
     Button add = SettingButton(row, "Adicionar imagens", null);
