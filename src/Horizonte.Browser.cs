@@ -215,6 +215,8 @@ internal sealed partial class Browser : Window
       // All changes go to preferences in one call. Open pages are refreshed even when nothing
       // changed.
       if (changes.Count > 0) preferences.SetMany(changes.ToArray());
+      // The settings list of shortcuts follows a reorder made on the page.
+      RefreshHomeShortcutList();
       RefreshHomePages();
     } catch (System.IO.IOException) {
       Feedback("Não foi possível guardar a personalização.");
