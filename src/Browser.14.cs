@@ -145,7 +145,7 @@ internal sealed partial class Browser : System.Windows.Window {
   }
 
   private async Task ApplyCosmetics(Microsoft.Web.WebView2.Wpf.WebView2 view, ProtectionPage page, ulong navigation) {
-    FilterProcess process = filterProcess; CoreWebView2 core = view.CoreWebView2; if (process == null || core == null || !ProtectionEnabled(page.Url)) return;
+    FilterProcess process = filterProcess; CoreWebView2 core = protectionPages.ContainsKey(view) ? view.CoreWebView2 : null; if (process == null || core == null || !ProtectionEnabled(page.Url)) return;
     try {
       var selectorResponse = await process.Call(new Dictionary<string, object> { { "operation", "cosmetic" }, { "url", page.Url.AbsoluteUri } }, 2500);
       if (!protectionPages.ContainsKey(view) || page.NavigationId != navigation || !ProtectionEnabled(page.Url) || !selectorResponse.ContainsKey("css")) return;
@@ -171,6 +171,6 @@ internal sealed partial class Browser : System.Windows.Window {
                 }
             })()";
       await core.ExecuteScriptAsync(code.Replace("__CSS__", css));
-    } catch(InvalidOperationException) {} catch(COMException) {}
+    } catch(Exception) {}
   }
 }

@@ -142,7 +142,10 @@ sealed partial class Browser : Window {
     /// next start. Test runs get a fake camera so the permission test has a stream anywhere.
     /// </summary>
     CoreWebView2EnvironmentOptions EnvironmentOptions() {
-        var options = new CoreWebView2EnvironmentOptions { Language = preferences.Get("Language", CultureInfo.CurrentUICulture.Name) };
+        // A private window shares the profile's WebView2 folder, whose running browser refuses other
+        // options, so it takes the language saved in the profile (read only) instead of its empty memory.
+        Preferences saved = privateWindow ? new Preferences(browserProfile.Folder) : preferences;
+        var options = new CoreWebView2EnvironmentOptions { Language = saved.Get("Language", CultureInfo.CurrentUICulture.Name) };
         if (testLog != null) options.AdditionalBrowserArguments = "--use-fake-device-for-media-stream";
         return options;
     }
