@@ -115,6 +115,7 @@ internal sealed partial class Browser : Window {
 		TextBlock empty=Label(panel, "Ainda não tens favoritos. Adiciona um endereço ou importa um ficheiro HTML.");
 		Action refreshEmpty=delegate { empty.Visibility=list.Items.Count==0 ? Visibility.Visible : Visibility.Collapsed; };
 		refreshEmpty();
+		refreshFavoriteSettings=delegate { list.ItemsSource=ReadFavorites(); refreshEmpty(); };
 		TextBox field=Field(panel, "Endereço do favorito", "", false);
 		TextBox name=Field(panel, "Nome do favorito", "", false);
 		TextBox folder=Field(panel, "Pasta do favorito (opcional)", "", false);

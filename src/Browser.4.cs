@@ -476,6 +476,7 @@ sealed partial class Browser : Window
    CheckBox[] choices = pages.Select((page, index) => new CheckBox {
     Content = new TextBlock { Text = page == "about:blank" ? "Nova aba" : page, TextWrapping = TextWrapping.Wrap },
     IsChecked = IsRestorablePage(page), IsEnabled = IsRestorablePage(page), Tag = index,
+    Foreground = Brush(UseLightTheme() ? "#222222" : "#F4F4F4"),
     Margin = new Thickness(3) }).ToArray();
    foreach (CheckBox choice in choices) list.Children.Add(choice);
    var window = new Window { Title = "Recuperar abas do Horizonte", Owner = this, Content = layout,

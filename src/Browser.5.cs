@@ -116,7 +116,7 @@ partial class Browser : Window
             // In a private window every profile, including the one it was started from, can be
             // opened. Elsewhere the current profile is an inert row.
             if(!privateWindow&&profile.Id==browserProfile.Id)AddProfileMenuRow(options,profile.Name,"Em uso",null);
-            else AddProfileMenuRow(options,profile.Name,"",new ProfileOpener{profile=profile,owner=this}.Open);
+            else AddProfileMenuRow(options,profile.Name,"",()=>OpenProfile(profile));
         }
         profileMenu.Children.Add(new Border{Height=1,Background=Brush("#484848"),Margin=new Thickness(3,8,3,6)});
         Button newPrivate=AddProfileMenuRow(profileMenu,"Nova janela privada","Ctrl+Shift+N",OpenPrivateWindow);
@@ -223,9 +223,8 @@ partial class Browser : Window
         {
             SettingsSection entry=(SettingsSection)item.Tag;
             index.Add(new SettingMatch(item,null,entry.Title,""));
-            // Controls are indexed from each card's direct children. This must run before
-            // GroupSettingsCards, because afterwards those children are group Borders with no
-            // automation name and only the section titles would be found.
+            // Controls are indexed from each card's children; SettingControls also looks inside
+            // the group Borders that GroupSettingsCards adds, so the index can be built after it.
             foreach(FrameworkElement control in SettingControls((Panel)entry.Card.Child))
             {
                 CheckBox check=control as CheckBox;

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
@@ -33,7 +31,7 @@ sealed partial class Browser : Window {
         input = (input ?? "").Trim();
         Uri target;
         if (TryAddress(input, out target)) return target.AbsoluteUri;
-        // Custom endpoints never carry a query (Browser.11.cs), so "?" always starts it.
+        // Saving a custom endpoint refuses one with a query, so "?" always starts it.
         return preferences.SearchEndpoint + "?" + preferences.SearchParameter + "=" + Uri.EscapeDataString(input);
     }
 
@@ -87,7 +85,10 @@ sealed partial class Browser : Window {
             if (core == null) continue;
             live.Add(core);
             string url;
-            if (navigationErrors.ContainsKey(tab) || !TryWebUrl(core.Source, out url)) continue;
+            // A tab on the Nova aba or another non-web page forgets its last visit, so the same page
+            // seen again afterwards is a new visit.
+            if (!TryWebUrl(core.Source, out url)) { historyByCore.Remove(core); continue; }
+            if (navigationErrors.ContainsKey(tab)) continue;
             HistoryVisit last;
             if (!historyByCore.TryGetValue(core, out last) || last.Url != url) {
                 int old;

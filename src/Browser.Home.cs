@@ -6,14 +6,11 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
 
 sealed partial class Browser : Window {
     const string HomeActionHost = "horizonte.invalid";
@@ -22,7 +19,7 @@ sealed partial class Browser : Window {
     const string IssuedHomeDocument = "nova-aba";
     static readonly Dictionary<string, string> includedWallpaperData = new Dictionary<string, string>();
     ListBox homeShortcutList;
-    Action refreshWidgetSettings;
+    Action refreshWidgetSettings, refreshFavoriteSettings;
     string wallpaperBase64, lastRotatedWallpaper;
     bool wallpaperLoaded;
 
@@ -72,7 +69,7 @@ sealed partial class Browser : Window {
             credit = "<p class='wallpaper-credit'>" + System.Net.WebUtility.HtmlEncode(IncludedWallpaperCredits[index]) + "</p>";
         }
         // One pass over the template, so text from the user (shortcut names, visited addresses) is
-        // never read as a token; "{{" in it is encoded so RenderHomeWidgets does not see one either.
+        // never read as a token.
         var values = new Dictionary<string, string> {
             { "BodyClass", (light ? "light" : "dark") + (preferences.Get("TextSize", "Normal") == "Grande" ? " large" : "") },
             { "Background", background.ToString() },
@@ -80,8 +77,8 @@ sealed partial class Browser : Window {
             { "SearchStyle", HomeSearchStyle() },
             { "Brand", brand.ToString() },
             { "Search", search },
-            { "MostVisited", mostVisited.Replace("{{", "&#123;{") },
-            { "Shortcuts", RenderHomeShortcuts().Replace("{{", "&#123;{") },
+            { "MostVisited", mostVisited },
+            { "Shortcuts", RenderHomeShortcuts() },
             { "Compact", preferences.Enabled("HomeCompactShortcuts", false) ? " compact" : "" },
             { "Credit", credit }
         };

@@ -236,8 +236,8 @@ internal sealed partial class Browser {
                 AddressResult selected = addressResults.SelectedItem as AddressResult;
                 string url = selected == null ? inlineAddress : selected.Destination;
                 // With no row selected, the inline completion is forgotten. A selected row is
-                // forgotten only if it came from visits or search choices, so the fixed
-                // open/search row is ignored.
+                // forgotten only if a visited address starts with it (a frequent row holds a site's
+                // origin) or it is a search choice; any other row is ignored.
                 if (url == null || selected != null && !visits.Keys.Any(key => key.StartsWith(url, StringComparison.OrdinalIgnoreCase))
                         && !searchChoices.Values.Any(delegate(Dictionary<string, int> choices) {
                             return choices.ContainsKey(url);

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -12,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
 sealed partial class Browser : Window {
@@ -138,9 +136,10 @@ sealed partial class Browser : Window {
             // The serializer refuses JSON longer than 4 MiB anyway; a bigger file is not read.
             if (new FileInfo(dialog.FileName).Length > 4 * 1024 * 1024) { Feedback("Seleciona uma cópia até 4 MB."); return; }
             ApplyPersonalBackup(FilterProcess.Serializer().Deserialize<PersonalBackup>(File.ReadAllText(dialog.FileName)), withFavorites, withLayout);
-            // The open settings lists index into the stored shortcuts and widgets, so they follow the import.
+            // The open settings lists show the stored favourites, shortcuts and widgets, so they follow the import.
             RefreshHomeShortcutList();
             if (refreshWidgetSettings != null) refreshWidgetSettings();
+            if (refreshFavoriteSettings != null) refreshFavoriteSettings();
             Feedback("Cópia importada.");
         }
         catch (InvalidDataException failure) { Feedback(failure.Message); }
@@ -216,8 +215,8 @@ sealed partial class Browser : Window {
 
     private sealed class WorkspaceSite {
         public WorkspaceSite(string host, string iconBase64) {
-            Host = host ?? "";
-            string bare = Host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? Host.Substring(4) : Host;
+            host = host ?? "";
+            string bare = host.StartsWith("www.", StringComparison.OrdinalIgnoreCase) ? host.Substring(4) : host;
             char first = bare.FirstOrDefault(char.IsLetterOrDigit);
             Initial = first == '\0' ? "?" : char.ToUpperInvariant(first).ToString();
             if (string.IsNullOrEmpty(iconBase64)) return;
@@ -231,7 +230,6 @@ sealed partial class Browser : Window {
             catch (NotSupportedException) { }
             catch (IOException) { }
         }
-        public string Host { get; private set; }
         public ImageSource Icon { get; private set; }
         public string Initial { get; private set; }
     }

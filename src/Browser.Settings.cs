@@ -3,15 +3,12 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 
@@ -86,13 +83,9 @@ sealed partial class Browser : Window {
         string theme = preferences.Get("Theme", ThemeNames[0]);
         if (theme == "Claro") return true;
         if (theme != "Sistema") return false;
-        try {
-            using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")) {
-                return key != null && Equals(key.GetValue("AppsUseLightTheme"), 1);
-            }
-        } catch (System.Security.SecurityException) { return false; }
-        catch (UnauthorizedAccessException) { return false; }
-        catch (IOException) { return false; }
+        using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")) {
+            return key != null && Equals(key.GetValue("AppsUseLightTheme"), 1);
+        }
     }
 
     static SolidColorBrush Brush(string color) { var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(color)); brush.Freeze(); return brush; }
@@ -128,8 +121,7 @@ sealed partial class Browser : Window {
         url = null;
         Uri uri;
         if (!Uri.TryCreate((text ?? "").Trim(), UriKind.Absolute, out uri) || uri.Host.Length == 0 || uri.UserInfo.Length > 0 || uri.Query.Length > 0 || uri.Fragment.Length > 0) return false;
-        bool local = uri.IsLoopback || uri.Host.EndsWith(".localhost", StringComparison.OrdinalIgnoreCase);
-        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && local)) return false;
+        if (uri.Scheme != Uri.UriSchemeHttps && !(uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)) return false;
         url = uri.AbsoluteUri;
         return true;
     }

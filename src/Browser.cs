@@ -312,6 +312,8 @@ sealed partial class Browser : Window {
       // selected tab.
       if (selected != null) { if (ActiveCore != null && ActiveCore.IsSuspended) ActiveCore.Resume(); RefreshTabHeader(selected); }
       RefreshNavigationError(); RefreshToolbar(false);
+      // The session remembers the selected tab, so a switch alone is saved too.
+      QueueSessionSnapshot();
     };
 
     // The status bar collapses while its text is empty, so it takes up no space between messages.

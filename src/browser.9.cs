@@ -125,6 +125,7 @@ sealed partial class Browser : Window
         view.Dispose();
         }
         if(tab==historyTab){historyTab=null;refreshHistory=null;}
+        if(tab==settingsTab) refreshFavoriteSettings=null;
         if(tab==settingsTab){settingsTab=null;homeShortcutList=null;refreshWidgetSettings=null;settingsZoom=null;zoomTarget=null;}
         // Closing the last tab always opens a fresh one, so the window never has zero tabs.
         if(tabs.Items.Count==0)await OpenTab(null,true,false);

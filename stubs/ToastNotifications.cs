@@ -3,7 +3,6 @@
 // served. It holds only the members src/ShellServices.cs calls. Show() reports that the
 // notification centre is unavailable, and OnActivated is never raised.
 using System;
-using System.Collections.Generic;
 
 namespace Microsoft.Toolkit.Uwp.Notifications
 {
@@ -11,18 +10,15 @@ namespace Microsoft.Toolkit.Uwp.Notifications
 
     public sealed class ToastButtonDismiss
     {
-        public ToastButtonDismiss(string customContent) { Content = customContent; }
-        internal string Content { get; }
+        public ToastButtonDismiss(string customContent) { }
     }
 
     public sealed class ToastContentBuilder
     {
-        private readonly List<string> parts = new List<string>();
-
-        public ToastContentBuilder AddArgument(string key, string value) { parts.Add(key + "=" + value); return this; }
-        public ToastContentBuilder AddText(string text) { parts.Add(text); return this; }
-        public ToastContentBuilder AddButton(string content, ToastActivationType activationType, string arguments) { parts.Add(content + "|" + activationType + "|" + arguments); return this; }
-        public ToastContentBuilder AddButton(ToastButtonDismiss button) { parts.Add(button.Content); return this; }
+        public ToastContentBuilder AddArgument(string key, string value) { return this; }
+        public ToastContentBuilder AddText(string text) { return this; }
+        public ToastContentBuilder AddButton(string content, ToastActivationType activationType, string arguments) { return this; }
+        public ToastContentBuilder AddButton(ToastButtonDismiss button) { return this; }
 
         public void Show()
         {
