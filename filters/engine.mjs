@@ -1,4 +1,4 @@
-// Motor de filtros do Horizonte: fala com src/FilterProcess.cs por linhas JSON (stdin/stdout).
+// Horizonte's filter engine: talks to src/FilterProcess.cs in JSON lines (stdin/stdout).
 // Arguments: <filters folder> <cache folder> [--test]. Built by esbuild into engine.bundle.mjs.
 import { FiltersEngine, Request } from '@ghostery/adblocker';
 import { getDomain } from 'tldts-experimental';
@@ -9,7 +9,8 @@ import readline from 'node:readline';
 const args = process.argv.slice(2);
 const test = args.includes('--test');
 const [folder, cache] = args.filter((value) => value !== '--test');
-// Rules of the self-test fixture (selftest.md's ProtectionFixture).
+// Rules of the self-test fixture (ProtectionFixture in src/Browser.SelfTest.cs): its page on
+// localhost loads /anuncio-teste.js and holds a .publicidade-teste-horizonte element.
 const TEST_RULES = ['/anuncio-teste.js$script', 'localhost##.publicidade-teste-horizonte'];
 const DAY = 24 * 60 * 60 * 1000;
 const TIMEOUT = 12000;
@@ -17,7 +18,6 @@ const TIMEOUT = 12000;
 let engine = null;
 let updatedAt = null;
 let running = null;
-let cacheReady = false;
 
 function build(texts) {
   const rules = texts.join('\n') + (test ? '\n' + TEST_RULES.join('\n') : '');
@@ -25,20 +25,13 @@ function build(texts) {
 }
 
 async function readLists() {
-  const lists = JSON.parse(await fs.readFile(path.join(folder, 'listas.json'), 'utf8'));
-  for (const list of lists) {
-    if (typeof list.nome !== 'string' || typeof list.url !== 'string' || path.basename(list.nome) !== list.nome
-      || list.nome === '.' || list.nome === '..' || list.nome === 'estado.json') {
-      throw new Error('Lista inválida em listas.json: ' + JSON.stringify(list.nome));
-    }
-  }
-  return lists;
+  return JSON.parse(await fs.readFile(path.join(folder, 'listas.json'), 'utf8'));
 }
 
 const seed = () => fs.readFile(path.join(folder, 'regras-base.txt'), 'utf8');
 
 async function load() {
-  try { await fs.mkdir(cache, { recursive: true }); cacheReady = true; } catch { cacheReady = false; }
+  try { await fs.mkdir(cache, { recursive: true }); } catch { }
   const base = await seed();
   try {
     const state = JSON.parse(await fs.readFile(path.join(cache, 'estado.json'), 'utf8'));
@@ -78,16 +71,11 @@ async function update() {
   const texts = await Promise.all(lists.map(download));
   const next = build([await seed(), ...texts]);
   const date = new Date().toISOString();
-  try {
-    if (!cacheReady) { await fs.mkdir(cache, { recursive: true }); cacheReady = true; }
-    // Every list is written in full before any replaces the old one.
-    await Promise.all(lists.map((list, i) => fs.writeFile(path.join(cache, list.nome + '.tmp'), texts[i], 'utf8')));
-    for (const list of lists) await fs.rename(path.join(cache, list.nome + '.tmp'), path.join(cache, list.nome));
-    await fs.writeFile(path.join(cache, 'estado.json.tmp'), JSON.stringify({ updatedAt: date }), 'utf8');
-    await fs.rename(path.join(cache, 'estado.json.tmp'), path.join(cache, 'estado.json'));
-  } catch (error) {
-    throw new Error('Não foi possível guardar as listas: ' + reason(error));
-  }
+  // Every list is written in full before any replaces the old one.
+  await Promise.all(lists.map((list, i) => fs.writeFile(path.join(cache, list.nome + '.tmp'), texts[i], 'utf8')));
+  for (const list of lists) await fs.rename(path.join(cache, list.nome + '.tmp'), path.join(cache, list.nome));
+  await fs.writeFile(path.join(cache, 'estado.json.tmp'), JSON.stringify({ updatedAt: date }), 'utf8');
+  await fs.rename(path.join(cache, 'estado.json.tmp'), path.join(cache, 'estado.json'));
   engine = next;
   updatedAt = date;
   return date;
@@ -104,8 +92,6 @@ function page(url) {
   const hostname = new URL(url).hostname;
   return { url, hostname, domain: getDomain(hostname) || hostname };
 }
-
-const strings = (value) => (Array.isArray(value) ? value.filter((item) => typeof item === 'string') : []);
 
 async function handle(message) {
   await ready;
@@ -127,7 +113,7 @@ async function handle(message) {
     case 'css':
       return {
         css: engine.getCosmeticsFilters({
-          ...page(message.url), classes: strings(message.classes), ids: strings(message.ids), hrefs: strings(message.hrefs),
+          ...page(message.url), classes: message.classes, ids: message.ids, hrefs: message.hrefs,
           getBaseRules: false, getRulesFromHostname: false, getInjectionRules: false, getExtendedRules: false,
         }).styles || '',
       };
@@ -143,18 +129,13 @@ function reply(id, body) {
 }
 
 process.stdout.on('error', () => process.exit(0));
-const inFlight = new Set();
 const input = readline.createInterface({ input: process.stdin, crlfDelay: Infinity });
 input.on('line', (line) => {
   let message;
   try { message = JSON.parse(line); } catch { return; }
   if (message === null || typeof message !== 'object') return;
-  const work = handle(message).then(
+  handle(message).then(
     (body) => reply(message.id, body),
     (error) => reply(message.id, { error: (error && error.message) || String(error) }),
   );
-  inFlight.add(work);
-  work.finally(() => inFlight.delete(work));
 });
-// Closed stdin: answer what was already asked, then exit 0.
-input.on('close', () => Promise.allSettled([...inFlight]).then(() => process.exit(0)));
