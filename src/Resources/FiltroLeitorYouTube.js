@@ -63,18 +63,11 @@
     }
 
     const proto = XMLHttpRequest.prototype;
-    const players = new WeakSet(), texts = new WeakMap();
+    const players = new WeakSet();
     const open = proto.open;
     proto.open = function (method, address) {
         if (isPlayerAddress(address)) players.add(this); else players.delete(this);
         return open.apply(this, arguments);
-    };
-    const cachedText = (request, text) => {
-        const cached = texts.get(request);
-        if (cached && cached.source === text) return cached.result;
-        const result = cleanText(text);
-        texts.set(request, { source: text, result });
-        return result;
     };
     const response = Object.getOwnPropertyDescriptor(proto, 'response');
     const responseText = Object.getOwnPropertyDescriptor(proto, 'responseText');
@@ -86,7 +79,7 @@
                 const value = response.get.call(this);
                 if (!players.has(this) || this.readyState !== 4) return value;
                 if (this.responseType === 'json') return clean(value);
-                if (this.responseType === '' || this.responseType === 'text') return cachedText(this, value);
+                if (this.responseType === '' || this.responseType === 'text') return cleanText(value);
                 return value;
             }
         });
@@ -97,7 +90,7 @@
             enumerable: responseText.enumerable,
             get: function () {
                 const value = responseText.get.call(this);
-                return players.has(this) && this.readyState === 4 ? cachedText(this, value) : value;
+                return players.has(this) && this.readyState === 4 ? cleanText(value) : value;
             }
         });
     }
