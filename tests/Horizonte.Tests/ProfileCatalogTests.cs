@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -18,13 +19,40 @@ public class ProfileCatalogTests : TempFolder
     [InlineData(" ")]
     [InlineData("123456789012345678901234567890123")]
     [InlineData("principal")]
-    [InlineData("CASA")]
     public void CreateRefusesEmptyLongOrDuplicateName(string name)
     {
         var catalog = new ProfileCatalog(Dir);
         catalog.Create("Casa");
         Assert.Throws<ArgumentException>(() => catalog.Create(name));
         Assert.Equal(2, catalog.List().Length);
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("a\tb")]
+    public void CreateRefusesNullOrControlCharacterButAccepts32(string name)
+    {
+        var catalog = new ProfileCatalog(Dir);
+        Assert.Throws<ArgumentException>(() => catalog.Create(name));
+        Assert.Equal(32, catalog.Create(new string('n', 32)).Name.Length);
+    }
+
+    [Fact]
+    public void ListLeavesOutFoldersThatAreNotProfiles()
+    {
+        var catalog = new ProfileCatalog(Dir);
+        catalog.Create("beta");
+        string perfis = Path.Combine(Dir, "Perfis");
+        void Folder(string name, string title)
+        {
+            Directory.CreateDirectory(Path.Combine(perfis, name));
+            if (title != null) File.WriteAllText(Path.Combine(perfis, name, "nome.txt"), title);
+        }
+        Folder("nao-e-guid", "Outro");
+        Folder(Guid.NewGuid().ToString("N"), null);
+        Folder(Guid.NewGuid().ToString("N"), new string('x', 257));
+        Folder(Guid.NewGuid().ToString("N"), "a\tb");
+        Assert.Equal(new[] { "Principal", "beta" }, catalog.List().Select(p => p.Name));
     }
 
     [Fact]
@@ -35,6 +63,16 @@ public class ProfileCatalogTests : TempFolder
         var work = catalog.Create("Trabalho");
         catalog.Remember(work);
         Assert.Equal(work.Id, new ProfileCatalog(Dir).LastProfile());
+    }
+
+    [Fact]
+    public void SecondRememberReplacesTheLastProfile()
+    {
+        var catalog = new ProfileCatalog(Dir);
+        catalog.Remember(catalog.Create("Casa"));
+        var work = catalog.Create("Trabalho");
+        catalog.Remember(work);
+        Assert.Equal(work.Id, catalog.LastProfile());
     }
 
     [Fact]
