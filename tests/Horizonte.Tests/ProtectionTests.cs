@@ -208,3 +208,7 @@ public class ProtectionTests : TempFolder, IDisposable
         Assert.Throws<FileNotFoundException>(() => new FilterProcess(filters, cache, false));
     }
 }
+
+/// <summary>These tests change the process environment (PATH, variables): they run alone, after the others.</summary>
+[CollectionDefinition("Environment", DisableParallelization = true)]
+public class EnvironmentCollection { }

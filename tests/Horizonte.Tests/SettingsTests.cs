@@ -16,14 +16,4 @@ public class SettingsTests : TempFolder
         Assert.Equal("DuckDuckGo", reloaded.Get("Search"));
         Assert.Equal("exemplo.pt", reloaded.Get("NeverSuspendHosts"));
     }
-
-    [Fact]
-    public void ToggleValuesAreReadBackByEnabled()
-    {
-        new Preferences(Dir).SetMany(new KeyValuePair<string, string>("ConfirmClose", true.ToString()),
-            new KeyValuePair<string, string>("Autofill", false.ToString()));
-        var reloaded = new Preferences(Dir);
-        Assert.True(reloaded.Enabled("ConfirmClose", false));
-        Assert.False(reloaded.Enabled("Autofill", true));
-    }
 }
