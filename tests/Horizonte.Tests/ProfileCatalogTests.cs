@@ -50,7 +50,8 @@ public class ProfileCatalogTests : TempFolder
         }
         Folder("nao-e-guid", "Outro");
         Folder(Guid.NewGuid().ToString("N"), null);
-        Folder(Guid.NewGuid().ToString("N"), new string('x', 257));
+        // A valid name padded past 256 bytes: only the size of nome.txt leaves it out.
+        Folder(Guid.NewGuid().ToString("N"), "Longo" + new string(' ', 252));
         Folder(Guid.NewGuid().ToString("N"), "a\tb");
         Assert.Equal(new[] { "Principal", "beta" }, catalog.List().Select(p => p.Name));
     }
