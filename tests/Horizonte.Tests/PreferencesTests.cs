@@ -18,6 +18,19 @@ public class PreferencesTests : TempFolder
     }
 
     [Fact]
+    public void CustomEngineGivesItsEndpointAndParameterOnlyWhenChosen()
+    {
+        var preferences = new Preferences(Dir);
+        preferences.SetMany(new KeyValuePair<string, string>("CustomEndpoint", "https://procura.example/busca"), new KeyValuePair<string, string>("CustomParameter", "termo"));
+        Assert.Equal("https://duckduckgo.com/", preferences.SearchEndpoint);
+        Assert.Equal("q", preferences.SearchParameter);
+        preferences.Set("Search", "Personalizado");
+        var reloaded = new Preferences(Dir);
+        Assert.Equal("https://procura.example/busca", reloaded.SearchEndpoint);
+        Assert.Equal("termo", reloaded.SearchParameter);
+    }
+
+    [Fact]
     public void ProtectedKeyIsStoredSealedAndReadBack()
     {
         new Preferences(Dir).Set("Session", "https://segredo.example/");

@@ -24,7 +24,7 @@ public class ProtectionTests : TempFolder, IDisposable
     HttpListener server;
     int requests;
     volatile int status = 200, delay;
-    volatile string body = "! Title: Lista de teste\n||anuncio-remoto.example^\n";
+    volatile string body = "! Title: Lista de teste\n||anuncio-remoto.example^\n||rastreio.example^$third-party\n";
     readonly TaskCompletionSource<bool> requested = new TaskCompletionSource<bool>();
 
     [DllImport("libc", SetLastError = true)] static extern int symlink(string target, string link);
@@ -74,8 +74,8 @@ public class ProtectionTests : TempFolder, IDisposable
         return engine.Call(message, timeout).GetAwaiter().GetResult();
     }
 
-    static bool Blocked(FilterProcess engine, string url) =>
-        Equals(Call(engine, "match", 30000, "type", "script", "url", url, "source", "https://example.org")["blocked"], true);
+    static bool Blocked(FilterProcess engine, string url, string source = "https://example.org") =>
+        Equals(Call(engine, "match", 30000, "type", "script", "url", url, "source", source)["blocked"], true);
 
     static string Css(FilterProcess engine, string operation, string url, params string[] classes) =>
         (string)Call(engine, operation, 30000, "url", url, "classes", classes, "ids", new string[0], "hrefs", new string[0])["css"];
@@ -161,6 +161,16 @@ public class ProtectionTests : TempFolder, IDisposable
         var again = Start();
         Assert.Equal(date, Call(again, "status")["updatedAt"]);
         Assert.True(Blocked(again, Remote));
+    }
+
+    [Fact]
+    public void ThirdPartyRuleBlocksOnlyRequestsFromAnotherSite()
+    {
+        Serve();
+        var engine = Start();
+        Call(engine, "refresh", 30000, "force", true);
+        Assert.False(Blocked(engine, "https://rastreio.example/r.js", "https://www.rastreio.example"));
+        Assert.True(Blocked(engine, "https://rastreio.example/r.js"));
     }
 
     [Fact]

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Xml;
 using Xunit;
@@ -56,6 +57,14 @@ public class UpdateServiceTests : TempFolder
         UpdateService.InstallPackage(zip, app, release);
         File.WriteAllText(Path.Combine(app, "manifesto-instalado.json"), Envelope(release));
         return app;
+    }
+
+    [Fact]
+    public async Task StageRefusesReleaseNotNewerBeforeDownloading()
+    {
+        var channel = new UpdateChannel { Url = "https://exemplo.test/m.json", PublicKey = PublicKey };
+        await Assert.ThrowsAsync<InvalidDataException>(() => UpdateService.Stage(Dir, Envelope(Release()), channel));
+        Assert.False(Directory.Exists(Dir));
     }
 
     [Fact]
