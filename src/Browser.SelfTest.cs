@@ -15,7 +15,6 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
 using System.Xml.Linq;
 using Microsoft.Web.WebView2.Core;
 

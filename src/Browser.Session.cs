@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
-using Microsoft.Web.WebView2.Wpf;
 
 sealed partial class Browser : Window {
     bool checkingUpdates, installingUpdate, restartForUpdate, updateNotificationAttempted, sessionReady;
