@@ -187,7 +187,7 @@ internal sealed partial class Browser : Window {
             privatePreferences.Set("Search", "Google");
             // A fresh instance over the same folder must see nothing, and the normal preferences
             // must stay untouched.
-            if (new Preferences(browserProfile.Folder, true).Get("Search", "") != "" || preferences.Get("Search", "") == "Google") throw new InvalidOperationException("As preferências da janela privada saíram da memória.");
+            if (new Preferences(browserProfile.Folder, true).Get("Search", "") != "" || new Preferences(browserProfile.Folder).Get("Search", "") != preferences.Get("Search", "")) throw new InvalidOperationException("As preferências da janela privada saíram da memória.");
         } finally {
             CloseTabItem(tab);
             core.Profile.CookieManager.DeleteCookie(cookie);

@@ -126,9 +126,10 @@ internal sealed partial class Browser : Window {
 		panel.Children.Add(actions);
 		// Picks the selection in this order: the given URL, the address in the field, then the
 		// first item. With no item at all, the fields keep their trimmed text.
-		Action<IEnumerable<FavoriteEntry>,string> save=delegate(IEnumerable<FavoriteEntry> entries,string selectedUrl) {
+		Func<IEnumerable<FavoriteEntry>,string,bool> save=delegate(IEnumerable<FavoriteEntry> entries,string selectedUrl) {
 			List<FavoriteEntry> safe=entries.ToList();
-			if(SaveFavorites(safe)) list.ItemsSource=safe;
+			bool saved=SaveFavorites(safe);
+			if(saved) list.ItemsSource=safe;
 			FavoriteEntry selected = selectedUrl==null ? null : safe.FirstOrDefault(item => item.Url==selectedUrl);
 			list.SelectedItem=selected ?? safe.FirstOrDefault(item => item.Url==field.Text.Trim());
 			if(list.SelectedItem==null && list.Items.Count>0) list.SelectedItem=list.Items[0];
@@ -137,6 +138,7 @@ internal sealed partial class Browser : Window {
 			name.Text=selectedAfterSave==null?name.Text.Trim():selectedAfterSave.Name;
 			folder.Text=selectedAfterSave==null?folder.Text.Trim():selectedAfterSave.Folder;
 			refreshEmpty();
+			return saved;
 		};
 		Action<bool> edit=delegate(bool replace) {
 			string url;
@@ -176,8 +178,8 @@ internal sealed partial class Browser : Window {
 					List<FavoriteEntry> imported=ReadBookmarkFile(dialog.FileName);
 					// Existing favourites come first, so an imported duplicate URL never overrides
 					// a saved entry.
-					save(ReadFavorites().Concat(imported).GroupBy(item => item.Url).Select(group => group.First()),null);
-					Feedback("Favoritos importados.");
+					if(save(ReadFavorites().Concat(imported).GroupBy(item => item.Url).Select(group => group.First()),null))
+						Feedback("Favoritos importados.");
 				}
 				catch(InvalidDataException ex) { Feedback(ex.Message); }
 				catch(IOException) { Feedback("Não foi possível ler o ficheiro de favoritos."); }

@@ -152,6 +152,8 @@ internal sealed partial class Browser : Window
 
     private async Task CheckPageFullScreen()
     {
+        // Manual full screen is not driven by page state, so page changes must not undo it.
+        if (manualFullScreen) return;
         CoreWebView2 page = ActiveCore;
         // The script runs only when there is a state to reconcile.
         if (page == null || (fullScreenPage == null && !page.ContainsFullScreenElement)) return;

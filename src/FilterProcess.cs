@@ -46,7 +46,7 @@ internal sealed class FilterProcess : IDisposable
             if(File.Exists(candidate))return candidate;
         }
         foreach(string root in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator)){
-            if(!Path.IsPathRooted(root))continue;
+            if(!Path.IsPathRooted(root.Trim('"')))continue;
             string candidate=Path.Combine(root.Trim('"'),"node.exe");
             if(File.Exists(candidate))return candidate;
         }

@@ -481,6 +481,7 @@ internal sealed partial class Browser : Window
       } else Feedback("Escolhe uma imagem PNG, JPEG ou WebP de até 800 KB.");
     };
     if (!privateWindow) rotate = BuildWallpaperRotation(page, refreshWallpaperControls);
+    refreshWallpaperControls();
     ComboBox color = Choice(page, "Cor de fundo quando a imagem está desligada", HomeColors, preferences.Get("HomeColor", HomeColors[0]));
     SelectOption(color, "HomeColor", HomeColors[0], new Action(RefreshHomePages));
     SettingsHeading(page, "Efeitos da imagem");
@@ -603,14 +604,15 @@ internal sealed partial class Browser : Window
     ListBox list = new ListBox { MinHeight = 32, MaxHeight = 119 };
     AutomationProperties.SetName(list, "Imagens adicionais da Nova aba");
     panel.Children.Add(list);
+    TextBlock unsafeNote = null;
     Action refresh = delegate {
       int selected = list.SelectedIndex;
       list.Items.Clear();
       UpdateWallpaperHealth();
       string[] additional = AdditionalWallpapers();
       string[] choices = UseIncludedWallpapers() ? IncludedWallpapers : additional;
-      if (preferences.Enabled("UnsafeWallpapers", false))
-        Label(panel, "Esta importação usa o modo não recomendado de imagens sem representação segura.");
+      if (preferences.Enabled("UnsafeWallpapers", false) && unsafeNote == null)
+        unsafeNote = Label(panel, "Esta importação usa o modo não recomendado de imagens sem representação segura.");
       foreach (string path in choices)
         list.Items.Add(UseIncludedWallpapers()
           ? "Horizonte · " + Path.GetFileNameWithoutExtension(path)

@@ -48,15 +48,16 @@ sealed partial class Browser : Window
         core.FaviconChanged+=async delegate{try{await CacheWorkspaceIcon(core);}catch(COMException){}catch(InvalidOperationException){}catch(IOException){}};
         core.IsDocumentPlayingAudioChanged+=delegate{mediaTab=core;UpdateMediaControl();};
         core.IsMutedChanged+=delegate{UpdateMediaControl();};
+        bool homeScriptAdded=false;
         core.SourceChanged+=delegate(object s,CoreWebView2SourceChangedEventArgs a)
             {
-            // homePage needs a new document, but the script below is added on any home source
-            // change.
+            // homePage needs a new document, but the script below is added on the first home source
+            // change of the tab, and stays for every later document.
             bool homePage=a.IsNewDocument&&IsHomeDocument(core.Source);
             if(homePage)currentHomeDocuments.Add(core);
             else currentHomeDocuments.Remove(core);
-            if(!privateWindow&&IsHomeDocument(core.Source))
-                core.AddScriptToExecuteOnDocumentCreatedAsync(HomeDocumentScript());
+            if(!privateWindow&&IsHomeDocument(core.Source)&&!homeScriptAdded)
+                {homeScriptAdded=true;core.AddScriptToExecuteOnDocumentCreatedAsync(HomeDocumentScript());}
             UpdateTab(view);
             if(IsHomePage(core))ApplyHomeTiles(core,true);
             UpdateUserDark(view);

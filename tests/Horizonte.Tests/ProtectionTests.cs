@@ -115,6 +115,8 @@ public class ProtectionTests : TempFolder, IDisposable
     [Fact]
     public void StatusHasNoDateWithAnEmptyCache()
     {
+        // A PATH entry in double quotes, as Windows writes folders with spaces, still finds node.
+        Environment.SetEnvironmentVariable("PATH", "\"" + Path.Combine(Dir, "node") + "\"");
         var reply = Call(Start(), "status");
         Assert.False(reply.ContainsKey("error"));
         Assert.Null(reply["updatedAt"]);
