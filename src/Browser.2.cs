@@ -432,7 +432,7 @@ sealed partial class Browser : Window
         SettingsHeading(panel, "Suspensão de abas");
         Toggle(panel, "Suspender abas inativas após cinco minutos", "SuspendTabs", false,
             async delegate { await SuspendInactiveTabs(); });
-        var exceptions = hiddenExceptions = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
+        hiddenExceptions = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
         SettingButton(panel, "Guardar sites sempre ativos", delegate
         {
             SaveHibernation_Click(null, null);

@@ -217,19 +217,11 @@ sealed partial class Browser : Window {
                     SaveAdditionalWallpaper(file, data);
                     added++;
                 }
-            } catch (IOException exception) {
-                Feedback("Não foi possível adicionar todas as imagens. " + exception.Message);
-            } catch (UnauthorizedAccessException exception) {
-                Feedback("Não foi possível adicionar todas as imagens. " + exception.Message);
-            } catch (NotSupportedException exception) {
-                Feedback("Não foi possível adicionar todas as imagens. " + exception.Message);
-            } catch (FormatException exception) {
+            } catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException || exception is NotSupportedException || exception is FormatException) {
                 Feedback("Não foi possível adicionar todas as imagens. " + exception.Message);
             }
-            if (added > 0) {
-                SelectWallpaperSource(false);
-                RefreshHomePages();
-            }
+            // A saved source choice already refreshes the open pages.
+            if (added > 0 && !SelectWallpaperSource(false)) RefreshHomePages();
         }
         return new WallpaperAudit { AdditionalCount = AdditionalWallpapers().Length };
     }

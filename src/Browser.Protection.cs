@@ -151,7 +151,7 @@ sealed partial class Browser : Window {
         Uri uri;
         if (address == null || !Uri.TryCreate(address, UriKind.Absolute, out uri) || uri.UserInfo.Length > 0 || uri.Host.Length == 0) return null;
         bool secure = uri.Scheme == Uri.UriSchemeHttps
-            || (uri.Scheme == Uri.UriSchemeHttp && (uri.IsLoopback || string.Equals(uri.Host, "localhost", StringComparison.OrdinalIgnoreCase)));
+            || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback);
         return secure ? uri.GetLeftPart(UriPartial.Authority) : null;
     }
 
