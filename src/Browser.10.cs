@@ -61,20 +61,20 @@ sealed partial class Browser : Window {
             muteTabButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             if (core.IsMuted) throw new InvalidOperationException("O botão da aba não reativou o som.");
 
-            CoreWebView2 realTabCore = await OpenTab(null, true, false);
-            TabItem realTab = (TabItem)tabs.SelectedItem;
+            CoreWebView2 wallpaperTabCore = await OpenTab(null, true, false);
+            TabItem wallpaperTab = (TabItem)tabs.SelectedItem;
             if (UseIncludedWallpapers() && WallpaperEnabled()) {
                 string cssProperty = "getComputedStyle(document.body).backgroundImage";
-                await WaitForSecurityValue(realTabCore, "!!document.querySelector('.wallpaper-credit')", "true");
+                await WaitForSecurityValue(wallpaperTabCore, "!!document.querySelector('.wallpaper-credit')", "true");
                 string firstWallpaper = await core.ExecuteScriptAsync(cssProperty);
-                string secondWallpaper = await realTabCore.ExecuteScriptAsync(cssProperty);
+                string secondWallpaper = await wallpaperTabCore.ExecuteScriptAsync(cssProperty);
                 // Both tabs must show an embedded JPEG wallpaper, and the two must differ.
                 if (!firstWallpaper.Contains("data:image/jpeg;base64,") ||
                     !secondWallpaper.Contains("data:image/jpeg;base64,") ||
                     firstWallpaper == secondWallpaper)
                     throw new InvalidOperationException("Os fundos incluídos não alternaram por padrão.");
             }
-            CloseTabItem(realTab);
+            CloseTabItem(wallpaperTab);
             tabs.SelectedItem = originalTab;
 
             await VerifyBrowserFullScreen();
@@ -103,12 +103,11 @@ sealed partial class Browser : Window {
             CheckUpdateFixture();
 
             CoreWebView2 second = await OpenTab(null, true, false);
-            CoreWebView2 opened = second;
             DateTime deadline = DateTime.UtcNow.AddSeconds(12);
             // Polls every 100 ms, for up to 12 seconds, until both tabs show the home page title.
-            while ((core.DocumentTitle != "Nova aba" || opened.DocumentTitle != "Nova aba") && DateTime.UtcNow < deadline)
+            while ((core.DocumentTitle != "Nova aba" || second.DocumentTitle != "Nova aba") && DateTime.UtcNow < deadline)
                 await Task.Delay(100);
-            if (core.DocumentTitle != "Nova aba" || opened.DocumentTitle != "Nova aba")
+            if (core.DocumentTitle != "Nova aba" || second.DocumentTitle != "Nova aba")
                 throw new InvalidOperationException("A página inicial não carregou nas duas abas.");
 
             CloseTab();

@@ -43,18 +43,18 @@ sealed partial class Browser : Window {
     void ChooseDownloads_Click(object sender, RoutedEventArgs e) {
         // The folder is tested for writing before it is saved, and the field changes only once the
         // save succeeds.
-        using (var choose = new WinForms.FolderBrowserDialog { SelectedPath = downloadFolder.Text }) { if (choose.ShowDialog() != WinForms.DialogResult.OK) return; try { CheckDownloadFolder(choose.SelectedPath); } catch (IOException) { Feedback("Não foi possível escrever nessa pasta."); return; } catch (UnauthorizedAccessException) { Feedback("Sem acesso de escrita a essa pasta."); return; } if (!SaveOption("DownloadFolder", choose.SelectedPath)) return; downloadFolder.Text = choose.SelectedPath; }
+        using (var dialog = new WinForms.FolderBrowserDialog { SelectedPath = downloadFolder.Text }) { if (dialog.ShowDialog() != WinForms.DialogResult.OK) return; try { CheckDownloadFolder(dialog.SelectedPath); } catch (IOException) { Feedback("Não foi possível escrever nessa pasta."); return; } catch (UnauthorizedAccessException) { Feedback("Sem acesso de escrita a essa pasta."); return; } if (!SaveOption("DownloadFolder", dialog.SelectedPath)) return; downloadFolder.Text = dialog.SelectedPath; }
     }
     async void SaveHibernation_Click(object sender, RoutedEventArgs e) {
         // Validation is all or nothing: the first invalid line stops the save and nothing is
         // stored.
-        var folders = new List<string>(); foreach (string text in Lines(hiddenExceptions.Text)) { string host; if (!TrySuspensionHost(text, out host)) { Feedback("Domínio inválido: " + text); return; } folders.Add(host); }
+        var hosts = new List<string>(); foreach (string text in Lines(hiddenExceptions.Text)) { string host; if (!TrySuspensionHost(text, out host)) { Feedback("Domínio inválido: " + text); return; } hosts.Add(host); }
         // Duplicates are dropped ignoring case, so "Exemplo.pt" and "exemplo.pt" keep only the
         // first spelling.
-        string exact = string.Join("\n", folders.Distinct(StringComparer.OrdinalIgnoreCase));
+        string hostText = string.Join("\n", hosts.Distinct(StringComparer.OrdinalIgnoreCase));
         // The box is rewritten only after a successful save, then tabs are re-evaluated at once
         // against the new list.
-        if (!SaveOption("NeverSuspendHosts", exact)) return; hiddenExceptions.Text = exact; Feedback("Sites sempre ativos guardados."); await SuspendInactiveTabs();
+        if (!SaveOption("NeverSuspendHosts", hostText)) return; hiddenExceptions.Text = hostText; Feedback("Sites sempre ativos guardados."); await SuspendInactiveTabs();
     }
     void SaveCustomHomePages_Click(object sender, RoutedEventArgs e) {
         var saved = new List<string>(); foreach (string raw in Lines(customHomePagesText.Text)) { string url; if (!TryWebUrl(raw, out url)) { Feedback("Endereço inválido: " + raw); return; } saved.Add(url); }

@@ -49,11 +49,11 @@ internal sealed partial class Browser : Window {
 	bool SaveFavorites(IEnumerable<FavoriteEntry> entries) {
 		// The first entry per URL wins, compared ordinally. Both keys go in one SetMany call so
 		// the URL list and its details are written together.
-		FavoriteEntry[] safe=entries.GroupBy(item => item.Url).Select(group => group.First()).ToArray();
+		FavoriteEntry[] unique=entries.GroupBy(item => item.Url).Select(group => group.First()).ToArray();
 		try {
 			preferences.SetMany(new[] {
-				new KeyValuePair<string,string>("Favorites", string.Join("\n", safe.Select(item => item.Url))),
-				new KeyValuePair<string,string>("FavoriteDetails", FilterProcess.Serializer().Serialize(safe))
+				new KeyValuePair<string,string>("Favorites", string.Join("\n", unique.Select(item => item.Url))),
+				new KeyValuePair<string,string>("FavoriteDetails", FilterProcess.Serializer().Serialize(unique))
 			});
 			RefreshFavoritesBar();
 			Feedback("Favoritos guardados.");
@@ -116,25 +116,25 @@ internal sealed partial class Browser : Window {
 		Action refreshEmpty=delegate { empty.Visibility=list.Items.Count==0 ? Visibility.Visible : Visibility.Collapsed; };
 		refreshEmpty();
 		refreshFavoriteSettings=delegate { list.ItemsSource=ReadFavorites(); refreshEmpty(); };
-		TextBox field=Field(panel, "Endereço do favorito", "", false);
+		TextBox urlField=Field(panel, "Endereço do favorito", "", false);
 		TextBox name=Field(panel, "Nome do favorito", "", false);
 		TextBox folder=Field(panel, "Pasta do favorito (opcional)", "", false);
 		name.MaxLength=100;
 		folder.MaxLength=48;
-		list.SelectionChanged += delegate { FavoriteEntry selected=list.SelectedItem as FavoriteEntry; field.Text=selected==null?"":selected.Url; name.Text=selected==null?"":selected.Name; folder.Text=selected==null?"":selected.Folder; };
+		list.SelectionChanged += delegate { FavoriteEntry selected=list.SelectedItem as FavoriteEntry; urlField.Text=selected==null?"":selected.Url; name.Text=selected==null?"":selected.Name; folder.Text=selected==null?"":selected.Folder; };
 		WrapPanel actions=new WrapPanel();
 		panel.Children.Add(actions);
 		// Picks the selection in this order: the given URL, the address in the field, then the
 		// first item. With no item at all, the fields keep their trimmed text.
 		Func<IEnumerable<FavoriteEntry>,string,bool> save=delegate(IEnumerable<FavoriteEntry> entries,string selectedUrl) {
-			List<FavoriteEntry> safe=entries.ToList();
-			bool saved=SaveFavorites(safe);
-			if(saved) list.ItemsSource=safe;
-			FavoriteEntry selected = selectedUrl==null ? null : safe.FirstOrDefault(item => item.Url==selectedUrl);
-			list.SelectedItem=selected ?? safe.FirstOrDefault(item => item.Url==field.Text.Trim());
+			List<FavoriteEntry> favorites=entries.ToList();
+			bool saved=SaveFavorites(favorites);
+			if(saved) list.ItemsSource=favorites;
+			FavoriteEntry selected = selectedUrl==null ? null : favorites.FirstOrDefault(item => item.Url==selectedUrl);
+			list.SelectedItem=selected ?? favorites.FirstOrDefault(item => item.Url==urlField.Text.Trim());
 			if(list.SelectedItem==null && list.Items.Count>0) list.SelectedItem=list.Items[0];
 			FavoriteEntry selectedAfterSave = list.SelectedItem as FavoriteEntry;
-			field.Text=selectedAfterSave==null?field.Text.Trim():selectedAfterSave.Url;
+			urlField.Text=selectedAfterSave==null?urlField.Text.Trim():selectedAfterSave.Url;
 			name.Text=selectedAfterSave==null?name.Text.Trim():selectedAfterSave.Name;
 			folder.Text=selectedAfterSave==null?folder.Text.Trim():selectedAfterSave.Folder;
 			refreshEmpty();
@@ -142,7 +142,7 @@ internal sealed partial class Browser : Window {
 		};
 		Action<bool> edit=delegate(bool replace) {
 			string url;
-			if(!TryWebUrl(field.Text.Trim(), out url))
+			if(!TryWebUrl(urlField.Text.Trim(), out url))
 				Feedback("Escreve um endereço http ou https.");
 			else if(string.IsNullOrWhiteSpace(name.Text))
 				Feedback("Escreve um nome para o favorito.");
@@ -166,7 +166,7 @@ internal sealed partial class Browser : Window {
 		Button openFavorite=SettingButton(actions, "Abrir favorito", delegate { FavoriteEntry item=list.SelectedItem as FavoriteEntry; if(item!=null) OpenTab(item.Url); });
 		// Removes by the address in the field, which selection fills in but the user can change.
 		// The selected item only has to exist.
-		Button removeFavorite=SettingButton(actions, "Remover favorito", delegate { string url; if(list.SelectedItem is FavoriteEntry && TryWebUrl(field.Text.Trim(), out url)) save(ReadFavorites().Where(item => item.Url!=url),null); });
+		Button removeFavorite=SettingButton(actions, "Remover favorito", delegate { string url; if(list.SelectedItem is FavoriteEntry && TryWebUrl(urlField.Text.Trim(), out url)) save(ReadFavorites().Where(item => item.Url!=url),null); });
 		Action refreshFavoriteActions=delegate { bool selected = list.SelectedItem is FavoriteEntry; editFavorite.IsEnabled=selected; openFavorite.IsEnabled=selected; removeFavorite.IsEnabled=selected; };
 		list.SelectionChanged += delegate { refreshFavoriteActions(); };
 		refreshFavoriteActions();

@@ -51,17 +51,17 @@ sealed partial class Browser : Window
    return false;
   }
 
-  static string InstalledUpdatePath(string profile, string originalFolder)
+  static string InstalledUpdatePath(string profileFolder, string appFolder)
   {
-   var store = new Preferences(profile, false);
+   var store = new Preferences(profileFolder, false);
    Version installed;
    // Only a strictly newer installed version counts. An equal or older one returns null, so this
    // build does not launch it again.
    if (!Version.TryParse(store.Get("UpdateInstalled", ""), out installed) ||
     installed <= UpdateService.CurrentVersion) return null;
-   var channel = UpdateService.ReadChannel(store, originalFolder);
+   var channel = UpdateService.ReadChannel(store, appFolder);
    if (channel == null) return null;
-   string folder = Path.Combine(profile, "Versoes", installed.ToString());
+   string folder = Path.Combine(profileFolder, "Versoes", installed.ToString());
    // The path comes from VerifyInstalled, checked against the channel key rather than taken
    // straight from the folder.
    return UpdateService.VerifyInstalled(folder, channel.PublicKey, installed);
@@ -74,9 +74,9 @@ sealed partial class Browser : Window
     WorkingDirectory = Path.GetDirectoryName(executable), UseShellExecute = false });
   }
 
-  void InitializeUpdates(string profile)
+  void InitializeUpdates(string profileFolder)
   {
-   updateProfile = profile;
+   updateProfile = profileFolder;
    var bar = new DockPanel();
    updateBannerText = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
     Margin = new Thickness(0, 0, 12, 0), Foreground = Brush("#F0F0F0") };
@@ -126,8 +126,7 @@ sealed partial class Browser : Window
    updateNotificationAttempted = true;
    try { return UpdateNotification().Show(offeredUpdate.Version, demonstration); }
    catch (Exception failure) {
-    string reason = failure.GetBaseException().Message;
-    return "Notificação indisponível: " + reason;
+    return "Notificação indisponível: " + failure.GetBaseException().Message;
    }
   }
 
@@ -299,9 +298,9 @@ sealed partial class Browser : Window
     throw new InvalidOperationException("A atualização não aparece nas configurações.");
    string prepared = InstallPreparedUpdate(offeredUpdate.Version, updateChannel);
    // The path resolved at startup must be the same executable just prepared.
-   string developmentPreference = InstalledUpdatePath(updateProfile,
+   string resolvedAtStart = InstalledUpdatePath(updateProfile,
     AppDomain.CurrentDomain.BaseDirectory);
-   if (!string.Equals(prepared, developmentPreference, StringComparison.OrdinalIgnoreCase))
+   if (!string.Equals(prepared, resolvedAtStart, StringComparison.OrdinalIgnoreCase))
     throw new InvalidOperationException("O atalho antigo não resolve a nova versão instalada.");
   }
 
@@ -328,7 +327,7 @@ sealed partial class Browser : Window
    int active = Array.IndexOf(pages, tabs.SelectedItem as TabItem);
    // The selected item may be a non-page tab, so fall back to the tab that hosts zoomTarget.
    if (active < 0 && zoomTarget != null)
-    active = Array.FindIndex(pages, tab => tab.Content == (object)zoomTarget);
+    active = Array.FindIndex(pages, tab => tab.Content == zoomTarget);
    // Keep at most 100 tabs, ending at the active one. For example, with 150 tabs and the active
    // one at index 120, first is 21, so tabs 21 to 120 are kept and Active becomes 99. With no
    // active tab found, first is 0 and Active is 0.

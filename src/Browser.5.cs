@@ -122,7 +122,7 @@ partial class Browser : Window
         Button newPrivate=AddProfileMenuRow(profileMenu,"Nova janela privada","Ctrl+Shift+N",OpenPrivateWindow);
         // First throws unless a section titled exactly "Perfis" exists. BuildProfiles creates it
         // under that title.
-        AddProfileMenuRow(profileMenu,"Gerir perfis","",delegate{OpenSettings();ListBox selected=(ListBox)((FrameworkElement)settingsTab.Content).FindName("Sections");selected.SelectedItem=selected.Items.OfType<ListBoxItem>().First(item=>((SettingsSection)item.Tag).Title=="Perfis");});
+        AddProfileMenuRow(profileMenu,"Gerir perfis","",delegate{OpenSettings();ListBox sectionList=(ListBox)((FrameworkElement)settingsTab.Content).FindName("Sections");sectionList.SelectedItem=sectionList.Items.OfType<ListBoxItem>().First(item=>((SettingsSection)item.Tag).Title=="Perfis");});
         profilePopup.IsOpen=true;
         // The popup content is laid out first so the button can take focus.
         profileMenu.UpdateLayout();
@@ -145,25 +145,25 @@ partial class Browser : Window
 
     void BuildProfiles(ListBox navigation)
     {
-        StackPanel p=Section(navigation,"Perfis","Perfis","Cada perfil tem dados de navegação e configurações próprios.");
-        Label(p,privateWindow?"Janela privada":"Perfil nesta janela: "+browserProfile.Name);
+        StackPanel panel=Section(navigation,"Perfis","Perfis","Cada perfil tem dados de navegação e configurações próprios.");
+        Label(panel,privateWindow?"Janela privada":"Perfil nesta janela: "+browserProfile.Name);
         ListBox profiles=new ListBox{DisplayMemberPath="Name",MinHeight=38,MaxHeight=162};
         profiles.ItemsSource=profileCatalog.List();
         AutomationProperties.SetName(profiles,"Perfis do Horizonte");
-        p.Children.Add(profiles);
-        TextBox name=Field(p,"Nome do novo perfil","",false);
+        panel.Children.Add(profiles);
+        TextBox name=Field(panel,"Nome do novo perfil","",false);
         WrapPanel actions=new WrapPanel();
-        p.Children.Add(actions);
+        panel.Children.Add(actions);
         SettingButton(actions,"Criar perfil",new ProfileListActions{profiles=profiles,name=name,owner=this}.Create);
         SettingButton(actions,"Abrir perfil",delegate{if(profiles.SelectedItem!=null)OpenProfile((BrowserProfile)profiles.SelectedItem);});
         if(!privateWindow)
         {
             SettingButton(actions,"Abrir assistente de primeira utilização",OpenFirstRun);
-            SettingsHeading(p,"Aspeto deste perfil");
-            SelectOption(Choice(p,"Ícone do perfil",ProfileIconNames,preferences.Get("ProfileIcon",ProfileIconNames[0])),"ProfileIcon",ProfileIconNames[0],RefreshProfileBadge);
-            SelectOption(Choice(p,"Cor do perfil",ProfileColorNames,preferences.Get("ProfileColor",ProfileColorNames[0])),"ProfileColor",ProfileColorNames[0],RefreshProfileBadge);
-            BuildWorkspaces(p);
-            BuildPersonalBackup(p);
+            SettingsHeading(panel,"Aspeto deste perfil");
+            SelectOption(Choice(panel,"Ícone do perfil",ProfileIconNames,preferences.Get("ProfileIcon",ProfileIconNames[0])),"ProfileIcon",ProfileIconNames[0],RefreshProfileBadge);
+            SelectOption(Choice(panel,"Cor do perfil",ProfileColorNames,preferences.Get("ProfileColor",ProfileColorNames[0])),"ProfileColor",ProfileColorNames[0],RefreshProfileBadge);
+            BuildWorkspaces(panel);
+            BuildPersonalBackup(panel);
         }
     }
 
