@@ -16,7 +16,7 @@ internal sealed partial class Browser : System.Windows.Window
         public ListBox list;
         public TextBlock empty;
         public Action refreshEmpty;
-        public TextBox field;
+        public TextBox urlField;
         public TextBox name;
         public TextBox folder;
         public Action<IEnumerable<FavoriteEntry>, string> save;
@@ -37,7 +37,7 @@ internal sealed partial class Browser : System.Windows.Window
         {
             // With no selection the fields keep their previous text.
             if (!(list.SelectedItem is FavoriteEntry entry)) return;
-            field.Text = entry.Url;
+            urlField.Text = entry.Url;
             name.Text = entry.Name;
             folder.Text = entry.Folder ?? "";
         }
@@ -65,7 +65,7 @@ internal sealed partial class Browser : System.Windows.Window
                 owner.Feedback("Seleciona um favorito para editar.");
                 return;
             }
-            if (!TryWebUrl(field.Text.Trim(), out var url))
+            if (!TryWebUrl(urlField.Text.Trim(), out var url))
             {
                 owner.Feedback("Indica um endereço HTTP ou HTTPS válido.");
                 return;

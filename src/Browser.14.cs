@@ -103,8 +103,8 @@ internal sealed partial class Browser : System.Windows.Window {
       if (filterFailed || filterProcess == null || !filterProcess.IsRunning) StartFilterProcess();
       if (filterProcess != null) {
         FilterProcess process = filterProcess;
-        var status = await process.Call(new Dictionary<string, object> { { "operation", "status" } }, 8000);
-        ReadFilterDate(status);
+        var statusReply = await process.Call(new Dictionary<string, object> { { "operation", "status" } }, 8000);
+        ReadFilterDate(statusReply);
         filterFailed = false;
         filterStatus = "A verificar atualizações…";
         RefreshProtectionSettings();

@@ -80,8 +80,7 @@ internal sealed partial class Browser : Window
         if (state == CoreWebView2PermissionState.Allow) return;
         foreach (var tab in WebTabs().ToArray())
         {
-            var view = tab;
-            var coreView = view.CoreWebView2;
+            var coreView = tab.CoreWebView2;
             if (coreView != null && string.Equals(SecurePermissionOrigin(coreView.Source), origin, StringComparison.OrdinalIgnoreCase))
                 coreView.Reload();
         }

@@ -132,8 +132,7 @@ internal sealed partial class Browser : Window
         // Case 2: the page has a full-screen element but the window has not followed yet. Exit the
         // page element first so that manual mode wraps the whole page.
         if (!manualFullScreen && ActiveCore != null && ActiveCore.ContainsFullScreenElement) {
-            CoreWebView2 page = ActiveCore;
-            await page.ExecuteScriptAsync("document.exitFullscreen()");
+            await ActiveCore.ExecuteScriptAsync("document.exitFullscreen()");
             await Task.Delay(100);
         }
         if (!manualFullScreen) {
@@ -351,11 +350,11 @@ internal sealed partial class Browser : Window
     }
     private void RenderProtectionStats(StringBuilder cards)
     {
-        long blocked = ProtectionBlockTotal(); CultureInfo c = CultureInfo.GetCultureInfo("pt-PT");
+        long blocked = ProtectionBlockTotal(); CultureInfo culture = CultureInfo.GetCultureInfo("pt-PT");
         cards.Append("<section class='widget-card widget-wide stats-widget' data-widget='stats' aria-label='Estatísticas de proteção'><h2>Estatísticas de proteção</h2><dl class='stats-metrics'>")
-             .Append("<div><dt>Pedidos bloqueados</dt><dd class='stats-blocked'>").Append(blocked.ToString("N0", c)).Append("</dd></div>")
-             .Append("<div><dt>Dados poupados (estimativa)</dt><dd>").Append((blocked * (decimal)50 / (decimal)1000).ToString("N1", c)).Append(" <small>MB</small></dd></div>")
-             .Append("<div><dt>Tempo poupado (estimativa)</dt><dd>").Append((blocked * 0.1m / 60).ToString("N1", c)).Append(" <small>min</small></dd></div></dl><details><summary>Como são calculadas as estatísticas?</summary><p>")
+             .Append("<div><dt>Pedidos bloqueados</dt><dd class='stats-blocked'>").Append(blocked.ToString("N0", culture)).Append("</dd></div>")
+             .Append("<div><dt>Dados poupados (estimativa)</dt><dd>").Append((blocked * 50m / 1000).ToString("N1", culture)).Append(" <small>MB</small></dd></div>")
+             .Append("<div><dt>Tempo poupado (estimativa)</dt><dd>").Append((blocked * 0.1m / 60).ToString("N1", culture)).Append(" <small>min</small></dd></div></dl><details><summary>Como são calculadas as estatísticas?</summary><p>")
              .Append(privateWindow ? "Totais desta janela privada. " : "Totais locais deste perfil desde a ativação do contador. ")
              .Append("Cada pedido bloqueado conta uma vez. As estimativas usam 50 kB e 0,1 s por pedido e não medem o tamanho real nem o tempo de carregamento.</p></details></section>");
     }
@@ -435,7 +434,7 @@ internal sealed partial class Browser : Window
         // Each entry is "id,x,y,z" with x and y from 0 to 100 and z from 18 to 96. Bad entries are
         // skipped, and for a repeated id the last one wins. Example: "clock,10,20,30;x" gives
         // clock → "10,20,30".
-        var positions = new Dictionary<string, string>(); foreach (string entry in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { string[] item = entry.Split(','); int x, y, z; if (item.Length != 4 || !WidgetTypes.Contains(item[0]) || !Int32.TryParse(item[1], out x) || x < 0 || x > 100 || !Int32.TryParse(item[2], out y) || y < 0 || y > 100 || !Int32.TryParse(item[3], out z) || z < 18 || z > 96) continue; positions[item[0]] = x + "," + y + "," + z; }
+        var positions = new Dictionary<string, string>(); foreach (string entry in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)) { string[] fields = entry.Split(','); int x, y, z; if (fields.Length != 4 || !WidgetTypes.Contains(fields[0]) || !Int32.TryParse(fields[1], out x) || x < 0 || x > 100 || !Int32.TryParse(fields[2], out y) || y < 0 || y > 100 || !Int32.TryParse(fields[3], out z) || z < 18 || z > 96) continue; positions[fields[0]] = x + "," + y + "," + z; }
         return positions;
     }
     private void SaveWidgetPositions(string draft, bool reset, List<KeyValuePair<string, string>> updates)

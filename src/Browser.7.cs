@@ -273,7 +273,7 @@ internal sealed partial class Browser : Window {
         var section = (SettingsSection)((ListBoxItem)sections.SelectedItem).Tag;
         // Finds the list by the automation name given to it in BuildWorkspaces. Renaming one side
         // breaks this lookup silently.
-        ListBox list = SettingControls((Panel)(object)section.Card.Child).OfType<ListBox>()
+        ListBox list = SettingControls((Panel)section.Card.Child).OfType<ListBox>()
             .FirstOrDefault(item => AutomationProperties.GetName(item) == "Espaços de trabalho guardados");
         if (list != null) list.BringIntoView();
     }
@@ -372,8 +372,8 @@ internal sealed partial class Browser : Window {
             browserNotice = new Popup { StaysOpen = true, AllowsTransparency = true, PlacementTarget = tabs, Placement = PlacementMode.Custom };
             // Bottom-right corner with a 16-pixel inset, clamped at 0. A 1000×700 target and a
             // 390×60 popup give (594, 624).
-            browserNotice.CustomPopupPlacementCallback = (popup, target, offset) => new[] {
-                new CustomPopupPlacement(new Point(Math.Max(0, target.Width - popup.Width - 16), Math.Max(0, target.Height - popup.Height - 16)), PopupPrimaryAxis.Horizontal)
+            browserNotice.CustomPopupPlacementCallback = (popupSize, targetSize, offset) => new[] {
+                new CustomPopupPlacement(new Point(Math.Max(0, targetSize.Width - popupSize.Width - 16), Math.Max(0, targetSize.Height - popupSize.Height - 16)), PopupPrimaryAxis.Horizontal)
             };
             noticeTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(7) };
             noticeTimer.Tick += (sender, e) => {

@@ -42,18 +42,18 @@ sealed partial class Browser : Window
         if(!tabs.Items.Contains(tab))return null;
         core.ContainsFullScreenElementChanged+=delegate{SyncPageFullScreen();};
         core.DocumentTitleChanged+=delegate{UpdateTab(view);SaveHistory();RefreshToolbar(false);};
-        core.ContextMenuRequested+=delegate(object s,CoreWebView2ContextMenuRequestedEventArgs a)
-            {ShowPageContextMenu(view,a);};
+        core.ContextMenuRequested+=delegate(object s,CoreWebView2ContextMenuRequestedEventArgs args)
+            {ShowPageContextMenu(view,args);};
         core.FaviconChanged+=delegate{UpdateTab(view);SaveHistory();};
         core.FaviconChanged+=async delegate{try{await CacheWorkspaceIcon(core);}catch(COMException){}catch(InvalidOperationException){}catch(IOException){}};
         core.IsDocumentPlayingAudioChanged+=delegate{mediaTab=core;UpdateMediaControl();};
         core.IsMutedChanged+=delegate{UpdateMediaControl();};
         bool homeScriptAdded=false;
-        core.SourceChanged+=delegate(object s,CoreWebView2SourceChangedEventArgs a)
+        core.SourceChanged+=delegate(object s,CoreWebView2SourceChangedEventArgs args)
             {
             // homePage needs a new document, but the script below is added on the first home source
             // change of the tab, and stays for every later document.
-            bool homePage=a.IsNewDocument&&IsHomeDocument(core.Source);
+            bool homePage=args.IsNewDocument&&IsHomeDocument(core.Source);
             if(homePage)currentHomeDocuments.Add(core);
             else currentHomeDocuments.Remove(core);
             if(!privateWindow&&IsHomeDocument(core.Source)&&!homeScriptAdded)
@@ -71,24 +71,24 @@ sealed partial class Browser : Window
         ulong latestNavigation=0;
         string attemptedSite=null;
         bool certificateRejected=false;
-        core.NavigationStarting+=delegate(object s,CoreWebView2NavigationStartingEventArgs a)
+        core.NavigationStarting+=delegate(object s,CoreWebView2NavigationStartingEventArgs args)
             {
-            latestNavigation=a.NavigationId;
-            attemptedSite=a.Uri;
+            latestNavigation=args.NavigationId;
+            attemptedSite=args.Uri;
             // Each new navigation clears the previous certificate verdict.
             certificateRejected=false;
             };
-        core.ServerCertificateErrorDetected+=delegate(object s,CoreWebView2ServerCertificateErrorDetectedEventArgs a)
+        core.ServerCertificateErrorDetected+=delegate(object s,CoreWebView2ServerCertificateErrorDetectedEventArgs args)
             {
             certificateRejected=true;
-            a.Action=CoreWebView2ServerCertificateErrorAction.Cancel;
+            args.Action=CoreWebView2ServerCertificateErrorAction.Cancel;
             };
-        core.NavigationCompleted+=delegate(object s,CoreWebView2NavigationCompletedEventArgs a)
+        core.NavigationCompleted+=delegate(object s,CoreWebView2NavigationCompletedEventArgs args)
             {
             navigationErrors.Remove(tab);
             UpdateUserDark(view);
-            if(a.IsSuccess)RevealWhenReady(view);
-            else if((certificateRejected||a.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled)&&a.NavigationId==latestNavigation&&ParseHttp(attemptedSite)!=null)SetNavigationError(tab,new NavigationFailure{Site=ParseHttp(attemptedSite),Status=certificateRejected?CoreWebView2WebErrorStatus.CertificateIsInvalid:a.WebErrorStatus});
+            if(args.IsSuccess)RevealWhenReady(view);
+            else if((certificateRejected||args.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled)&&args.NavigationId==latestNavigation&&ParseHttp(attemptedSite)!=null)SetNavigationError(tab,new NavigationFailure{Site=ParseHttp(attemptedSite),Status=certificateRejected?CoreWebView2WebErrorStatus.CertificateIsInvalid:args.WebErrorStatus});
             SaveHistory();
             RefreshToolbar(true);
             QueueSessionSnapshot();
