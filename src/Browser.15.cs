@@ -91,7 +91,7 @@ sealed partial class Browser : Window {
     var fixture = new ProtectionFixture();
     try {
       var core = await this.OpenTab(fixture.Address("127.0.0.1") + "youtube-ad-test", true, false);
-      var preparationTab = (TabItem) this.tabs.SelectedItem;
+      var fixtureTab = (TabItem) this.tabs.SelectedItem;
       try {
         await WaitForSecurityValue(core,
           "ytInitialPlayerResponse.videoDetails.videoId === 'video-teste' && !('adPlacements' in ytInitialPlayerResponse) && !('playerAds' in ytInitialPlayerResponse) && !('adSlots' in ytInitialPlayerResponse)", "true");
@@ -137,7 +137,7 @@ sealed partial class Browser : Window {
         await WaitForSecurityValue(core, "window.skips", "1");
       } finally {
         // The tab closes before the fixture is disposed.
-        this.CloseTabItem(preparationTab);
+        this.CloseTabItem(fixtureTab);
       }
     } finally {
       fixture.Dispose();

@@ -37,7 +37,7 @@ internal sealed partial class Browser : Window {
             if (ActiveCore.Source != address) throw new InvalidOperationException("A aba reaberta tem o destino errado.");
             TabItem reopened = (TabItem)tabs.SelectedItem;
             TogglePinnedTab(reopened);
-            if (tabs.Items[0] != (object)reopened || tabs.SelectedItem != (object)reopened || !pinnedTabs.Contains(reopened)) throw new InvalidOperationException("Aba fixada fora da posição esperada.");
+            if (tabs.Items[0] != reopened || tabs.SelectedItem != reopened || !pinnedTabs.Contains(reopened)) throw new InvalidOperationException("Aba fixada fora da posição esperada.");
             TabGroup group = new TabGroup();
             group.Name = "Trabalho";
             group.Color = 2;

@@ -38,8 +38,8 @@ sealed partial class Browser : Window
 				// Access-denied and no-space interruptions are not resumed in place, because
 				// resuming continues the same download. Instead the source is reopened in a new
 				// tab, and this flag is passed on to OpenTab.
-				bool dialog=entry.InterruptReason==CoreWebView2DownloadInterruptReason.FileAccessDenied||entry.InterruptReason==CoreWebView2DownloadInterruptReason.FileNoSpace;
-				if(entry.CanResume&&!dialog)
+				bool askDownload=entry.InterruptReason==CoreWebView2DownloadInterruptReason.FileAccessDenied||entry.InterruptReason==CoreWebView2DownloadInterruptReason.FileNoSpace;
+				if(entry.CanResume&&!askDownload)
 				{
 					entry.Operation.Resume();
 					entry.Paused=false;
@@ -47,7 +47,7 @@ sealed partial class Browser : Window
 				else if(TryWebUrl(entry.Source,out string url))
 				{
 					CloseDownloads();
-					await OpenTab(url,true,dialog);
+					await OpenTab(url,true,askDownload);
 				}
 			}
 			catch(InvalidOperationException)
@@ -256,7 +256,7 @@ sealed partial class Browser : Window
 		group.Collapsed=!group.Collapsed;
 		RefreshTabGroups();
 		QueueSessionSnapshot();
-		if(index>=0&&index<groupStrip.Children.Count)((Button)groupStrip.Children[index]).Focus();
+		if(index>=0&&index<groupStrip.Children.Count)groupStrip.Children[index].Focus();
 	}
 
 	/// <summary>

@@ -77,8 +77,7 @@ internal sealed partial class Browser : Window
 
   private string[] HomeShortcuts()
   {
-    string saved = preferences.Get("HomeShortcuts", string.Join("\n", DefaultShortcuts));
-    return Lines(saved);
+    return Lines(preferences.Get("HomeShortcuts", string.Join("\n", DefaultShortcuts)));
   }
 
   private static bool ParseShortcut(string line, out string name, out string address)
@@ -95,7 +94,7 @@ internal sealed partial class Browser : Window
 
   private string RenderHomeShortcuts()
   {
-    System.Text.StringBuilder list = new System.Text.StringBuilder();
+    System.Text.StringBuilder html = new System.Text.StringBuilder();
     // Only the first 12 stored lines are considered. An invalid line is skipped but still uses one
     // of the 12.
     foreach (string item in System.Linq.Enumerable.Take(HomeShortcuts(), 12)) {
@@ -105,7 +104,7 @@ internal sealed partial class Browser : Window
       // list look up. HtmlEncode also encodes single quotes, which delimit these attributes.
       // GetNextTextElement takes the first whole text element of the name, so a surrogate pair or
       // combining mark is not split for the initial.
-      list.Append("<div class='shortcut' data-shortcut='").Append(HashDocument(item)).Append("'>")
+      html.Append("<div class='shortcut' data-shortcut='").Append(HashDocument(item)).Append("'>")
         .Append("<a href='").Append(WebUtility.HtmlEncode(address)).Append("'>")
         .Append("<span aria-hidden='true'>").Append(WebUtility.HtmlEncode(System.Globalization.StringInfo.GetNextTextElement(name).ToUpperInvariant())).Append("</span>")
         .Append("<b class='shortcut-name'>").Append(WebUtility.HtmlEncode(name)).Append("</b></a>")
@@ -115,7 +114,7 @@ internal sealed partial class Browser : Window
         .Append(preferences.Enabled("HomeShortcutControls", true) ? "<button class='shortcut-edit' type='button'>Editar</button>" : "")
         .Append("</div>");
     }
-    return list.ToString();
+    return html.ToString();
   }
 
   private void HandleHomeShortcutAction(Uri destination)
@@ -378,11 +377,11 @@ internal sealed partial class Browser : Window
     };
     surface.SizeChanged += delegate { position(); };
     width.ValueChanged += delegate { position(); };
-    frame.IsVisibleChanged += delegate(object sender, DependencyPropertyChangedEventArgs condition) {
+    frame.IsVisibleChanged += delegate(object sender, DependencyPropertyChangedEventArgs e) {
       // The wallpaper is decoded only when the preview becomes visible, and never in a private
       // window.
-      if ((bool)condition.NewValue && !privateWindow) UpdateWallpaperPreview(wallpaper);
-      if ((bool)condition.NewValue) position();
+      if ((bool)e.NewValue && !privateWindow) UpdateWallpaperPreview(wallpaper);
+      if ((bool)e.NewValue) position();
     };
 
     WrapPanel actions = new WrapPanel();
@@ -599,7 +598,7 @@ internal sealed partial class Browser : Window
 
   private CheckBox BuildWallpaperRotation(Panel panel, Action refreshWallpaperControls)
   {
-    CheckBox enabled = Toggle(panel, "Alternar imagens em cada nova aba", "RotateHomeWallpapers", true, new Action(RefreshHomePages));
+    CheckBox rotate = Toggle(panel, "Alternar imagens em cada nova aba", "RotateHomeWallpapers", true, new Action(RefreshHomePages));
     Label(panel, "Cada aba mantém a sua imagem. Podes usar os fundos incluídos ou alternar entre as tuas imagens.");
     ListBox list = new ListBox { MinHeight = 32, MaxHeight = 119 };
     AutomationProperties.SetName(list, "Imagens adicionais da Nova aba");
@@ -663,7 +662,7 @@ internal sealed partial class Browser : Window
         (included ? selected >= 0 && selected < IncludedWallpapers.Length : IsCollectionPath(AdditionalWallpapers()[selected]));
     };
     refresh();
-    return enabled;
+    return rotate;
   }
 
   private void SaveAdditionalWallpaper(string source, byte[] image)
