@@ -80,9 +80,8 @@ sealed partial class Browser : Window {
             { "Compact", preferences.Enabled("HomeCompactShortcuts", false) ? " compact" : "" },
             { "Credit", credit }
         };
-        string html = System.Text.RegularExpressions.Regex.Replace(HomeTemplate, @"\{\{(\w+)\}\}",
-            match => values.TryGetValue(match.Groups[1].Value, out string value) ? value : match.Value);
-        return RenderHomeWidgets(html);
+        return RenderHomeWidgets(System.Text.RegularExpressions.Regex.Replace(HomeTemplate, @"\{\{(\w+)\}\}",
+            match => values.TryGetValue(match.Groups[1].Value, out string value) ? value : match.Value));
     }
 
     static string HomeColorHex(string name, bool light) {
@@ -143,9 +142,9 @@ sealed partial class Browser : Window {
     }
 
     static bool WebUrlEquals(string left, string right) {
-        string a, b;
-        return TryWebUrl(left, out a) && TryWebUrl(right, out b) &&
-            Uri.Compare(new Uri(a), new Uri(b), UriComponents.HttpRequestUrl, UriFormat.SafeUnescaped, StringComparison.Ordinal) == 0;
+        string leftUrl, rightUrl;
+        return TryWebUrl(left, out leftUrl) && TryWebUrl(right, out rightUrl) &&
+            Uri.Compare(new Uri(leftUrl), new Uri(rightUrl), UriComponents.HttpRequestUrl, UriFormat.SafeUnescaped, StringComparison.Ordinal) == 0;
     }
 
     /// <summary>

@@ -210,17 +210,17 @@ internal sealed partial class Browser {
         }
 
         private void ForgetAddressSuggestion(string url) {
-            List<string> hosts = Lines(preferences.Get("HiddenAddressSuggestions", "")).ToList();
+            List<string> hiddenEntries = Lines(preferences.Get("HiddenAddressSuggestions", "")).ToList();
             string normalized;
             if (!TryWebUrl(url, out normalized)) return;
             Uri target = new Uri(normalized);
             // A bare site root is stored as its host; anything with a path or query is stored as
             // the full normalized URL.
-            string host = target.AbsolutePath == "/" && string.IsNullOrEmpty(target.Query)
+            string entry = target.AbsolutePath == "/" && string.IsNullOrEmpty(target.Query)
                 ? target.IdnHost : normalized;
             // The newest entry goes first, duplicates are dropped and at most 300 are kept. If
             // saving fails, the bar is left untouched.
-            if (!SaveOption("HiddenAddressSuggestions", string.Join("\n", new[] { host }.Concat(hosts)
+            if (!SaveOption("HiddenAddressSuggestions", string.Join("\n", new[] { entry }.Concat(hiddenEntries)
                     .Distinct().Take(300)))) return;
             // Removes the selected inline tail so the box shows only what was typed.
             if (inlineAddress != null && address.SelectionLength > 0) {
@@ -257,8 +257,7 @@ internal sealed partial class Browser {
                 AddressResult selected = addressPopup.IsOpen ? addressResults.SelectedItem as AddressResult : null;
                 // Priority is the selected row, then the inline completion, then the resolved
                 // typed text.
-                string destination = selected == null ? inlineAddress ?? ResolveAddress(input) : selected.Destination;
-                GoFromAddress(destination);
+                GoFromAddress(selected == null ? inlineAddress ?? ResolveAddress(input) : selected.Destination);
             } else if (e.Key == Key.Down || e.Key == Key.Up) {
                 if (!addressPopup.IsOpen && editingAddress) UpdateAddressSuggestions();
                 if (!addressPopup.IsOpen || addressResults.Items.Count == 0) return;
@@ -391,13 +390,13 @@ internal sealed partial class Browser {
             }
             // The visit fallback needs a single word of at least four characters.
             if (query.Length < 4 || query.Any(char.IsWhiteSpace)) return null;
-            var visits = this.visits
+            var frequentVisits = this.visits
                 .Select(delegate(KeyValuePair<string, int> pair) { return new KeyValuePair<string, int>(pair.Key, pair.Value); })
                 .Where(delegate(KeyValuePair<string, int> pair) {
                     // Only URLs visited at least 8 times count.
                     return pair.Value >= 8;
                 });
-            var grouped = visits.GroupBy(delegate(KeyValuePair<string, int> pair) {
+            var grouped = frequentVisits.GroupBy(delegate(KeyValuePair<string, int> pair) {
                     Uri candidate = ParseHttp(pair.Key);
                     // Pages are grouped by origin, ignoring case.
                     return candidate == null ? null : candidate.GetLeftPart(UriPartial.Authority) + "/";
@@ -453,14 +452,14 @@ internal sealed partial class Browser {
             foreach (string line in Lines(preferences.Get("SearchChoices", ""))) {
                 // Each line is "count\torigin\tquery". Lines with the wrong field count, a sign,
                 // spaces or a non-positive count are skipped.
-                string[] part = line.Split('\t');
+                string[] fields = line.Split('\t');
                 int count;
-                if (part.Length != 3 || !int.TryParse(part[0],
+                if (fields.Length != 3 || !int.TryParse(fields[0],
                         System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out count)
                         || count <= 0) continue;
                 // Fields are checked and normalized again, and duplicate lines add their counts
                 // together.
-                string origin = HttpsOrigin(part[1]), query = NormalizeSearch(part[2]);
+                string origin = HttpsOrigin(fields[1]), query = NormalizeSearch(fields[2]);
                 if (origin != null && query != null) RememberSearchChoice(query, origin, count);
             }
         }

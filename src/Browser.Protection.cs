@@ -36,12 +36,12 @@ sealed partial class Browser : Window {
         var core = view.CoreWebView2;
         var page = new ProtectionPage();
         protectionPages[view] = page;
-        var h = new ProtectionHandlers { core = core, page = page, browser = this, view = view, env = env };
+        var handlers = new ProtectionHandlers { core = core, page = page, browser = this, view = view, env = env };
         core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All, CoreWebView2WebResourceRequestSourceKinds.All);
-        core.WebResourceRequested += h.OnWebResourceRequested;
-        core.NavigationStarting += h.OnNavigationStarting;
-        core.DOMContentLoaded += h.OnDomContentLoaded;
-        core.NavigationCompleted += (s, a) => { if (a.IsSuccess) _ = FilterNavigation(view, page, a.NavigationId); };
+        core.WebResourceRequested += handlers.OnWebResourceRequested;
+        core.NavigationStarting += handlers.OnNavigationStarting;
+        core.DOMContentLoaded += handlers.OnDomContentLoaded;
+        core.NavigationCompleted += (s, e) => { if (e.IsSuccess) _ = FilterNavigation(view, page, e.NavigationId); };
         await QueueYouTubeSetup(view, page);
     }
 

@@ -96,8 +96,8 @@ sealed partial class Browser : Window {
     /// The promise is not awaited: while the permission prompt is open the page still reads
     /// "pending".
     /// </summary>
-    static Task RequestCamera(CoreWebView2 page) {
-        return page.ExecuteScriptAsync("window.cameraResult='pending';navigator.mediaDevices.getUserMedia({video:true}).then(s=>{window.cameraStream=s;window.cameraResult='allowed';},e=>{window.cameraResult=e.name;});");
+    static Task RequestCamera(CoreWebView2 core) {
+        return core.ExecuteScriptAsync("window.cameraResult='pending';navigator.mediaDevices.getUserMedia({video:true}).then(s=>{window.cameraStream=s;window.cameraResult='allowed';},e=>{window.cameraResult=e.name;});");
     }
     static Task<CoreWebView2NavigationCompletedEventArgs> NextNavigation(CoreWebView2 core) { var waiter = new NavigationWaiter { browser = core, completion = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>() }; waiter.handler = waiter.Completed; core.NavigationCompleted += waiter.handler; return waiter.completion.Task; }
     static Stream StuffToStream(string text) { return new MemoryStream(Encoding.UTF8.GetBytes(text)); }

@@ -12,7 +12,7 @@ internal sealed class FilterProcess : IDisposable
     private readonly Process process;
     private readonly StreamWriter input;
     private readonly ConcurrentDictionary<int, TaskCompletionSource<Dictionary<string, object>>> pending=new ConcurrentDictionary<int, TaskCompletionSource<Dictionary<string, object>>>();
-    private readonly SemaphoreSlim writer=new SemaphoreSlim(1);
+    private readonly SemaphoreSlim writeLock=new SemaphoreSlim(1);
     private int sequence; private volatile bool disposed;
 
     internal FilterProcess(string directory, string cache, bool test)
@@ -78,12 +78,12 @@ internal sealed class FilterProcess : IDisposable
         {
             try{
                 // Only one request is written at a time, so JSON lines never interleave.
-                await writer.WaitAsync(timeoutSource.Token).ConfigureAwait(false);
+                await writeLock.WaitAsync(timeoutSource.Token).ConfigureAwait(false);
                 try{
                     if(disposed)throw new ObjectDisposedException("FilterProcess");
                     await input.WriteLineAsync(Serializer().Serialize(message)).ConfigureAwait(false);
-                }finally{writer.Release();}
-                Dictionary<string, object> result=(Dictionary<string, object>)await response.Task.ConfigureAwait(false);
+                }finally{writeLock.Release();}
+                Dictionary<string, object> result=await response.Task.ConfigureAwait(false);
                 if(result.TryGetValue("error", out object foundError)) throw new IOException(Convert.ToString(foundError));
                 return result;
             }finally{TaskCompletionSource<Dictionary<string, object>> ignored;pending.TryRemove(id,out ignored);}
@@ -96,7 +96,7 @@ internal sealed class FilterProcess : IDisposable
     {
         if (e.Data == null) return;
         try{
-            var item=(Dictionary<string,object>)Serializer().Deserialize<Dictionary<string,object>>(e.Data);
+            var item=Serializer().Deserialize<Dictionary<string,object>>(e.Data);
             object id;TaskCompletionSource<Dictionary<string,object>> request;
             // Lines without a known integer id are ignored; malformed lines are dropped below and
             // their call ends by timeout.

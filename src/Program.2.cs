@@ -89,11 +89,9 @@ sealed partial class Browser : Window
         if (address.Text != "teste de pesquisa") throw new InvalidOperationException("Uma atualização da página apagou a pesquisa em edição.");
         // Raised as PreviewKeyDown on the box, so focus must stay there while the list selection
         // moves.
-        KeyEventArgs down = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Down) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
-        address.RaiseEvent(down);
+        address.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Down) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
         if (addressResults.SelectedIndex != 0 || !address.IsKeyboardFocused) throw new InvalidOperationException("A lista não respondeu à seta para baixo.");
-        KeyEventArgs escape = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
-        address.RaiseEvent(escape);
+        address.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Escape) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
         if (addressPopup.IsOpen) throw new InvalidOperationException("Escape não fechou as sugestões.");
         preferences.Set("Suggestions", "True");
         const string typed = "historico-compl", frequent = "https://historico-completo.example/";
@@ -113,8 +111,7 @@ sealed partial class Browser : Window
             address.Focus(); address.Text = fixture.Address("localhost");
             // A valid typed address is offered first as an "Abrir " entry.
             if (!addressPopup.IsOpen || !((AddressResult)addressResults.Items[0]).Label.StartsWith("Abrir ")) throw new InvalidOperationException("Um endereço válido não apareceu na lista.");
-            KeyEventArgs enter = new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.PreviewKeyDownEvent };
-            address.RaiseEvent(enter);
+            address.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
             await WaitForSecurityValue(core, "window.normal === 1", "true");
             if (core.Source != fixture.Address("localhost")) throw new InvalidOperationException("O endereço selecionado não carregou.");
             CloseTabItem(tab);

@@ -99,8 +99,7 @@ internal static class UpdateService
     private static bool SafePath(string path)
     {
         if (String.IsNullOrEmpty(path) || path.Length > 180) return false;
-        string[] parts = path.Split('/');
-        foreach (string part in parts) {
+        foreach (string part in path.Split('/')) {
             // Each segment must start with a letter, digit, "_" or "-". This rejects ".", "..",
             // empty segments, backslashes and colons. Device names are rejected even with an
             // extension, such as "nul.txt".
@@ -159,13 +158,13 @@ internal static class UpdateService
                 if (status != 200 || response.ContentLength > limit) throw new IOException("Resposta ou tamanho inválido do servidor.");
                 using (Stream input = response.GetResponseStream()) {
                     byte[] buffer = new byte[64 * 1024];
-                    Stopwatch stall = Stopwatch.StartNew();
+                    Stopwatch transferTime = Stopwatch.StartNew();
                     long total = 0;
                     while (true) {
                         Task<int> read = input.ReadAsync(buffer, 0, buffer.Length);
                         // A transferência completa tem no máximo 3 minutos; cada leitura tem no máximo 20 s.
                         bool progressed = false;
-                        if (stall.Elapsed <= TimeSpan.FromMinutes(3)) {
+                        if (transferTime.Elapsed <= TimeSpan.FromMinutes(3)) {
                             Task firstProgress = await Task.WhenAny(read, Task.Delay(20000)).ConfigureAwait(false);
                             progressed = Object.ReferenceEquals(firstProgress, read);
                         }
@@ -187,12 +186,12 @@ internal static class UpdateService
     }
 
     /// <summary>Baixa e instala a versão assinada numa pasta paralela, nunca substituindo a versão aberta.</summary>
-    internal static async Task<string> Stage(string profile, string envelope, UpdateChannel channel)
+    internal static async Task<string> Stage(string profileFolder, string envelope, UpdateChannel channel)
     {
         UpdateRelease release = VerifyManifest(envelope, channel.PublicKey);
         // The release must be strictly newer than the running assembly.
         if (new Version(release.Version) <= CurrentVersion) throw new InvalidDataException("A versão não é mais recente.");
-        string releases = Path.Combine(profile, "Versoes");
+        string releases = Path.Combine(profileFolder, "Versoes");
         Directory.CreateDirectory(releases);
         // The random name keeps concurrent runs apart, and the leading dot keeps it from matching
         // a version folder. The finally block removes it together with the zip and any app folder
@@ -237,12 +236,12 @@ internal static class UpdateService
                         throw new InvalidDataException("O pacote contém ficheiros inesperados.");
                     string target = Path.Combine(destination, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    using (Stream partial = entry.Open())
+                    using (Stream entryStream = entry.Open())
                     using (FileStream output = new FileStream(target, FileMode.CreateNew, FileAccess.ReadWrite)) {
                         byte[] buffer = new byte[64 * 1024]; long remaining = entry.Length; int count;
                         // Decompressed bytes are counted against the declared length, so an entry
                         // cannot grow beyond what it claims.
-                        while ((count = partial.Read(buffer, 0, buffer.Length)) > 0) { remaining -= count; if (remaining < 0) throw new InvalidDataException("Tamanho de ficheiro inválido."); output.Write(buffer, 0, count); }
+                        while ((count = entryStream.Read(buffer, 0, buffer.Length)) > 0) { remaining -= count; if (remaining < 0) throw new InvalidDataException("Tamanho de ficheiro inválido."); output.Write(buffer, 0, count); }
                         output.Position = 0;
                         if (remaining != 0 || !String.Equals(Hash(output), expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("O conteúdo de um ficheiro não é válido.");
                     }

@@ -23,8 +23,7 @@
       // A bad or oversized image, a decoder error or a failed save returns false; the caller
       // then asks for another image.
       try {
-      var data = await Task.Run(() => PrepareWallpaper(file));
-      SaveWallpaper(data);
+      SaveWallpaper(await Task.Run(() => PrepareWallpaper(file)));
       preferences.SetMany(new KeyValuePair<string, string>("UseIncludedWallpapers", "False"), new KeyValuePair<string, string>("UseWallpaper", "True"));
       } catch (System.IO.IOException) { return false; } catch (UnauthorizedAccessException) { return false; } catch (NotSupportedException) { return false; } catch (FormatException) { return false; }
       var result = this.WallpaperEnabled();
