@@ -36,11 +36,11 @@ public class ProtectionTests : TempFolder, IDisposable
         Directory.CreateDirectory(filters);
         Directory.CreateDirectory(cache);
         foreach (string file in Directory.GetFiles(BuiltFilters())) File.Copy(file, Path.Combine(filters, Path.GetFileName(file)));
-        string link = Path.Combine(Dir, "node");
-        Directory.CreateDirectory(link);
+        string linkFolder = Path.Combine(Dir, "node");
+        Directory.CreateDirectory(linkFolder);
         string node = savedPath.Split(Path.PathSeparator).Select(folder => Path.Combine(folder, "node")).First(File.Exists);
-        Assert.Equal(0, symlink(node, Path.Combine(link, "node.exe")));
-        Environment.SetEnvironmentVariable("PATH", link + Path.PathSeparator + savedPath);
+        Assert.Equal(0, symlink(node, Path.Combine(linkFolder, "node.exe")));
+        Environment.SetEnvironmentVariable("PATH", linkFolder + Path.PathSeparator + savedPath);
     }
 
     public new void Dispose()

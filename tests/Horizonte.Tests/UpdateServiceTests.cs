@@ -45,7 +45,7 @@ public class UpdateServiceTests : TempFolder
             foreach (string name in new[] { "Horizonte.exe" }.Concat(entries))
             {
                 byte[] data = name == "Horizonte.exe" ? Exe : Engine;
-                using (var s = archive.CreateEntry(name).Open()) s.Write(data, 0, data.Length);
+                using (var stream = archive.CreateEntry(name).Open()) stream.Write(data, 0, data.Length);
             }
         return Release(sha: Sha(File.ReadAllBytes(zip)));
     }
