@@ -37,7 +37,7 @@ sealed partial class Browser : Window {
             if (WindowState != WindowState.Normal) throw new InvalidOperationException("A janela não restaurou.");
 
             CoreWebView2 core = await OpenTab(null, true, false);
-            await WaitForSecurityValue(core, "!!document.querySelector('.mark') && document.querySelector('.mark').naturalWidth === 256", "true");
+            await WaitForScriptValue(core, "!!document.querySelector('.mark') && document.querySelector('.mark').naturalWidth === 256", "true");
             WebView2 originalWebView = (WebView2)((TabItem)tabs.SelectedItem).Content;
             TabItem originalTab = (TabItem)tabs.SelectedItem;
             if (!SystemParameters.HighContrast) {
@@ -65,7 +65,7 @@ sealed partial class Browser : Window {
             TabItem wallpaperTab = (TabItem)tabs.SelectedItem;
             if (UseIncludedWallpapers() && WallpaperEnabled()) {
                 string cssProperty = "getComputedStyle(document.body).backgroundImage";
-                await WaitForSecurityValue(wallpaperTabCore, "!!document.querySelector('.wallpaper-credit')", "true");
+                await WaitForScriptValue(wallpaperTabCore, "!!document.querySelector('.wallpaper-credit')", "true");
                 string firstWallpaper = await core.ExecuteScriptAsync(cssProperty);
                 string secondWallpaper = await wallpaperTabCore.ExecuteScriptAsync(cssProperty);
                 // Both tabs must show an embedded JPEG wallpaper, and the two must differ.

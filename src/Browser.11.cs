@@ -22,7 +22,7 @@ sealed partial class Browser : Window {
     /// Only kinds in SiteKinds are listed, and load errors are shown rather than thrown.
     /// </summary>
     async void RefreshSitePermissions() { var list = sitePermissions; var profile = Profile(); if (list == null || profile == null) return; try { var all = await profile.GetNonDefaultPermissionSettingsAsync(); list.ItemsSource = all.Where(item => SiteKinds.Contains(item.PermissionKind)).Select(item => new PermissionRow { Setting = item }).ToArray(); } catch (Exception e) { Feedback("Falha ao carregar permissões: " + e.Message); } }
-    async void ResetSitePermission_Click(object sender, RoutedEventArgs e) {
+    async void RevokeSitePermission_Click(object sender, RoutedEventArgs e) {
         PermissionRow row = sitePermissions.SelectedItem as PermissionRow; var profile = Profile(); if (row == null || profile == null) { Feedback("Seleciona primeiro uma permissão guardada."); return; }
         // The origin loses its trailing slash before the change, and the list is reloaded
         // afterwards.
@@ -45,16 +45,16 @@ sealed partial class Browser : Window {
         // save succeeds.
         using (var dialog = new WinForms.FolderBrowserDialog { SelectedPath = downloadFolder.Text }) { if (dialog.ShowDialog() != WinForms.DialogResult.OK) return; try { CheckDownloadFolder(dialog.SelectedPath); } catch (IOException) { Feedback("Não foi possível escrever nessa pasta."); return; } catch (UnauthorizedAccessException) { Feedback("Sem acesso de escrita a essa pasta."); return; } if (!SaveOption("DownloadFolder", dialog.SelectedPath)) return; downloadFolder.Text = dialog.SelectedPath; }
     }
-    async void SaveHibernation_Click(object sender, RoutedEventArgs e) {
+    async void SaveNeverSuspendHosts_Click(object sender, RoutedEventArgs e) {
         // Validation is all or nothing: the first invalid line stops the save and nothing is
         // stored.
-        var hosts = new List<string>(); foreach (string text in Lines(hiddenExceptions.Text)) { string host; if (!TrySuspensionHost(text, out host)) { Feedback("Domínio inválido: " + text); return; } hosts.Add(host); }
+        var hosts = new List<string>(); foreach (string text in Lines(neverSuspendHostsText.Text)) { string host; if (!TrySuspensionHost(text, out host)) { Feedback("Domínio inválido: " + text); return; } hosts.Add(host); }
         // Duplicates are dropped ignoring case, so "Exemplo.pt" and "exemplo.pt" keep only the
         // first spelling.
         string hostText = string.Join("\n", hosts.Distinct(StringComparer.OrdinalIgnoreCase));
         // The box is rewritten only after a successful save, then tabs are re-evaluated at once
         // against the new list.
-        if (!SaveOption("NeverSuspendHosts", hostText)) return; hiddenExceptions.Text = hostText; Feedback("Sites sempre ativos guardados."); await SuspendInactiveTabs();
+        if (!SaveOption("NeverSuspendHosts", hostText)) return; neverSuspendHostsText.Text = hostText; Feedback("Sites sempre ativos guardados."); await SuspendInactiveTabs();
     }
     void SaveCustomHomePages_Click(object sender, RoutedEventArgs e) {
         var saved = new List<string>(); foreach (string raw in Lines(customHomePagesText.Text)) { string url; if (!TryWebUrl(raw, out url)) { Feedback("Endereço inválido: " + raw); return; } saved.Add(url); }

@@ -86,29 +86,29 @@ sealed partial class Browser : Window {
     this.RefreshShield();
     await this.RefreshYouTubeSetupAndReload(null);
   }
-  async void ApplyInteface(object sender, RoutedEventArgs e) => await this.UpdateFilters(true);
+  async void UpdateFilterLists_Click(object sender, RoutedEventArgs e) => await this.UpdateFilters(true);
   async Task RunContentProtectionTest() {
     var fixture = new ProtectionFixture();
     try {
       var core = await this.OpenTab(fixture.Address("127.0.0.1") + "youtube-ad-test", true, false);
       var fixtureTab = (TabItem) this.tabs.SelectedItem;
       try {
-        await WaitForSecurityValue(core,
+        await WaitForScriptValue(core,
           "ytInitialPlayerResponse.videoDetails.videoId === 'video-teste' && !('adPlacements' in ytInitialPlayerResponse) && !('playerAds' in ytInitialPlayerResponse) && !('adSlots' in ytInitialPlayerResponse)", "true");
         // The JSON.parse hook must strip adPlacements only from player-shaped objects, keep their
         // other fields, and leave unrelated objects intact.
-        await WaitForSecurityValue(core,
+        await WaitForScriptValue(core,
           "(() => { const player=JSON.parse(JSON.stringify({playabilityStatus:{},streamingData:{expiresInSeconds:10},adPlacements:[1]})); const other=JSON.parse(JSON.stringify({adPlacements:[2]})); return !('adPlacements' in player) && player.streamingData.expiresInSeconds===10 && other.adPlacements[0]===2; })()", "true");
-        await WaitForSecurityValue(core, "window.skips", "1");
-        await WaitForSecurityValue(core, "getComputedStyle(document.querySelector('ytd-ad-slot-renderer')).display", "\"none\"");
+        await WaitForScriptValue(core, "window.skips", "1");
+        await WaitForScriptValue(core, "getComputedStyle(document.querySelector('ytd-ad-slot-renderer')).display", "\"none\"");
         // The player leaves the ad state but keeps a skip-classed button. After the delay, skips
         // must still be 1, so ordinary controls are not clicked.
         await core.ExecuteScriptAsync(
           "document.getElementById('movie_player').className=''; document.querySelector('button').remove(); document.getElementById('movie_player').innerHTML = '<button class=ytp-skip-ad-button onclick=window.skips++>Controlo normal</button>'");
         await Task.Delay(150);
-        await WaitForSecurityValue(core, "window.skips", "1");
+        await WaitForScriptValue(core, "window.skips", "1");
         await core.ExecuteScriptAsync("window.playerFixture = false; fetch('/youtubei/v1/player').then(r=>r.json()).then(data=>window.playerFixture=data.videoDetails.videoId==='video-teste' && !('adSlots' in data));");
-        await WaitForSecurityValue(core, "window.playerFixture", "true");
+        await WaitForScriptValue(core, "window.playerFixture", "true");
         // This covers the fetch text, XHR json and XHR text paths.
         await core.ExecuteScriptAsync(@"window.laterAds = null;
                     const load = (type, property) => new Promise(resolve => {
@@ -124,17 +124,17 @@ sealed partial class Browser : Window {
                         load('text', 'responseText').then(text=>[!text.includes('adSlots'), JSON.parse(text)])
                     ]).then(results => window.laterAds = results.every(([filtered, player]) =>
                         filtered && player.videoDetails.videoId === 'video-teste'));");
-        await WaitForSecurityValue(core, "window.laterAds", "true");
+        await WaitForScriptValue(core, "window.laterAds", "true");
         // The host matches the fixture address. With the exception set, ads must reappear and
         // skips reset to 0, then return after protection is restored.
         if (!this.SetProtectionException("127.0.0.1", true)) throw new InvalidOperationException(
           "Não foi possível testar a exceção do leitor.");
-        await WaitForSecurityValue(core,
+        await WaitForScriptValue(core,
           "Array.isArray(ytInitialPlayerResponse.adPlacements)",
           "true");
-        await WaitForSecurityValue(core, "window.skips", "0");
+        await WaitForScriptValue(core, "window.skips", "0");
         if (!this.SetProtectionException("127.0.0.1", false)) throw new InvalidOperationException("Não foi possível repor a proteção.");
-        await WaitForSecurityValue(core, "window.skips", "1");
+        await WaitForScriptValue(core, "window.skips", "1");
       } finally {
         // The tab closes before the fixture is disposed.
         this.CloseTabItem(fixtureTab);

@@ -35,13 +35,13 @@ internal sealed partial class Browser : Window
     {
         public TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs> completion;
         public EventHandler<CoreWebView2NavigationCompletedEventArgs> handler;
-        public CoreWebView2 browser;
+        public CoreWebView2 core;
 
         public void Completed(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
             // Unsubscribes on the first completion. handler must be the delegate that was added,
             // or removal does nothing. TrySetResult tolerates a second completion.
-            browser.NavigationCompleted -= handler;
+            core.NavigationCompleted -= handler;
             completion.TrySetResult(e);
         }
     }
@@ -76,7 +76,7 @@ internal sealed partial class Browser : Window
         public NameValueCollection query;
         public int editing;
 
-        public bool MatchesId(string line) => HashDocument(line) == query["id"];
+        public bool MatchesId(string line) => ShortcutId(line) == query["id"];
         public bool IsNotEditing(string line, int index) => index != editing;
     }
 
@@ -84,14 +84,14 @@ internal sealed partial class Browser : Window
     {
         public string key;
 
-        public bool Matches(string line) => HashDocument(line) == key;
+        public bool Matches(string line) => ShortcutId(line) == key;
     }
 
     sealed class OriginalDocuments
     {
         public string[] original;
 
-        public string Find(string id) => original.FirstOrDefault(entry => HashDocument(entry) == id);
+        public string Find(string id) => original.FirstOrDefault(entry => ShortcutId(entry) == id);
     }
 
     sealed class ProgressLabel

@@ -64,13 +64,13 @@ internal sealed partial class Browser : Window {
         var core = await OpenTab(null, true, false);
         // This is the new tab's item, reselected after visiting settings and closed at the end.
         var homeTab = (TabItem)tabs.SelectedItem;
-        await WaitForSecurityValue(core, "document.title", "\"Nova aba\"");
+        await WaitForScriptValue(core, "document.title", "\"Nova aba\"");
         // The page must embed the wallpaper as JPEG data, even though the PNG source file has
         // already been deleted.
-        await WaitForSecurityValue(core, "getComputedStyle(document.body).backgroundImage.includes('data:image/jpeg;base64,')", "true");
-        await WaitForSecurityValue(core, "getComputedStyle(document.querySelector('form')).backgroundColor", "\"rgb(48, 48, 48)\"");
-        await WaitForSecurityValue(core, "getComputedStyle(document.querySelector('.links a')).backgroundColor", "\"rgb(48, 48, 48)\"");
-        await WaitForSecurityValue(core, "Array.from(document.links).some(link => link.href === 'https://example.test/atalho' && link.textContent.includes('Teste & atalhos'))", "true");
+        await WaitForScriptValue(core, "getComputedStyle(document.body).backgroundImage.includes('data:image/jpeg;base64,')", "true");
+        await WaitForScriptValue(core, "getComputedStyle(document.querySelector('form')).backgroundColor", "\"rgb(48, 48, 48)\"");
+        await WaitForScriptValue(core, "getComputedStyle(document.querySelector('.links a')).backgroundColor", "\"rgb(48, 48, 48)\"");
+        await WaitForScriptValue(core, "Array.from(document.links).some(link => link.href === 'https://example.test/atalho' && link.textContent.includes('Teste & atalhos'))", "true");
         await core.ExecuteScriptAsync(@"(() => {
             const editor = document.querySelector('.shortcut-editor');
             editor.open = true;
@@ -78,9 +78,9 @@ internal sealed partial class Browser : Window {
             editor.querySelector('[name=endereco]').value = 'https://example.test/tela';
         })()");
         await ClickHomeControl(core, ".shortcut-editor button");
-        await WaitForSecurityValue(core, "Array.from(document.links).some(link => link.href === 'https://example.test/tela')", "true");
+        await WaitForScriptValue(core, "Array.from(document.links).some(link => link.href === 'https://example.test/tela')", "true");
         await ClickHomeControl(core, "[aria-label='Remover Atalho da tela']");
-        await WaitForSecurityValue(core, "Array.from(document.links).some(link => link.href === 'https://example.test/tela')", "false");
+        await WaitForScriptValue(core, "Array.from(document.links).some(link => link.href === 'https://example.test/tela')", "false");
         var removedShortcuts = HomeShortcuts();
         if (removedShortcuts.Any(line => line.EndsWith("https://example.test/tela", StringComparison.Ordinal)))
             throw new InvalidOperationException("O atalho removido ainda consta nas preferências.");
@@ -92,8 +92,8 @@ internal sealed partial class Browser : Window {
             // Only the first shortcut is kept. The finally block restores the full list even if a
             // wait fails.
             SaveHomeShortcuts(System.Linq.Enumerable.Take(originalShortcutOrder, 1));
-            await WaitForSecurityValue(core, "document.querySelectorAll('.shortcut').length", "1");
-            await WaitForSecurityValue(core, "document.querySelector('.shortcut').offsetWidth", shortcutWidth);
+            await WaitForScriptValue(core, "document.querySelectorAll('.shortcut').length", "1");
+            await WaitForScriptValue(core, "document.querySelector('.shortcut').offsetWidth", shortcutWidth);
         } finally { SaveHomeShortcuts(originalShortcutOrder); }
         var checkboxes = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.OfType<CheckBox>(SettingControls(panel)), toggle => (string)toggle.Content);
         foreach (var name in new[] { "Mostrar logótipo do Horizonte", "Mostrar nome do Horizonte", "Usar atalhos compactos", "Desfocar imagem de fundo" }) {
@@ -104,7 +104,7 @@ internal sealed partial class Browser : Window {
             toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
         var sliders = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.OfType<Slider>(SettingControls(panel)), item => AutomationProperties.GetName(item));
-        Action<string> clickButton = caption => SelectColorSetting(panel, caption);
+        Action<string> clickButton = caption => ClickSettingButton(panel, caption);
         sliders["Camada cinzenta sobre a imagem (0% desliga)"].Value = 0;
         clickButton("Aplicar camada do fundo");
         // The settings tab must be shown and laid out, or the canvas ActualWidth and ActualHeight
@@ -121,43 +121,43 @@ internal sealed partial class Browser : Window {
         searchHandle.RaiseEvent(new DragDeltaEventArgs((searchCanvas.ActualWidth - searchHandle.Width) * -0.26, (searchCanvas.ActualHeight - searchHandle.Height) * 0.27) { RoutedEvent = Thumb.DragDeltaEvent });
         clickButton("Guardar posição da pesquisa");
         tabs.SelectedItem = homeTab;
-        await WaitForSecurityValue(core, "(() => { const zone=document.querySelector('.home-search-zone'); const form=zone.querySelector('form'); return getComputedStyle(zone).position==='fixed' && form.getBoundingClientRect().width < zone.getBoundingClientRect().width * .53 && HomeSearchPosition(); function HomeSearchPosition() { const z=zone.getBoundingClientRect(), r=form.getBoundingClientRect(); return Math.abs(r.x+0.24*r.width-z.x-0.24*z.width)<2 && Math.abs(r.y+0.77*r.height-z.y-0.77*z.height)<2; } })()", "true");
+        await WaitForScriptValue(core, "(() => { const zone=document.querySelector('.home-search-zone'); const form=zone.querySelector('form'); return getComputedStyle(zone).position==='fixed' && form.getBoundingClientRect().width < zone.getBoundingClientRect().width * .53 && HomeSearchPosition(); function HomeSearchPosition() { const z=zone.getBoundingClientRect(), r=form.getBoundingClientRect(); return Math.abs(r.x+0.24*r.width-z.x-0.24*z.width)<2 && Math.abs(r.y+0.77*r.height-z.y-0.77*z.height)<2; } })()", "true");
         checkboxes["Mostrar caixa de pesquisa na nova aba"].IsChecked = false;
         checkboxes["Mostrar caixa de pesquisa na nova aba"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await WaitForSecurityValue(core, "!document.querySelector('.home-search')", "true");
+        await WaitForScriptValue(core, "!document.querySelector('.home-search')", "true");
         checkboxes["Mostrar caixa de pesquisa na nova aba"].IsChecked = true;
         checkboxes["Mostrar caixa de pesquisa na nova aba"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<ComboBox>(SettingControls(panel)), combo => AutomationProperties.GetName(combo) == "Enquadramento da imagem").SelectedItem = "Ajustar";
         // These are the combined effects of the four toggles, the "Ajustar" framing and the 0%
         // overlay.
-        await WaitForSecurityValue(core, "!document.querySelector('.mark,h1') && getComputedStyle(document.body,'::before').filter === 'blur(8px)' && getComputedStyle(document.body).backgroundSize === 'contain' && !getComputedStyle(document.body).backgroundImage.includes('linear-gradient') && document.querySelector('.links--shortcuts').classList.contains('compact')", "true");
+        await WaitForScriptValue(core, "!document.querySelector('.mark,h1') && getComputedStyle(document.body,'::before').filter === 'blur(8px)' && getComputedStyle(document.body).backgroundSize === 'contain' && !getComputedStyle(document.body).backgroundImage.includes('linear-gradient') && document.querySelector('.links--shortcuts').classList.contains('compact')", "true");
         checkboxes["Desfocar imagem de fundo"].IsChecked = false;
         checkboxes["Desfocar imagem de fundo"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await WaitForSecurityValue(core, "getComputedStyle(document.body,'::before').filter === 'none'", "true");
+        await WaitForScriptValue(core, "getComputedStyle(document.body,'::before').filter === 'none'", "true");
         // This is set straight in preferences, so the pages are refreshed explicitly before
         // checking for the heading.
         preferences.Set("HomeShowName", "True");
         RefreshHomePages();
-        await WaitForSecurityValue(core, "!!document.querySelector('.brand h1')", "true");
+        await WaitForScriptValue(core, "!!document.querySelector('.brand h1')", "true");
         if (customizeHomeButton.Visibility != Visibility.Visible)
             throw new InvalidOperationException("O botão de personalização não apareceu na barra da Nova aba.");
         // Outside editing mode there is no save form, and neither zone is focusable.
-        await WaitForSecurityValue(core, "!document.querySelector('#edit-home')", "true");
-        await WaitForSecurityValue(core, "Array.from(document.querySelectorAll('.home-search-zone,.brand-zone')).every(zone => !zone.hasAttribute('tabindex'))", "true");
+        await WaitForScriptValue(core, "!document.querySelector('#edit-home')", "true");
+        await WaitForScriptValue(core, "Array.from(document.querySelectorAll('.home-search-zone,.brand-zone')).every(zone => !zone.hasAttribute('tabindex'))", "true");
         customizeHomeButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        await WaitForSecurityValue(core, "document.body.classList.contains('editing-home') && ['.home-search-zone','.brand-zone'].every(selector => document.querySelector(selector).tabIndex === 0) && getComputedStyle(document.activeElement).outlineStyle === 'none'", "true");
+        await WaitForScriptValue(core, "document.body.classList.contains('editing-home') && ['.home-search-zone','.brand-zone'].every(selector => document.querySelector(selector).tabIndex === 0) && getComputedStyle(document.activeElement).outlineStyle === 'none'", "true");
         // ArrowRight on the search zone moves it right, ArrowRight on the first shortcut reorders
         // the list, and ArrowDown moves the brand. The checks after saving expect all three.
         await core.ExecuteScriptAsync("document.querySelector('.home-search-zone').dispatchEvent(new KeyboardEvent('keydown',{key:'ArrowRight',bubbles:true})); document.querySelector('.shortcut').dispatchEvent(new KeyboardEvent('keydown',{key:'ArrowRight',bubbles:true})); document.querySelector('.brand-zone').dispatchEvent(new KeyboardEvent('keydown',{key:'ArrowDown',bubbles:true}));");
         // Read before submitting, because the form leaves editing mode on save.
         var savedX = await core.ExecuteScriptAsync("parseInt(document.querySelector('#save-home [name=x]').value,10)");
         await ClickHomeControl(core, "#save-home button[type=submit]");
-        await WaitForSecurityValue(core, "!document.body.classList.contains('editing-home') && !!document.querySelector('.home-search')", "true");
+        await WaitForScriptValue(core, "!document.body.classList.contains('editing-home') && !!document.querySelector('.home-search')", "true");
         // ExecuteScriptAsync returns JSON, so an integer comes back as bare digits. That lets
         // int.Parse read it and compare it with the stored preference string.
         if (int.Parse(savedX) <= 24 || preferences.Get("HomeSearchX", "") != savedX || HomeShortcuts().First() == originalShortcutOrder.First())
             throw new InvalidOperationException("O editor direto da Nova aba não guardou a posição ou a ordem dos atalhos.");
-        await WaitForSecurityValue(core, "getComputedStyle(document.querySelector('.brand-zone')).position === 'fixed' && !document.querySelector('.brand-zone').hasAttribute('tabindex') && !document.querySelector('.home-search-zone').hasAttribute('tabindex')", "true");
+        await WaitForScriptValue(core, "getComputedStyle(document.querySelector('.brand-zone')).position === 'fixed' && !document.querySelector('.brand-zone').hasAttribute('tabindex') && !document.querySelector('.home-search-zone').hasAttribute('tabindex')", "true");
         if (!preferences.Enabled("HomeBrandCustom", false) || preferences.Get("HomeBrandY", "").Length == 0)
             throw new InvalidOperationException("A posição do logótipo e nome não foi guardada.");
         // Restore the preferences changed by this check.

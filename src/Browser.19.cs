@@ -156,9 +156,9 @@ internal sealed partial class Browser : Window {
             for (var attempt = 0; attempt < 3; attempt++) {
                 browser.Navigate(ResolveAddress(searchText));
                 // The expected value is a JSON string, hence the quotes.
-                await WaitForSecurityValue(browser, "document.title", "\"Pesquisa de teste\"");
+                await WaitForScriptValue(browser, "document.title", "\"Pesquisa de teste\"");
                 await ClickHomeControl(browser, "#resultado");
-                await WaitForSecurityValue(browser, "document.title", "\"Destino de teste\"");
+                await WaitForScriptValue(browser, "document.title", "\"Destino de teste\"");
                 // After the last search, keep waiting for further navigations while
                 // the learned site is not yet suggested.
                 while (attempt == 2 && FindFrequentSite(searchText) != frequentSite) {

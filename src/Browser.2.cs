@@ -45,7 +45,7 @@ sealed partial class Browser : Window
             var backToTab = (Button)page.FindName("SettingsNewTab");
             backToTab.Click += async delegate
             {
-                await MaterializeCurrentHomeAsync();
+                await OpenNewTabAsync();
             };
             var navigation = (ListBox)page.FindName("Sections");
             // Each builder adds its section to navigation in call order. ResetBrowserSettings
@@ -317,7 +317,7 @@ sealed partial class Browser : Window
             if (split < 0) return;
             var pair = selected.Substring(0, split).Split(new[] { " · " }, StringSplitOptions.None);
             string[] parts = { pair[0], StoredPermissionKind(pair[1]) };
-            ResetSitePermission_Click(null, null);
+            RevokeSitePermission_Click(null, null);
             RefreshSitePermissions();
             ApplyActiveSitePermissions(parts[0]);
             Feedback("Cada permissão passa a ser pedida de novo neste site; abas abertas recarregam para perder o acesso anterior.");
@@ -432,10 +432,10 @@ sealed partial class Browser : Window
         SettingsHeading(panel, "Suspensão de abas");
         Toggle(panel, "Suspender abas inativas após cinco minutos", "SuspendTabs", false,
             async delegate { await SuspendInactiveTabs(); });
-        hiddenExceptions = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
+        neverSuspendHostsText = Field(panel, "Sites que devem permanecer ativos (um domínio por linha)", preferences.Get("NeverSuspendHosts", ""), true);
         SettingButton(panel, "Guardar sites sempre ativos", delegate
         {
-            SaveHibernation_Click(null, null);
+            SaveNeverSuspendHosts_Click(null, null);
         });
     }
 

@@ -29,11 +29,11 @@ internal sealed partial class Browser : Window {
         using (ProtectionFixture fixture = new ProtectionFixture()) {
             string address = fixture.Address("localhost");
             CoreWebView2 core = await OpenTab(address, true, false);
-            await WaitForSecurityValue(core, "window.normal === 1", "true");
+            await WaitForScriptValue(core, "window.normal === 1", "true");
             CloseTabItem((TabItem)tabs.SelectedItem);
             await ReopenClosedTab();
             if (ActiveCore == null) throw new InvalidOperationException("A aba fechada não reabriu.");
-            await WaitForSecurityValue(ActiveCore, "window.normal === 1", "true");
+            await WaitForScriptValue(ActiveCore, "window.normal === 1", "true");
             if (ActiveCore.Source != address) throw new InvalidOperationException("A aba reaberta tem o destino errado.");
             TabItem reopened = (TabItem)tabs.SelectedItem;
             TogglePinnedTab(reopened);

@@ -28,7 +28,7 @@ sealed partial class Browser : Window
 	Button downloadPauseButton;
 	DispatcherTimer downloadsTimer;
 
-	async void DownloadButton_Click(object sender, RoutedEventArgs e)
+	async void DownloadRetryButton_Click(object sender, RoutedEventArgs e)
 	{
 		DownloadEntry entry=downloadsList.SelectedItem as DownloadEntry;
 		if(entry!=null&&entry.State==CoreWebView2DownloadState.Interrupted)

@@ -31,7 +31,7 @@ sealed partial class Browser : Window
    if (FindFrequentSite("vídeos de teste") != "https://site-frequente.test/") throw new InvalidOperationException("A sugestão personalizada não persistiu.");
   }
 
-  static string UpdateProfileFolder()
+  static string LocalDataFolder()
   {
    return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Horizonte");
   }
@@ -111,7 +111,7 @@ sealed partial class Browser : Window
      "manifesto.json"))) CheckUpdateFixture();
     else if (UpdateService.UpdateNotificationRequested) {
      try { LoadUpdateChannel(); RestoreUpdateOffer(); await CheckForUpdates(); ShowUpdateNotification(false); }
-     catch (Exception failure) { Write("Update error: " + failure.GetBaseException().Message); }
+     catch (Exception failure) { WriteDiagnostic("Update error: " + failure.GetBaseException().Message); }
     }
     else if (File.Exists(Path.Combine(Path.GetDirectoryName(testLog),
      "teste-notificacao-atualizacao.txt"))) ShowUpdateNotification(true);

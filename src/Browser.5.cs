@@ -131,7 +131,7 @@ partial class Browser : Window
 
     static BrowserProfile ChooseProfile(string[] args)
     {
-        ProfileCatalog catalog=new ProfileCatalog(UpdateProfileFolder());
+        ProfileCatalog catalog=new ProfileCatalog(LocalDataFolder());
         int index=Array.IndexOf(args,"--perfil");
         // If the value after "--perfil" is missing, it falls back to the last used profile.
         return catalog.Resolve(index>=0&&index+1<args.Length?args[index+1]:catalog.LastProfile());
@@ -292,7 +292,7 @@ partial class Browser : Window
                 Button result=new Button{Height=34,Margin=new Thickness(0,3,0,3)};AutomationProperties.SetName(result,match.Label);
                 StackPanel line=new StackPanel{Orientation=Orientation.Horizontal};
                 line.Children.Add(new TextBlock{Text=match.Label,FontWeight=FontWeights.SemiBold,Width=280,TextTrimming=TextTrimming.CharacterEllipsis});
-                line.Children.Add(new TextBlock{Text=match.Control==null?AppText.SettingsSectionShortcut:AppText.SettingInTwo+match.SectionTitle,Foreground=Brush("#808080"),Width=250,TextTrimming=TextTrimming.CharacterEllipsis});
+                line.Children.Add(new TextBlock{Text=match.Control==null?AppText.SettingsSectionShortcut:AppText.SettingInSection+match.SectionTitle,Foreground=Brush("#808080"),Width=250,TextTrimming=TextTrimming.CharacterEllipsis});
                 result.Content=line;
                 result.ToolTip=match.SectionTitle;
                 result.Click+=delegate{jump(match);};

@@ -419,7 +419,7 @@ internal sealed partial class Browser : Window
                 CheckBox toggle = new CheckBox { Content = names[widget], IsChecked = order.Contains(widget) }; toggle.SetResourceReference(FrameworkElement.StyleProperty, "PreferenceToggle"); toggle.Tag = widget;
                 toggle.Click += delegate { SaveWidgetOrder(list.Items.OfType<ListBoxItem>().Where(item => ((Panel)item.Content).Children.OfType<CheckBox>().First().IsChecked == true).Select(item => item.Tag as string).ToArray()); };
                 StackPanel wrapper = new StackPanel { Orientation = Orientation.Horizontal, Tag = widget }; wrapper.Children.Add(toggle);
-                TextBlock drag = new TextBlock { Text = Ic(59201) }; drag.SetResourceReference(FrameworkElement.StyleProperty, "IconText"); wrapper.Children.Add(drag);
+                TextBlock drag = new TextBlock { Text = IconGlyph(59201) }; drag.SetResourceReference(FrameworkElement.StyleProperty, "IconText"); wrapper.Children.Add(drag);
                 list.Items.Add(new ListBoxItem { Content = wrapper, Tag = widget });
                 toggle.Unchecked += delegate { TextBlock hidden = new TextBlock { Text = "Oculto", Margin = new Thickness(8, 0, 0, 0) }; hidden.SetResourceReference(TextBlock.ForegroundProperty, "SettingsMuted"); wrapper.Children.Add(hidden); };
                 toggle.Checked += delegate { TextBlock hidden = wrapper.Children.OfType<TextBlock>().FirstOrDefault(item => item != drag); if (hidden != null) wrapper.Children.Remove(hidden); wrapper.Background = Brushes.Transparent; };

@@ -19,7 +19,7 @@ sealed partial class Browser : Window {
     Action refreshHistory;
     readonly Dictionary<CoreWebView2, HistoryVisit> historyByCore = new Dictionary<CoreWebView2, HistoryVisit>();
 
-    void addressSize(object sender, SizeChangedEventArgs e) {
+    void Address_SizeChanged(object sender, SizeChangedEventArgs e) {
         // Keeps the suggestion list as wide as the address bar.
         ((FrameworkElement)addressPopup.Child).Width = address.ActualWidth;
     }
@@ -67,7 +67,7 @@ sealed partial class Browser : Window {
         return !string.IsNullOrWhiteSpace(query);
     }
 
-    void DeliverPendingSearchClicks(CoreWebView2 core) {
+    void DiscardPendingSearchClicks(CoreWebView2 core) {
         // TrackSearchClicks credits each click; crediting here too would count it twice.
         pendingSearchClicks.Remove(core);
     }

@@ -134,7 +134,7 @@ sealed partial class Browser : Window {
     void ApplyHomeTiles(CoreWebView2 core, bool replace) { }
 
     /// <summary>Lower-case hex of the first 8 bytes of SHA-256 over the UTF-8 line: the id of a stored shortcut.</summary>
-    static string HashDocument(string line) {
+    static string ShortcutId(string line) {
         using (var sha = System.Security.Cryptography.SHA256.Create()) {
             byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(line ?? ""));
             return BitConverter.ToString(hash, 0, 8).Replace("-", "").ToLowerInvariant();
@@ -158,7 +158,7 @@ sealed partial class Browser : Window {
         return order.ToArray();
     }
 
-    static string Ic(int codePoint) { return char.ConvertFromUtf32(codePoint); }
+    static string IconGlyph(int codePoint) { return char.ConvertFromUtf32(codePoint); }
 
     bool UseIncludedWallpapers() { return preferences.Enabled("UseIncludedWallpapers", true); }
 
@@ -189,7 +189,7 @@ sealed partial class Browser : Window {
     }
 
     /// <summary>Deletes the *.tmp files a crash inside SaveAdditionalWallpaper may have left.</summary>
-    void UpdateWallpaperHealth() {
+    void DeleteWallpaperTempFiles() {
         try {
             if (!Directory.Exists(WallpaperCollectionPath)) return;
             foreach (string file in Directory.GetFiles(WallpaperCollectionPath, "*.tmp")) File.Delete(file);
@@ -202,7 +202,7 @@ sealed partial class Browser : Window {
     /// "Adicionar imagens": adds the chosen images to the personal collection, up to
     /// MaxAdditionalWallpapers. Never throws (its caller is async void); the caller reports the count.
     /// </summary>
-    async Task<WallpaperAudit> RefreshManualWallpaperCollection() {
+    async Task<WallpaperAudit> AddWallpaperImages() {
         var dialog = new Microsoft.Win32.OpenFileDialog {
             Title = "Adicionar imagens para novas abas",
             Filter = "Imagens|*.jpg;*.jpeg;*.png;*.bmp;*.gif;*.tif;*.tiff",

@@ -116,7 +116,7 @@ internal sealed partial class Browser {
                 if (!suppressInlineAddress) CompleteAddress();
                 suppressInlineAddress = false;
             };
-            address.SizeChanged += addressSize;
+            address.SizeChanged += Address_SizeChanged;
             address.LostKeyboardFocus += delegate(object sender, KeyboardFocusChangedEventArgs e) { editingAddress = false; CloseAddressSuggestions(); };
             address.PreviewKeyDown += delegate(object sender, KeyEventArgs e) { HandleAddressKey(e); };
             Deactivated += delegate(object sender, EventArgs e) { CloseAddressSuggestions(); };

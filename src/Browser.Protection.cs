@@ -127,7 +127,7 @@ sealed partial class Browser : Window {
         var panel = Section(navigation, "Proteção", "Proteção contra anúncios e rastreadores", "Bloqueia anúncios e rastreadores com listas de filtros públicas e gere os sites sem proteção.");
         Toggle(panel, "Bloquear anúncios e rastreadores", "ProtectionEnabled", true, () => ToggleProtection(null, null));
         protectionStatus = Label(panel, "");
-        protectionUpdate = SettingButton(panel, "Atualizar listas de filtros", () => ApplyInteface(null, null));
+        protectionUpdate = SettingButton(panel, "Atualizar listas de filtros", () => UpdateFilterLists_Click(null, null));
         AutomationProperties.SetHelpText(protectionUpdate, "filtros listas EasyList EasyPrivacy atualizar");
         Label(panel, "Pedidos bloqueados neste perfil: " + ProtectionBlockTotal().ToString("N0", CultureInfo.GetCultureInfo("pt-PT")));
         SettingsHeading(panel, "Sites sem proteção");

@@ -36,10 +36,10 @@ sealed partial class Browser : Window {
             core.AddWebResourceRequestedFilter(page + "*", CoreWebView2WebResourceContext.Document, CoreWebView2WebResourceRequestSourceKinds.Document);
             core.WebResourceRequested += delegate(object sender, CoreWebView2WebResourceRequestedEventArgs e) {
                 if (!e.Request.Uri.StartsWith(page, StringComparison.OrdinalIgnoreCase)) return;
-                e.Response = core.Environment.CreateWebResourceResponse(StuffToStream("<!doctype html><title>Traduzir teste</title>"), 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
+                e.Response = core.Environment.CreateWebResourceResponse(Utf8Stream("<!doctype html><title>Traduzir teste</title>"), 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
             };
             core.Navigate(page);
-            await WaitForSecurityValue(core, "document.title", "\"Traduzir teste\"");
+            await WaitForScriptValue(core, "document.title", "\"Traduzir teste\"");
             // The tab search reads the title from the core, which the title event updates.
             for (int wait = 0; wait < 50 && core.DocumentTitle != "Traduzir teste"; wait++) await Task.Delay(100);
 
@@ -99,9 +99,9 @@ sealed partial class Browser : Window {
     static Task RequestCamera(CoreWebView2 core) {
         return core.ExecuteScriptAsync("window.cameraResult='pending';navigator.mediaDevices.getUserMedia({video:true}).then(s=>{window.cameraStream=s;window.cameraResult='allowed';},e=>{window.cameraResult=e.name;});");
     }
-    static Task<CoreWebView2NavigationCompletedEventArgs> NextNavigation(CoreWebView2 core) { var waiter = new NavigationWaiter { browser = core, completion = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>() }; waiter.handler = waiter.Completed; core.NavigationCompleted += waiter.handler; return waiter.completion.Task; }
-    static Stream StuffToStream(string text) { return new MemoryStream(Encoding.UTF8.GetBytes(text)); }
-    static string Javascript(string value) { return FilterProcess.Serializer().Serialize(value); }
+    static Task<CoreWebView2NavigationCompletedEventArgs> NextNavigation(CoreWebView2 core) { var waiter = new NavigationWaiter { core = core, completion = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>() }; waiter.handler = waiter.Completed; core.NavigationCompleted += waiter.handler; return waiter.completion.Task; }
+    static Stream Utf8Stream(string text) { return new MemoryStream(Encoding.UTF8.GetBytes(text)); }
+    static string ScriptString(string value) { return FilterProcess.Serializer().Serialize(value); }
 
     /// <summary>
     /// Loopback HTTP server for the protection, security, suggestion and recovery tests. Every

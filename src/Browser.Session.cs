@@ -32,7 +32,7 @@ sealed partial class Browser : Window {
     StackPanel favoritesBar;
     ScrollViewer favoritesScroll;
 
-    void Write(string message) {
+    void WriteDiagnostic(string message) {
         // Appends to diagnostico.log beside the test log; LOG itself is kept for the result.
         try { File.AppendAllText(Path.Combine(Path.GetDirectoryName(testLog), "diagnostico.log"), DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) + " " + message + Environment.NewLine, Encoding.UTF8); }
         catch (IOException) { }
@@ -179,7 +179,7 @@ sealed partial class Browser : Window {
         CloseTabItem(tab);
     }
 
-    static string RegistrableSite(string page) {
+    static string WorkspaceIconKey(string page) {
         // The key WorkspaceIcon looks up; never null, since it indexes a dictionary.
         Uri uri = ParseHttp(page);
         return uri == null ? "" : uri.IdnHost;

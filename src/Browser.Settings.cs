@@ -22,7 +22,7 @@ sealed partial class Browser : Window {
     Popup profilePopup;
     BrowserProfile browserProfile;
     ProfileCatalog profileCatalog;
-    TextBox customHomePagesText, customHomeUrlText, customSearchEndpoint, customSearchParameter, hiddenExceptions;
+    TextBox customHomePagesText, customHomeUrlText, customSearchEndpoint, customSearchParameter, neverSuspendHostsText;
     TextBlock downloadFolder;
     // Set by BuildWallpaperRotation; SelectWallpaperSource refreshes the list after a source change.
     Action refreshWallpaperList;
@@ -190,7 +190,7 @@ sealed partial class Browser : Window {
         new ProfileOpener { profile = profile, owner = this }.Open();
     }
 
-    Task MaterializeCurrentHomeAsync() { return OpenTab(null, true, false); }
+    Task OpenNewTabAsync() { return OpenTab(null, true, false); }
     static string[] Lines(string text) { return (text ?? "").Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).Where(line => line.Length > 0).ToArray(); }
     static bool TryWebUrl(string value, out string url) { Uri uri = ParseHttp(value == null ? null : value.Trim()); url = uri != null && uri.UserInfo.Length == 0 ? uri.AbsoluteUri : null; return url != null; }
     static bool IsWebAddress(Uri uri) { return uri != null && uri.IsAbsoluteUri && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps) && uri.Host.Length > 0; }
@@ -211,6 +211,6 @@ sealed partial class Browser : Window {
     }
 
     private static class AppText {
-        internal const string Hide = "Ocultar/mostrar", SettingInTwo = "Em ", SettingsSectionShortcut = "Abrir secção", SettingsNoResults = "Nenhuma opção encontrada.";
+        internal const string Hide = "Ocultar/mostrar", SettingInSection = "Em ", SettingsSectionShortcut = "Abrir secção", SettingsNoResults = "Nenhuma opção encontrada.";
     }
 }

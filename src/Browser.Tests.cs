@@ -23,7 +23,7 @@ internal sealed partial class Browser : Window {
             // steps reselect it, look up its navigation error and close it.
             TabItem testTab = (TabItem)tabs.SelectedItem;
             if (local == null) throw new InvalidOperationException("A página de teste de segurança não abriu.");
-            await WaitForSecurityValue(local, "window.normal === 1", "true");
+            await WaitForScriptValue(local, "window.normal === 1", "true");
             bool delivered = false;
             EventHandler<CoreWebView2WebMessageReceivedEventArgs> messageProbe = (_, args) => {
                 try {
@@ -55,9 +55,9 @@ internal sealed partial class Browser : Window {
             await RequestCamera(local);
             if (await Task.WhenAny(firstPrompt.Task, Task.Delay(5000)) != firstPrompt.Task)
                 throw new InvalidOperationException("A página não passou pelo pedido de autorização de câmara.");
-            await WaitForSecurityValue(local, "window.cameraResult", "\"pending\"");
+            await WaitForScriptValue(local, "window.cameraResult", "\"pending\"");
             firstAnswer.TrySetResult(MessageBoxResult.No);
-            await WaitForSecurityValue(local, "window.cameraResult", "\"NotAllowedError\"");
+            await WaitForScriptValue(local, "window.cameraResult", "\"NotAllowedError\"");
             // The wait is created before Reload so the completion event cannot fire before it is
             // watched.
             Task<CoreWebView2NavigationCompletedEventArgs> blockedReload = NextNavigation(local);
@@ -74,8 +74,8 @@ internal sealed partial class Browser : Window {
             await RequestCamera(local);
             if (await Task.WhenAny(secondPrompt.Task, Task.Delay(5000)) != secondPrompt.Task)
                 throw new InvalidOperationException("O pedido de câmara não voltou a perguntar.");
-            await WaitForSecurityValue(local, "window.cameraResult", "\"allowed\"");
-            await WaitForSecurityValue(local, "window.cameraStream.active", "true");
+            await WaitForScriptValue(local, "window.cameraResult", "\"allowed\"");
+            await WaitForScriptValue(local, "window.cameraStream.active", "true");
 
             // A mesma janela mostra e permite revogar, sem esperar pelo próximo acesso.
             await ChangeSitePermission(
@@ -102,13 +102,13 @@ internal sealed partial class Browser : Window {
             await WithTimeout(revokedReload, "Recarregamento após revogar a câmara.");
             CloseTabItem(settingsTab);
             tabs.SelectedItem = testTab;
-            await WaitForSecurityValue(local, "typeof window.cameraStream", "\"undefined\"");
+            await WaitForScriptValue(local, "typeof window.cameraStream", "\"undefined\"");
             // Any prompt from here on makes the permission task fail, so the revoked permission
             // has to be denied without asking.
             testPermissionPrompt = (requestOrigin, kind) => Task.FromException<MessageBoxResult>(
                 new InvalidOperationException("Uma permissão revogada voltou a pedir acesso."));
             await RequestCamera(local);
-            await WaitForSecurityValue(local, "window.cameraResult", "\"NotAllowedError\"");
+            await WaitForScriptValue(local, "window.cameraResult", "\"NotAllowedError\"");
             testPermissionPrompt = null;
 
             // The count is polled for up to 30 × 50 ms = 1.5 s, so a blocked navigation is

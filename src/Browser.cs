@@ -215,7 +215,7 @@ sealed partial class Browser : Window {
     this.testLog = testLog;
     this.verifyRestart = verifyRestart;
     // Test runs keep their profile catalogue next to the log file, away from the user's profiles.
-    string profileFolder = testLog == null ? UpdateProfileFolder() : Path.Combine(Path.GetDirectoryName(testLog), "HorizonteTest");
+    string profileFolder = testLog == null ? LocalDataFolder() : Path.Combine(Path.GetDirectoryName(testLog), "HorizonteTest");
     profileCatalog = new ProfileCatalog(profileFolder);
     browserProfile = profile ?? profileCatalog.Resolve("principal");
     string settingsFolder = browserProfile.Folder;

@@ -104,12 +104,12 @@ internal sealed partial class Browser : Window
       // list look up. HtmlEncode also encodes single quotes, which delimit these attributes.
       // GetNextTextElement takes the first whole text element of the name, so a surrogate pair or
       // combining mark is not split for the initial.
-      html.Append("<div class='shortcut' data-shortcut='").Append(HashDocument(item)).Append("'>")
+      html.Append("<div class='shortcut' data-shortcut='").Append(ShortcutId(item)).Append("'>")
         .Append("<a href='").Append(WebUtility.HtmlEncode(address)).Append("'>")
         .Append("<span aria-hidden='true'>").Append(WebUtility.HtmlEncode(System.Globalization.StringInfo.GetNextTextElement(name).ToUpperInvariant())).Append("</span>")
         .Append("<b class='shortcut-name'>").Append(WebUtility.HtmlEncode(name)).Append("</b></a>")
         .Append("<a class='shortcut-remove' href='https://").Append(HomeActionHost).Append("/atalhos/remover?id=")
-        .Append(Uri.EscapeDataString(HashDocument(item))).Append("' aria-label='Remover ").Append(WebUtility.HtmlEncode(name))
+        .Append(Uri.EscapeDataString(ShortcutId(item))).Append("' aria-label='Remover ").Append(WebUtility.HtmlEncode(name))
         .Append("' title='Remover atalho'>×</a>")
         .Append(preferences.Enabled("HomeShortcutControls", true) ? "<button class='shortcut-edit' type='button'>Editar</button>" : "")
         .Append("</div>");
@@ -139,7 +139,7 @@ internal sealed partial class Browser : Window
       string key = query["id"];
       // Shortcuts are matched by the hash of the whole stored line. If two lines are identical,
       // only the first is removed.
-      int index = shortcuts.FindIndex(item => HashDocument(item) == key);
+      int index = shortcuts.FindIndex(item => ShortcutId(item) == key);
       if (index >= 0) {
         shortcuts.RemoveAt(index);
         SaveHomeShortcuts(shortcuts);
@@ -147,7 +147,7 @@ internal sealed partial class Browser : Window
     } else if (destination.AbsolutePath == "/atalhos/adicionar") {
       // Without an id nothing matches, so the request adds a new shortcut. The limit of 12 applies
       // only in that case.
-      int editing = shortcuts.FindIndex(item => HashDocument(item) == query["id"]);
+      int editing = shortcuts.FindIndex(item => ShortcutId(item) == query["id"]);
       if (editing < 0 && shortcuts.Count >= 12) {
         status.Text = "Podes guardar até 12 atalhos.";
         return;
@@ -206,7 +206,7 @@ internal sealed partial class Browser : Window
     // stored lines share a hash, so Distinct makes such a list fail.
     if (preferences.Enabled("shortcuts", true) && order.Length > 0 && order.Length == original.Length &&
         order.Distinct().Count() == order.Length) {
-      string[] sorted = order.Select(key => original.FirstOrDefault(item => HashDocument(item) == key)).ToArray();
+      string[] sorted = order.Select(key => original.FirstOrDefault(item => ShortcutId(item) == key)).ToArray();
       // One unknown id yields null, and the whole reorder is dropped.
       if (sorted.All(entry => entry != null)) changes.Add(new KeyValuePair<string, string>("HomeShortcuts", string.Join("\n", sorted)));
     }
@@ -607,7 +607,7 @@ internal sealed partial class Browser : Window
     Action refresh = delegate {
       int selected = list.SelectedIndex;
       list.Items.Clear();
-      UpdateWallpaperHealth();
+      DeleteWallpaperTempFiles();
       string[] additional = AdditionalWallpapers();
       string[] choices = UseIncludedWallpapers() ? IncludedWallpapers : additional;
       if (preferences.Enabled("UnsafeWallpapers", false) && unsafeNote == null)
@@ -625,7 +625,7 @@ internal sealed partial class Browser : Window
     Button add = SettingButton(row, "Adicionar imagens", null);
     add.Click += async delegate {
       int before = AdditionalWallpapers().Length;
-      WallpaperAudit result = await RefreshManualWallpaperCollection();
+      WallpaperAudit result = await AddWallpaperImages();
       // Clamped at zero so a smaller collection after the refresh reports no additions.
       int added = Math.Max(0, result.AdditionalCount - before);
       refresh();

@@ -58,8 +58,8 @@ sealed partial class Browser : Window
         TabItem secondTab = (TabItem)tabs.SelectedItem;
         string background = "getComputedStyle(document.body).backgroundImage";
         // Waiting for the title ensures the page has rendered before its background is read.
-        await WaitForSecurityValue(first, "document.title", "\"Nova aba\"");
-        await WaitForSecurityValue(second, "document.title", "\"Nova aba\"");
+        await WaitForScriptValue(first, "document.title", "\"Nova aba\"");
+        await WaitForScriptValue(second, "document.title", "\"Nova aba\"");
         string firstImage = await first.ExecuteScriptAsync(background);
         string secondImage = await second.ExecuteScriptAsync(background);
         if (!firstImage.Contains("data:image/jpeg;base64,") || !secondImage.Contains("data:image/jpeg;base64,") || firstImage == secondImage) throw new InvalidOperationException("As novas abas não alternaram as imagens de fundo.");
@@ -68,8 +68,8 @@ sealed partial class Browser : Window
         if (status.Visibility != Visibility.Collapsed || status.ActualHeight != 0) throw new InvalidOperationException("A barra de estado vazia ocupou espaço na Nova aba.");
         // A refresh must keep each tab's image rather than rotating it again.
         RefreshHomePages();
-        await WaitForSecurityValue(first, background, firstImage);
-        await WaitForSecurityValue(second, background, secondImage);
+        await WaitForScriptValue(first, background, firstImage);
+        await WaitForScriptValue(second, background, secondImage);
         CloseTabItem(secondTab);
         CloseTabItem(firstTab);
         if (!SelectWallpaperSource(false)) throw new InvalidOperationException("Não foi possível voltar às imagens pessoais.");
@@ -107,12 +107,12 @@ sealed partial class Browser : Window
         {
             CoreWebView2 core = await OpenTab(null, true, false);
             TabItem tab = (TabItem)tabs.SelectedItem;
-            await WaitForSecurityValue(core, "document.title", "\"Nova aba\"");
+            await WaitForScriptValue(core, "document.title", "\"Nova aba\"");
             address.Focus(); address.Text = fixture.Address("localhost");
             // A valid typed address is offered first as an "Abrir " entry.
             if (!addressPopup.IsOpen || !((AddressResult)addressResults.Items[0]).Label.StartsWith("Abrir ")) throw new InvalidOperationException("Um endereço válido não apareceu na lista.");
             address.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.FromVisual(address), Environment.TickCount, Key.Enter) { RoutedEvent = Keyboard.PreviewKeyDownEvent });
-            await WaitForSecurityValue(core, "window.normal === 1", "true");
+            await WaitForScriptValue(core, "window.normal === 1", "true");
             if (core.Source != fixture.Address("localhost")) throw new InvalidOperationException("O endereço selecionado não carregou.");
             CloseTabItem(tab);
         }

@@ -60,9 +60,9 @@ sealed partial class Browser : Window
                 {homeScriptAdded=true;core.AddScriptToExecuteOnDocumentCreatedAsync(HomeDocumentScript());}
             UpdateTab(view);
             if(IsHomePage(core))ApplyHomeTiles(core,true);
-            UpdateUserDark(view);
+            UpdateViewBackground(view);
             if(!activating)SaveHistory();
-            DeliverPendingSearchClicks(core);
+            DiscardPendingSearchClicks(core);
             QueueSessionSnapshot();
             if(homePage)RevealWhenReady(view);
             };
@@ -86,7 +86,7 @@ sealed partial class Browser : Window
         core.NavigationCompleted+=delegate(object s,CoreWebView2NavigationCompletedEventArgs args)
             {
             navigationErrors.Remove(tab);
-            UpdateUserDark(view);
+            UpdateViewBackground(view);
             if(args.IsSuccess)RevealWhenReady(view);
             else if((certificateRejected||args.WebErrorStatus!=CoreWebView2WebErrorStatus.OperationCanceled)&&args.NavigationId==latestNavigation&&ParseHttp(attemptedSite)!=null)SetNavigationError(tab,new NavigationFailure{Site=ParseHttp(attemptedSite),Status=certificateRejected?CoreWebView2WebErrorStatus.CertificateIsInvalid:args.WebErrorStatus});
             SaveHistory();

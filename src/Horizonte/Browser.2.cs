@@ -32,7 +32,7 @@
       return result;
     }
 
-    private void SelectColorSetting(StackPanel panel, string caption) {
+    private void ClickSettingButton(StackPanel panel, string caption) {
       // Single throws unless exactly one button's automation name equals the caption. Raising
       // ClickEvent runs Click handlers only, not a bound Command.
       SettingControls(panel).OfType<Button>().Single(button => AutomationProperties.GetName(button) == caption).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
