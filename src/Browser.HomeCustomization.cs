@@ -88,7 +88,7 @@ internal sealed partial class Browser : Window
     // separator > 0 requires a non-empty name before the tab. With no tab, name is empty and the
     // check stops before Substring runs. Control characters are refused because shortcuts are
     // stored as tab-separated lines joined with newlines.
-    return name.Length > 0 && name.Length <= 32 && !System.Linq.Enumerable.Any(name, char.IsControl) &&
+    return name.Length > 0 && name.Length <= 32 && !name.Any(char.IsControl) &&
       TryWebUrl(line.Substring(separator + 1), out address) && address.Length <= 2048;
   }
 
@@ -97,7 +97,7 @@ internal sealed partial class Browser : Window
     System.Text.StringBuilder html = new System.Text.StringBuilder();
     // Only the first 12 stored lines are considered. An invalid line is skipped but still uses one
     // of the 12.
-    foreach (string item in System.Linq.Enumerable.Take(HomeShortcuts(), 12)) {
+    foreach (string item in HomeShortcuts().Take(12)) {
       string name; string address;
       if (!ParseShortcut(item, out name, out address)) continue;
       // The id is the hash of the raw stored line, the same key the remove action and the ordem
@@ -482,9 +482,9 @@ internal sealed partial class Browser : Window
     if (!privateWindow) rotate = BuildWallpaperRotation(page, refreshWallpaperControls);
     refreshWallpaperControls();
     ComboBox color = Choice(page, "Cor de fundo quando a imagem está desligada", HomeColors, preferences.Get("HomeColor", HomeColors[0]));
-    SelectOption(color, "HomeColor", HomeColors[0], new Action(RefreshHomePages));
+    SelectOption(color, "HomeColor", HomeColors[0], RefreshHomePages);
     SettingsHeading(page, "Efeitos da imagem");
-    Toggle(page, "Desfocar imagem de fundo", "HomeWallpaperBlur", false, new Action(RefreshHomePages));
+    Toggle(page, "Desfocar imagem de fundo", "HomeWallpaperBlur", false, RefreshHomePages);
     string shade = preferences.Get("HomeWallpaperShade", "Normal");
     // Maps the older shade names to a dim percentage. It is used only while HomeWallpaperDim is
     // unset or invalid.
@@ -496,20 +496,20 @@ internal sealed partial class Browser : Window
       RefreshHomePages();
     });
     ComboBox fit = Choice(page, "Enquadramento da imagem", new[] { "Preencher", "Ajustar" }, preferences.Get("HomeWallpaperFit", "Preencher"));
-    SelectOption(fit, "HomeWallpaperFit", "Preencher", new Action(RefreshHomePages));
+    SelectOption(fit, "HomeWallpaperFit", "Preencher", RefreshHomePages);
     SettingsHeading(page, "Logótipo e nome");
-    Toggle(page, "Mostrar logótipo do Horizonte", "HomeShowLogo", true, new Action(RefreshHomePages));
-    Toggle(page, "Mostrar nome do Horizonte", "HomeShowName", true, new Action(RefreshHomePages));
+    Toggle(page, "Mostrar logótipo do Horizonte", "HomeShowLogo", true, RefreshHomePages);
+    Toggle(page, "Mostrar nome do Horizonte", "HomeShowName", true, RefreshHomePages);
     SettingsHeading(page, "Caixa de pesquisa");
-    Toggle(page, "Mostrar caixa de pesquisa na nova aba", "search", true, new Action(RefreshHomePages));
-    CheckBox customSearch = Toggle(page, "Usar posição personalizada", "HomeSearchCustom", false, new Action(RefreshHomePages));
+    Toggle(page, "Mostrar caixa de pesquisa na nova aba", "search", true, RefreshHomePages);
+    CheckBox customSearch = Toggle(page, "Usar posição personalizada", "HomeSearchCustom", false, RefreshHomePages);
     BuildHomeSearchPreview(page, customSearch);
     ComboBox searchSurface = Choice(page, "Aspeto da caixa de pesquisa", new[] { "Opaca", "Translúcida" }, preferences.Get("HomeSearchSurface", "Opaca"));
-    SelectOption(searchSurface, "HomeSearchSurface", "Opaca", new Action(RefreshHomePages));
+    SelectOption(searchSurface, "HomeSearchSurface", "Opaca", RefreshHomePages);
     SettingsHeading(page, "Atalhos e sites");
-    Toggle(page, "Usar atalhos compactos", "HomeCompactShortcuts", false, new Action(RefreshHomePages));
-    Toggle(page, "Mostrar controlos para editar atalhos", "HomeShortcutControls", true, new Action(RefreshHomePages));
-    Toggle(page, "Mostrar sites mais visitados na nova aba", "MostVisited", false, new Action(RefreshHomePages));
+    Toggle(page, "Usar atalhos compactos", "HomeCompactShortcuts", false, RefreshHomePages);
+    Toggle(page, "Mostrar controlos para editar atalhos", "HomeShortcutControls", true, RefreshHomePages);
+    Toggle(page, "Mostrar sites mais visitados na nova aba", "MostVisited", false, RefreshHomePages);
     SettingsHeading(page, "Gerir atalhos");
     ListBox list = new ListBox { MinHeight = 38, MaxHeight = 162, DisplayMemberPath = "Label" };
     AutomationProperties.SetName(list, "Atalhos da tela inicial");
@@ -598,7 +598,7 @@ internal sealed partial class Browser : Window
 
   private CheckBox BuildWallpaperRotation(Panel panel, Action refreshWallpaperControls)
   {
-    CheckBox rotate = Toggle(panel, "Alternar imagens em cada nova aba", "RotateHomeWallpapers", true, new Action(RefreshHomePages));
+    CheckBox rotate = Toggle(panel, "Alternar imagens em cada nova aba", "RotateHomeWallpapers", true, RefreshHomePages);
     Label(panel, "Cada aba mantém a sua imagem. Podes usar os fundos incluídos ou alternar entre as tuas imagens.");
     ListBox list = new ListBox { MinHeight = 32, MaxHeight = 119 };
     AutomationProperties.SetName(list, "Imagens adicionais da Nova aba");

@@ -30,16 +30,16 @@ internal sealed partial class Browser : Window {
         var settingsPage = (FrameworkElement)settingsTab.Content;
         ((ListBox)settingsPage.FindName("Sections")).SelectedIndex = 2;
         // Single throws unless exactly one card is visible in the selected section.
-        var panel = System.Linq.Enumerable.Single(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(System.Linq.Enumerable.OfType<Border>(settingsOptions.Children), card => card.Visibility == Visibility.Visible), card => (StackPanel)card.Child));
+        var panel = settingsOptions.Children.OfType<Border>().Where(card => card.Visibility == Visibility.Visible).Select(card => (StackPanel)card.Child).Single();
         var quickLinks = (WrapPanel)settingsPage.FindName("SettingsQuickLinks");
-        if (quickLinks.Visibility != Visibility.Visible || !System.Linq.Enumerable.Any(System.Linq.Enumerable.OfType<Button>(quickLinks.Children), button => AutomationProperties.GetName(button) == "Caixa de pesquisa") || System.Linq.Enumerable.Count(System.Linq.Enumerable.OfType<Border>(panel.Children)) < 5) throw new InvalidOperationException("A tela inicial não apresentou cartões e atalhos de secção.");
-        var color = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<ComboBox>(SettingControls(panel)), combo => AutomationProperties.GetName(combo) == "Cor de fundo quando a imagem está desligada");
+        if (quickLinks.Visibility != Visibility.Visible || !quickLinks.Children.OfType<Button>().Any(button => AutomationProperties.GetName(button) == "Caixa de pesquisa") || panel.Children.OfType<Border>().Count() < 5) throw new InvalidOperationException("A tela inicial não apresentou cartões e atalhos de secção.");
+        var color = SettingControls(panel).OfType<ComboBox>().Single(combo => AutomationProperties.GetName(combo) == "Cor de fundo quando a imagem está desligada");
         color.SelectedItem = "Verde";
         if (!HomePage.Contains("#205c52")) throw new InvalidOperationException("A cor escolhida não foi aplicada.");
-        var fields = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.OfType<TextBox>(SettingControls(panel)), field => AutomationProperties.GetName(field));
+        var fields = SettingControls(panel).OfType<TextBox>().ToDictionary(field => AutomationProperties.GetName(field));
         fields["Nome do atalho"].Text = "Teste & atalhos";
         fields["Endereço HTTP ou HTTPS"].Text = "https://example.test/atalho";
-        var addShortcut = System.Linq.Enumerable.First(System.Linq.Enumerable.OfType<Button>(SettingControls(panel)), button => AutomationProperties.GetName(button) == "Adicionar atalho");
+        var addShortcut = SettingControls(panel).OfType<Button>().First(button => AutomationProperties.GetName(button) == "Adicionar atalho");
         addShortcut.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         // The ampersand in the shortcut name must come out HTML-encoded.
         if (!RenderHomeShortcuts().Contains("Teste &amp; atalhos")) throw new InvalidOperationException("O atalho não foi guardado e codificado.");
@@ -91,11 +91,11 @@ internal sealed partial class Browser : Window {
         try {
             // Only the first shortcut is kept. The finally block restores the full list even if a
             // wait fails.
-            SaveHomeShortcuts(System.Linq.Enumerable.Take(originalShortcutOrder, 1));
+            SaveHomeShortcuts(originalShortcutOrder.Take(1));
             await WaitForScriptValue(core, "document.querySelectorAll('.shortcut').length", "1");
             await WaitForScriptValue(core, "document.querySelector('.shortcut').offsetWidth", shortcutWidth);
         } finally { SaveHomeShortcuts(originalShortcutOrder); }
-        var checkboxes = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.OfType<CheckBox>(SettingControls(panel)), toggle => (string)toggle.Content);
+        var checkboxes = SettingControls(panel).OfType<CheckBox>().ToDictionary(toggle => (string)toggle.Content);
         foreach (var name in new[] { "Mostrar logótipo do Horizonte", "Mostrar nome do Horizonte", "Usar atalhos compactos", "Desfocar imagem de fundo" }) {
             var toggle = checkboxes[name];
             // Setting IsChecked does not raise Click, and raising Click does not toggle the box,
@@ -103,7 +103,7 @@ internal sealed partial class Browser : Window {
             toggle.IsChecked = !(toggle.IsChecked ?? false);
             toggle.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         }
-        var sliders = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.OfType<Slider>(SettingControls(panel)), item => AutomationProperties.GetName(item));
+        var sliders = SettingControls(panel).OfType<Slider>().ToDictionary(item => AutomationProperties.GetName(item));
         Action<string> clickButton = caption => ClickSettingButton(panel, caption);
         sliders["Camada cinzenta sobre a imagem (0% desliga)"].Value = 0;
         clickButton("Aplicar camada do fundo");
@@ -111,7 +111,7 @@ internal sealed partial class Browser : Window {
         // used for the drag below can be zero.
         tabs.SelectedItem = settingsTab;
         UpdateLayout();
-        var searchHandle = System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<Thumb>(SettingControls(panel)));
+        var searchHandle = SettingControls(panel).OfType<Thumb>().Single();
         var searchCanvas = (Canvas)searchHandle.Parent;
         // The page check below requires the form to be narrower than 53% of its zone.
         sliders["Largura da caixa de pesquisa"].Value = 52;
@@ -127,7 +127,7 @@ internal sealed partial class Browser : Window {
         await WaitForScriptValue(core, "!document.querySelector('.home-search')", "true");
         checkboxes["Mostrar caixa de pesquisa na nova aba"].IsChecked = true;
         checkboxes["Mostrar caixa de pesquisa na nova aba"].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        System.Linq.Enumerable.Single(System.Linq.Enumerable.OfType<ComboBox>(SettingControls(panel)), combo => AutomationProperties.GetName(combo) == "Enquadramento da imagem").SelectedItem = "Ajustar";
+        SettingControls(panel).OfType<ComboBox>().Single(combo => AutomationProperties.GetName(combo) == "Enquadramento da imagem").SelectedItem = "Ajustar";
         // These are the combined effects of the four toggles, the "Ajustar" framing and the 0%
         // overlay.
         await WaitForScriptValue(core, "!document.querySelector('.mark,h1') && getComputedStyle(document.body,'::before').filter === 'blur(8px)' && getComputedStyle(document.body).backgroundSize === 'contain' && !getComputedStyle(document.body).backgroundImage.includes('linear-gradient') && document.querySelector('.links--shortcuts').classList.contains('compact')", "true");
