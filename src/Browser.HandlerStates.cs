@@ -14,8 +14,8 @@ using Microsoft.Web.WebView2.Wpf;
 internal sealed partial class Browser : Window {
 	private async Task VerifyProfileIsolation() {
 		ProfileCatalog catalog = new ProfileCatalog(Path.Combine(browserProfile.Folder, "TestePerfis"));
-		BrowserProfile main = catalog.Resolve("principal");
-		BrowserProfile other = catalog.List().FirstOrDefault(profile => profile.Id != "principal");
+		BrowserProfile main = catalog.Resolve(ProfileCatalog.MainId);
+		BrowserProfile other = catalog.List().FirstOrDefault(profile => profile.Id != ProfileCatalog.MainId);
 		if (other == null) other = catalog.Create("Outro perfil");
 		Preferences mainPreferences = new Preferences(main.Folder, false);
 		Preferences otherPreferences = new Preferences(other.Folder, false);

@@ -145,7 +145,7 @@ sealed partial class Browser : Window {
       ValidWorkspaceId(args[workspaceArgument + 1]) ? args[workspaceArgument + 1] : null;
     // Test runs skip profile selection, so the constructor falls back to "principal".
     BrowserProfile requestedProfile = testLog == null ? ChooseProfile(args) : null;
-    launchFromWindowsNotification = Array.IndexOf(args, "-ToastActivated") >= 0;
+    launchFromWindowsNotification = Array.IndexOf(args, WindowsUpdateNotification.LaunchArgument) >= 0;
     // Update the whole package before WebView2 holds any files in the profile.
     if (testLog == null && !privateWindow && !reopenWindow && workspace == null &&
         !launchFromWindowsNotification && Array.IndexOf(args, "--sem-atualizacao") < 0 && LaunchInstalledUpdate(requestedProfile)) return;
@@ -217,7 +217,7 @@ sealed partial class Browser : Window {
     // Test runs keep their profile catalogue next to the log file, away from the user's profiles.
     string profileFolder = testLog == null ? LocalDataFolder() : Path.Combine(Path.GetDirectoryName(testLog), "HorizonteTest");
     profileCatalog = new ProfileCatalog(profileFolder);
-    browserProfile = profile ?? profileCatalog.Resolve("principal");
+    browserProfile = profile ?? profileCatalog.Resolve(ProfileCatalog.MainId);
     string settingsFolder = browserProfile.Folder;
     webViewProfileFolder = testLog == null ? Path.Combine(settingsFolder, "Perfil") : Path.Combine(Path.GetDirectoryName(testLog), "TestProfile");
     // Only a regular window without a settings file counts as the first use.
