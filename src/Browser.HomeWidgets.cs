@@ -220,8 +220,7 @@ internal sealed partial class Browser : Window
             refreshHistory();
             Feedback("Histórico limpo.");
         };
-        Action open = null;
-        open = delegate {
+        Action open = delegate {
             if (list.SelectedItem is HistoryVisit visit) Navigate(visit.Url);
         };
         openSelection.Click += delegate { open(); };

@@ -297,8 +297,7 @@ internal sealed partial class Browser : Window {
         Label(panel, "Escreve o que queres fazer a seguir. A nota aparece ao reabrir o espaço.");
         var buttons = new WrapPanel();
         panel.Children.Add(buttons);
-        Action<string> refresh = null;
-        refresh = selected => RefreshWorkspaceList(list, selected);
+        Action<string> refresh = selected => RefreshWorkspaceList(list, selected);
         Action<bool> save = update => SaveWorkspace(list, name, note, update, refresh);
         SettingButton(buttons, "Guardar espaço", () => save(false));
         SettingButton(buttons, "Atualizar espaço", () => save(true));
