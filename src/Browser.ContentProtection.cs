@@ -147,9 +147,9 @@ sealed partial class Browser : Window {
     public CoreWebView2 first;
     public CoreWebView2 second;
     /// <summary>
-    /// The object cast forces a reference comparison. Tabs without a WebView2 never match.
+    /// Tabs without a WebView2 never match.
     /// </summary>
-    public bool HoldsSecond(TabItem tab) => tab.Content is WebView2 && (object) ((WebView2) tab.Content).CoreWebView2 == this.second;
-    public bool HoldsFirst(TabItem tab) => tab.Content is WebView2 && (object) ((WebView2) tab.Content).CoreWebView2 == this.first;
+    public bool HoldsSecond(TabItem tab) => tab.Content is WebView2 && ((WebView2) tab.Content).CoreWebView2 == this.second;
+    public bool HoldsFirst(TabItem tab) => tab.Content is WebView2 && ((WebView2) tab.Content).CoreWebView2 == this.first;
   }
 }

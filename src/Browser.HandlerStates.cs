@@ -108,8 +108,7 @@ internal sealed partial class Browser : Window {
 			if (item == null) return;
 			SettingsSection section = (SettingsSection)item.Tag;
 			foreach (TextBlock heading in SettingControls((Panel)section.Card.Child).Where(IsSettingsHeading).Cast<TextBlock>()) {
-				TextBlock target = heading;
-				Button button = owner.SettingButton(quick, target.Text, () => target.BringIntoView());
+				Button button = owner.SettingButton(quick, heading.Text, () => heading.BringIntoView());
 				button.MinHeight = 28;
 				button.Margin = new Thickness(0, 0, 7, 5);
 			}
@@ -155,8 +154,7 @@ internal sealed partial class Browser : Window {
 				.Take(15)
 				.ToArray();
 			if (matches.Length == 0) owner.Label(results, "Nenhuma opção encontrada.");
-			foreach (SettingMatch found in matches) {
-				SettingMatch match = found;
+			foreach (SettingMatch match in matches) {
 				SettingsSection section = (SettingsSection)match.Section.Tag;
 				string text = match.Target == null ? match.Label : match.Label + " · " + section.Title;
 				Button button = owner.SettingButton(results, text, () => jump(match));

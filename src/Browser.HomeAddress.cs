@@ -391,7 +391,6 @@ internal sealed partial class Browser {
             // The visit fallback needs a single word of at least four characters.
             if (query.Length < 4 || query.Any(char.IsWhiteSpace)) return null;
             var frequentVisits = this.visits
-                .Select(delegate(KeyValuePair<string, int> pair) { return new KeyValuePair<string, int>(pair.Key, pair.Value); })
                 .Where(delegate(KeyValuePair<string, int> pair) {
                     // Only URLs visited at least 8 times count.
                     return pair.Value >= 8;
