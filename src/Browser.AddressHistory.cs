@@ -136,7 +136,7 @@ sealed partial class Browser : Window {
         catch (InvalidOperationException) { }
     }
 
-    void Navigate(string url) {
+    void OpenInNewTab(string url) {
         // The history tab is not a web view, so a visit opens in a new tab.
         string target;
         if (TryWebUrl(url, out target)) _ = OpenTab(target, true, false);

@@ -172,8 +172,7 @@ internal sealed partial class Browser : Window {
 		refreshFavoriteActions();
 		SettingButton(actions, "Importar favoritos HTML", delegate {
 			OpenFileDialog dialog=new OpenFileDialog { Filter="Favoritos HTML|*.html;*.htm", Multiselect=false };
-			bool? selected=dialog.ShowDialog(this);
-			if(selected.GetValueOrDefault() && selected.HasValue) {
+			if(dialog.ShowDialog(this)==true) {
 				try {
 					List<FavoriteEntry> imported=ReadBookmarkFile(dialog.FileName);
 					// Existing favourites come first, so an imported duplicate URL never overrides
@@ -188,8 +187,7 @@ internal sealed partial class Browser : Window {
 		});
 		SettingButton(actions, "Exportar favoritos HTML", delegate {
 			SaveFileDialog dialog=new SaveFileDialog { Filter="Favoritos HTML|*.html", FileName="favoritos-horizonte.html", DefaultExt=".html" };
-			bool? selected=dialog.ShowDialog(this);
-			if(selected.GetValueOrDefault() && selected.HasValue) {
+			if(dialog.ShowDialog(this)==true) {
 				try {
 					File.WriteAllText(dialog.FileName, BookmarkHtml(ReadFavorites()), Encoding.UTF8);
 					Feedback("Favoritos exportados.");

@@ -97,8 +97,8 @@ internal sealed partial class Browser : System.Windows.Window {
 
   private async Task UpdateFilters(bool force) {
     // An overlapping call returns at once and does not wait for the running update.
-    if (updateInProgress) return;
-    updateInProgress = true;
+    if (filterUpdateInProgress) return;
+    filterUpdateInProgress = true;
     try {
       if (filterFailed || filterProcess == null || !filterProcess.IsRunning) StartFilterProcess();
       if (filterProcess != null) {
@@ -117,7 +117,7 @@ internal sealed partial class Browser : System.Windows.Window {
         } catch(Exception) { filterStatus = "Não foi possível atualizar. A última versão válida continua em uso."; }
       }
     } catch(Exception) { filterFailed = true; filterStatus = "Motor de filtros temporariamente indisponível."; }
-    finally { updateInProgress = false; RefreshProtectionSettings(); RefreshShield(); }
+    finally { filterUpdateInProgress = false; RefreshProtectionSettings(); RefreshShield(); }
   }
 
   private async Task InstallYouTubeFilter(Microsoft.Web.WebView2.Wpf.WebView2 view, ProtectionPage page, Task previous) {

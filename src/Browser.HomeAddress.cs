@@ -157,17 +157,17 @@ internal sealed partial class Browser {
             // The frequent-site row is preselected so Enter goes there. Otherwise nothing is
             // selected and Enter falls back to the inline completion or the resolved input.
             addressResults.SelectedIndex = frequent == null ? -1 : 0;
-            bool lightAddress = UseLightTheme();
+            bool light = UseLightTheme();
             Border addressFrame = (Border)addressPopup.Child;
-            addressFrame.Background = addressResults.Background = Brush(lightAddress ? "#FAFAFA" : "#292929");
-            addressFrame.BorderBrush = Brush(lightAddress ? "#C6C6C6" : "#505050");
-            addressResults.Foreground = Brush(lightAddress ? "#202020" : "#F1F1F1");
-            addressResults.Resources[SystemColors.HighlightBrushKey] = Brush(lightAddress ? "#DEDEDE" : "#484848");
+            addressFrame.Background = addressResults.Background = Brush(light ? "#FAFAFA" : "#292929");
+            addressFrame.BorderBrush = Brush(light ? "#C6C6C6" : "#505050");
+            addressResults.Foreground = Brush(light ? "#202020" : "#F1F1F1");
+            addressResults.Resources[SystemColors.HighlightBrushKey] = Brush(light ? "#DEDEDE" : "#484848");
             addressResults.Resources[SystemColors.HighlightTextBrushKey] = addressResults.Foreground;
             // The list is not focusable, so its selection can render with the inactive brushes;
             // both pairs are set so the highlight looks the same.
             addressResults.Resources[SystemColors.InactiveSelectionHighlightBrushKey] =
-                Brush(lightAddress ? "#DEDEDE" : "#484848");
+                Brush(light ? "#DEDEDE" : "#484848");
             addressResults.Resources[SystemColors.InactiveSelectionHighlightTextBrushKey] = addressResults.Foreground;
             addressPopup.IsOpen = true;
         }

@@ -44,8 +44,8 @@ sealed partial class Browser : Window
         // Both preferences start off so that only the button can turn them on.
         preferences.SetMany(new[] { new KeyValuePair<string, string>("UseWallpaper", "False"), new KeyValuePair<string, string>("RotateHomeWallpapers", "False") });
         OpenSettings();
-        var settings = (FrameworkElement)settingsTab.Content;
-        var sections = (ListBox)settings.FindName("Sections");
+        var settingsPage = (FrameworkElement)settingsTab.Content;
+        var sections = (ListBox)settingsPage.FindName("Sections");
         sections.SelectedIndex = 2;
         IEnumerable<FrameworkElement> controls = SettingControls((Panel)((SettingsSection)((ListBoxItem)sections.SelectedItem).Tag).Card.Child);
         // Single throws if the button is missing or duplicated. Raising ClickEvent runs its

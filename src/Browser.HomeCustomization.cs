@@ -117,7 +117,7 @@ internal sealed partial class Browser : Window
     return html.ToString();
   }
 
-  private void HandleHomeShortcutAction(Uri destination)
+  private void HandleHomeAction(Uri destination)
   {
     // Only URLs without an explicit non-default port are handled.
     if (!destination.IsDefaultPort) return;
@@ -473,7 +473,7 @@ internal sealed partial class Browser : Window
       if (dialog.ShowDialog(this) != true) return;
       if (await ApplyHomeWallpaper(dialog.FileName)) {
         UpdateWallpaperPreview(preview);
-        wallpaperStatus.Text = wallpaperSummary.Invoke();
+        wallpaperStatus.Text = wallpaperSummary();
         imageToggle.IsEnabled = true;
         refreshWallpaperControls();
         Feedback("Imagem da Nova aba atualizada.");

@@ -174,11 +174,11 @@ internal sealed partial class Browser : Window
         try {
             string json = preferences.Get("HistoryVisits", "");
             if (json.Length == 0) return;
-            HistoryVisit[] visits = FilterProcess.Serializer().Deserialize<HistoryVisit[]>(json);
+            HistoryVisit[] storedVisits = FilterProcess.Serializer().Deserialize<HistoryVisit[]>(json);
             // Deserialization either succeeds or fails as a whole, so either every valid entry
             // loads or none do. Entries that ParseHttp rejects are dropped, and at most 500 are
             // kept.
-            if (visits != null) historyVisits.AddRange(visits.Where(item => item != null && ParseHttp(item.Url) != null).Take(500));
+            if (storedVisits != null) historyVisits.AddRange(storedVisits.Where(item => item != null && ParseHttp(item.Url) != null).Take(500));
         }
         catch (ArgumentException) { }
         catch (InvalidOperationException) { }
@@ -221,7 +221,7 @@ internal sealed partial class Browser : Window
             Feedback("Histórico limpo.");
         };
         Action open = delegate {
-            if (list.SelectedItem is HistoryVisit visit) Navigate(visit.Url);
+            if (list.SelectedItem is HistoryVisit visit) OpenInNewTab(visit.Url);
         };
         openSelection.Click += delegate { open(); };
         Action<bool> remove = delegate(bool entireSite) {

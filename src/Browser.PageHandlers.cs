@@ -154,13 +154,13 @@ internal sealed partial class Browser : Window
     private void ResizeTabHeader(TabItem tab)
     {
         bool compact = preferences.Enabled("CompactChrome", false);
-        // Assumes the header layout: title at index 0, close at 1, library at 3.
-        StackPanel header = (StackPanel)tab.Header; Button close = (Button)header.Children[1], library = (Button)header.Children[3];
-        // The title gets the header width minus the close button, minus the library button only
+        // Assumes the header layout: title at index 0, close at 1, sound at 3.
+        StackPanel header = (StackPanel)tab.Header; Button close = (Button)header.Children[1], sound = (Button)header.Children[3];
+        // The title gets the header width minus the close button, minus the sound button only
         // when visible, minus 3 px.
         header.Width = compact ? 118 : 152;
-        close.Height = library.Height = compact ? 20 : 24;
-        ((TextBlock)header.Children[0]).Width = header.Width - close.Width - (library.Visibility == Visibility.Visible ? library.Width : 0d) - 3;
+        close.Height = sound.Height = compact ? 20 : 24;
+        ((TextBlock)header.Children[0]).Width = header.Width - close.Width - (sound.Visibility == Visibility.Visible ? sound.Width : 0d) - 3;
     }
 
     private void AttachTabPreview(TabItem tab) {
@@ -205,7 +205,7 @@ internal sealed partial class Browser : Window
         var actions = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
         panel.Children.Add(actions);
         SettingButton(actions, "Voltar", () => { if (ActiveCore != null && ActiveCore.CanGoBack) ActiveCore.GoBack(); });
-        ((Button)actions.Children[0]).IsEnabled = ActiveCore.CanGoBack;
+        actions.Children[0].IsEnabled = ActiveCore.CanGoBack;
         if (!cert) SettingButton(actions, "Tentar novamente", () => ActiveCore.Navigate(failure.Site.AbsoluteUri));
         navigationErrorCard = new Border { Child = panel };
         navigationErrorCard.SetResourceReference(Border.BackgroundProperty, "SettingsBackground");
@@ -327,7 +327,7 @@ internal sealed partial class Browser : Window
     /// Labels are matched by position in SiteKinds, so both arrays must keep the same order. A kind
     /// missing from SiteKinds gives index -1 and throws.
     /// </summary>
-    private sealed class PermissionRow { internal CoreWebView2PermissionSetting Setting; public override string ToString() { string kindLabel = new[] { "Câmara", "Microfone", "Localização", "Notificações" }[Array.IndexOf(SiteKinds, Setting.PermissionKind)]; return Setting.PermissionOrigin + " · " + kindLabel + " = " + (Setting.PermissionState == CoreWebView2PermissionState.Allow ? "Sempre permitir" : "Bloquear"); } }
+    private sealed class PermissionRow { internal CoreWebView2PermissionSetting Setting; public override string ToString() { string kindLabel = SiteKindLabels[Array.IndexOf(SiteKinds, Setting.PermissionKind)]; return Setting.PermissionOrigin + " · " + kindLabel + " = " + (Setting.PermissionState == CoreWebView2PermissionState.Allow ? "Sempre permitir" : "Bloquear"); } }
 
     private sealed class SettingsSection { internal readonly string Title, Description; internal readonly Border Card; internal SettingsSection(string title, string description, Border card) { Title = title; Description = description; Card = card; } }
 

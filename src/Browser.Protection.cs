@@ -15,7 +15,7 @@ using Microsoft.Web.WebView2.Wpf;
 
 sealed partial class Browser : Window {
     string filterCache, filterStatus;
-    bool filterFailed, updateInProgress, permissionPromptOpen;
+    bool filterFailed, filterUpdateInProgress, permissionPromptOpen;
     FilterProcess filterProcess;
     DateTimeOffset? lastFilterUpdate;
     long pendingProtectionBlocks, savedProtectionBlocks;
@@ -119,7 +119,7 @@ sealed partial class Browser : Window {
             ?? (filterFailed ? "Motor de filtros indisponível."
             : lastFilterUpdate == null ? "As listas de filtros ainda não foram atualizadas."
             : "Listas atualizadas em " + lastFilterUpdate.Value.ToLocalTime().ToString("g", CultureInfo.GetCultureInfo("pt-PT")) + ".");
-        protectionUpdate.IsEnabled = !updateInProgress;
+        protectionUpdate.IsEnabled = !filterUpdateInProgress;
         protectionExceptionList.ItemsSource = protectionExceptions.OrderBy(host => host, StringComparer.OrdinalIgnoreCase).ToArray();
     }
 

@@ -20,7 +20,7 @@ using Microsoft.Web.WebView2.Core;
 
 sealed partial class Browser : Window {
     Func<string, CoreWebView2PermissionKind, Task<MessageBoxResult>> testPermissionPrompt;
-    static readonly Dictionary<string, string> defaultPreferences = new Dictionary<string, string> { { "Search", Preferences.Providers[0] }, { "CustomEndpoint", "https://duckduckgo.com/" }, { "CustomParameter", "q" } };
+    static readonly Dictionary<string, string> defaultSearchPreferences = new Dictionary<string, string> { { "Search", Preferences.Providers[0] }, { "CustomEndpoint", "https://duckduckgo.com/" }, { "CustomParameter", "q" } };
 
     /// <summary>
     /// Sets, through the real controls, the translation language, the sites kept active and the

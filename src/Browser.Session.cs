@@ -14,7 +14,7 @@ using System.Windows.Threading;
 
 sealed partial class Browser : Window {
     bool checkingUpdates, installingUpdate, restartForUpdate, updateNotificationAttempted, sessionReady;
-    string offeredManifest, updateProfile;
+    string offeredManifest, updateProfileFolder;
     string updateStatus = "";
     UpdateRelease offeredUpdate;
     UpdateChannel updateChannel;
@@ -39,9 +39,9 @@ sealed partial class Browser : Window {
         catch (UnauthorizedAccessException) { }
     }
 
-    string CaptureTabGroups(IEnumerable<TabItem> tabs) {
+    string CaptureTabGroups(IEnumerable<TabItem> pages) {
         // Inverse of RestoreTabGroups: Members holds, by tab position, the index into Groups or -1.
-        TabItem[] kept = tabs.ToArray();
+        TabItem[] kept = pages.ToArray();
         TabGroup[] groups = kept.Where(tabGroups.ContainsKey).Select(tab => tabGroups[tab]).Distinct().ToArray();
         return groups.Length == 0 ? "" : FilterProcess.Serializer().Serialize(new GroupSnapshot { Groups = groups, Members = kept.Select(tab => TabGroupOrder(tab, groups)).ToArray() });
     }

@@ -42,8 +42,8 @@ sealed partial class Browser : Window
             var page = XamlReader.Parse(ReadResource("Configuracoes.xaml")) as FrameworkElement;
             settingsOptions = (StackPanel)page.FindName("Options");
             settingsFeedback = (TextBlock)page.FindName("Feedback");
-            var backToTab = (Button)page.FindName("SettingsNewTab");
-            backToTab.Click += async delegate
+            var newTabButton = (Button)page.FindName("SettingsNewTab");
+            newTabButton.Click += async delegate
             {
                 await OpenNewTabAsync();
             };
@@ -276,7 +276,7 @@ sealed partial class Browser : Window
         });
         SettingsHeading(panel, "Permissões dos sites");
         var siteBox = Field(panel, "Origem segura do site (ex.: https://exemplo.pt)", "");
-        var kind = Choice(panel, "Permissão", new[] { "Câmara", "Microfone", "Localização", "Notificações" }, "Câmara");
+        var kind = Choice(panel, "Permissão", SiteKindLabels, SiteKindLabels[0]);
         AutomationProperties.SetHelpText(kind, "câmara câmera webcam microfone localização notificações permissão site");
         var state = Choice(panel, "Acesso", new[] { "Perguntar", "Permitir sempre", "Bloquear" }, "Perguntar");
         SettingButton(panel, "Guardar permissão", delegate

@@ -126,7 +126,7 @@ using Microsoft.Web.WebView2.Wpf;
                     Dispatcher.BeginInvoke(new Action(() =>
                     {
                         if (ActiveCore == core && currentHomeDocuments.Contains(core))
-                            HandleHomeShortcutAction(destination);
+                            HandleHomeAction(destination);
                     }));
                 }
             }

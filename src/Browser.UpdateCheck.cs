@@ -52,16 +52,16 @@ internal sealed partial class Browser : Window {
         if (offeredUpdate == null || updateChannel == null || installingUpdate || checkingUpdates) return;
         installingUpdate = true; updateStatus = "A descarregar e validar a atualização…"; RefreshUpdateControls();
         try {
-            Directory.CreateDirectory(updateProfile);
+            Directory.CreateDirectory(updateProfileFolder);
             // FileShare.None makes this file a per-profile install lock; a second install in the
             // same profile fails to open it, and the error is shown as the install failure.
-            using (var updateLock = new FileStream(Path.Combine(updateProfile, "atualizacao.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
+            using (var updateLock = new FileStream(Path.Combine(updateProfileFolder, "atualizacao.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
                 var channel = updateChannel;
                 Version applied;
                 // Refuses to install over a newer version already recorded in the update profile.
-                if (Version.TryParse(new Preferences(updateProfile, false).Get("UpdateInstalled", ""), out applied) && applied > new Version(offeredUpdate.Version))
+                if (Version.TryParse(new Preferences(updateProfileFolder, false).Get("UpdateInstalled", ""), out applied) && applied > new Version(offeredUpdate.Version))
                     throw new InvalidOperationException("Já existe uma versão mais recente neste perfil.");
-                var transaction = await UpdateService.Stage(updateProfile, offeredManifest, channel);
+                var transaction = await UpdateService.Stage(updateProfileFolder, offeredManifest, channel);
                 launchAfterExit = InstallPreparedUpdate(transaction, channel);
             }
             // The lock is released before Close, so the restart can reopen the profile.
@@ -129,21 +129,21 @@ internal sealed partial class Browser : Window {
         const string searchEndpoint = "https://pesquisa-frequente.test/pesquisa";
         const string frequentSite = "https://site-frequente.test/";
         const string searchText = "vídeos de teste";
-        // A fresh check always starts without yesterday's mandate and restores
-        // the shell's persisted preferences at the end, even when the check fails.
+        // A fresh check always starts without an earlier learned choice for this search and restores
+        // the stored search preferences at the end, even when the check fails.
         searchChoices.Remove(searchText);
         // A missing key is captured as its default, so the restore writes back a complete set.
-        var previous = new[] { "Search", "CustomEndpoint", "CustomParameter" }.Select(key => new KeyValuePair<string, string>(key, preferences.Get(key, defaultPreferences[key]))).ToArray();
+        var previous = new[] { "Search", "CustomEndpoint", "CustomParameter" }.Select(key => new KeyValuePair<string, string>(key, preferences.Get(key, defaultSearchPreferences[key]))).ToArray();
         preferences.SetMany(new[] { new KeyValuePair<string, string>("Search", "Personalizado"), new KeyValuePair<string, string>("CustomEndpoint", searchEndpoint), new KeyValuePair<string, string>("CustomParameter", "q") });
-        var browser = await OpenTab(null, true, false);
+        var core = await OpenTab(null, true, false);
         var controlledTab = (TabItem)tabs.SelectedItem;
         try {
             // Only document requests to .test hosts reach the handler; both pages are served
             // locally.
-            browser.AddWebResourceRequestedFilter("https://*.test/*",
+            core.AddWebResourceRequestedFilter("https://*.test/*",
                 CoreWebView2WebResourceContext.Document,
                 CoreWebView2WebResourceRequestSourceKinds.Document);
-            browser.WebResourceRequested += delegate(object sender, CoreWebView2WebResourceRequestedEventArgs e) {
+            core.WebResourceRequested += delegate(object sender, CoreWebView2WebResourceRequestedEventArgs e) {
                 var host = new Uri(e.Request.Uri).IdnHost;
                 if (host != "pesquisa-frequente.test" && host != "site-frequente.test") return;
                 var body = host == "pesquisa-frequente.test"
@@ -151,18 +151,18 @@ internal sealed partial class Browser : Window {
                     : "<!doctype html><title>Destino de teste</title>";
                 // no-store makes each of the three attempts reach the handler again instead of a
                 // cache.
-                e.Response = browser.Environment.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(body)), 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
+                e.Response = core.Environment.CreateWebResourceResponse(new MemoryStream(Encoding.UTF8.GetBytes(body)), 200, "OK", "Content-Type: text/html; charset=utf-8\r\nCache-Control: no-store");
             };
             for (var attempt = 0; attempt < 3; attempt++) {
-                browser.Navigate(ResolveAddress(searchText));
+                core.Navigate(ResolveAddress(searchText));
                 // The expected value is a JSON string, hence the quotes.
-                await WaitForScriptValue(browser, "document.title", "\"Pesquisa de teste\"");
-                await ClickHomeControl(browser, "#resultado");
-                await WaitForScriptValue(browser, "document.title", "\"Destino de teste\"");
+                await WaitForScriptValue(core, "document.title", "\"Pesquisa de teste\"");
+                await ClickHomeControl(core, "#resultado");
+                await WaitForScriptValue(core, "document.title", "\"Destino de teste\"");
                 // After the last search, keep waiting for further navigations while
                 // the learned site is not yet suggested.
                 while (attempt == 2 && FindFrequentSite(searchText) != frequentSite) {
-                    var navigation = NextNavigation(browser);
+                    var navigation = NextNavigation(core);
                     // Waiting stops after 150 ms without a navigation; a site that is still not
                     // learned is then reported by the caller.
                     if (await Task.WhenAny(navigation, Task.Delay(150)) != navigation) break;

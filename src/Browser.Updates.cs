@@ -76,7 +76,7 @@ sealed partial class Browser : Window
 
   void InitializeUpdates(string profileFolder)
   {
-   updateProfile = profileFolder;
+   updateProfileFolder = profileFolder;
    var bar = new DockPanel();
    updateBannerText = new TextBlock { TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center,
     Margin = new Thickness(0, 0, 12, 0), Foreground = Brush("#F0F0F0") };
@@ -225,7 +225,7 @@ sealed partial class Browser : Window
 
   string InstallPreparedUpdate(string version, UpdateChannel channel)
   {
-   string folder = Path.Combine(updateProfile, "Versoes", version);
+   string folder = Path.Combine(updateProfileFolder, "Versoes", version);
    string executable = UpdateService.VerifyInstalled(folder, channel.PublicKey, new Version(version));
    // All keys are written in one call. At the next start, InstalledUpdatePath reads
    // UpdateInstalled, UpdateFeed and UpdateKey. The pending offer is cleared.
@@ -248,7 +248,7 @@ sealed partial class Browser : Window
    if (!ApplyUpdateOffer(envelope, channel) || updateBanner.Visibility != Visibility.Visible)
     throw new InvalidOperationException("O aviso de atualização não apareceu.");
    // The staging folder is filled only once. The copied manifest marks it as already installed.
-   string staging = Path.Combine(updateProfile, "Versoes", offeredUpdate.Version);
+   string staging = Path.Combine(updateProfileFolder, "Versoes", offeredUpdate.Version);
    Directory.CreateDirectory(staging);
    string stagedManifest = Path.Combine(staging, "manifesto-instalado.json");
    if (!File.Exists(stagedManifest))
@@ -298,7 +298,7 @@ sealed partial class Browser : Window
     throw new InvalidOperationException("A atualização não aparece nas configurações.");
    string prepared = InstallPreparedUpdate(offeredUpdate.Version, updateChannel);
    // The path resolved at startup must be the same executable just prepared.
-   string resolvedAtStart = InstalledUpdatePath(updateProfile,
+   string resolvedAtStart = InstalledUpdatePath(updateProfileFolder,
     AppDomain.CurrentDomain.BaseDirectory);
    if (!string.Equals(prepared, resolvedAtStart, StringComparison.OrdinalIgnoreCase))
     throw new InvalidOperationException("O atalho antigo não resolve a nova versão instalada.");

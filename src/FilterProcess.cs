@@ -25,7 +25,7 @@ internal sealed class FilterProcess : IDisposable
             StandardOutputEncoding=Encoding.UTF8}, EnableRaisingEvents=true};
         process.OutputDataReceived+=Receive;
         // Standard error is read and discarded so the child never stalls on a full pipe.
-        process.ErrorDataReceived+=(sender,e)=>{if(e.Data != null){}};
+        process.ErrorDataReceived+=(sender,e)=>{};
         // When the engine exits, every waiting call fails instead of waiting for its timeout.
         process.Exited+=(sender,e)=>{foreach(var request in pending)request.Value.TrySetException(new IOException("O motor de filtros terminou."));};
         process.Start();

@@ -69,14 +69,14 @@
         if (isPlayerAddress(address)) players.add(this); else players.delete(this);
         return open.apply(this, arguments);
     };
-    const response = Object.getOwnPropertyDescriptor(proto, 'response');
-    const responseText = Object.getOwnPropertyDescriptor(proto, 'responseText');
-    if (response && response.get) {
+    const responseDescriptor = Object.getOwnPropertyDescriptor(proto, 'response');
+    const responseTextDescriptor = Object.getOwnPropertyDescriptor(proto, 'responseText');
+    if (responseDescriptor && responseDescriptor.get) {
         Object.defineProperty(proto, 'response', {
             configurable: true,
-            enumerable: response.enumerable,
+            enumerable: responseDescriptor.enumerable,
             get: function () {
-                const value = response.get.call(this);
+                const value = responseDescriptor.get.call(this);
                 if (!players.has(this) || this.readyState !== 4) return value;
                 if (this.responseType === 'json') return clean(value);
                 if (this.responseType === '' || this.responseType === 'text') return cleanText(value);
@@ -84,12 +84,12 @@
             }
         });
     }
-    if (responseText && responseText.get) {
+    if (responseTextDescriptor && responseTextDescriptor.get) {
         Object.defineProperty(proto, 'responseText', {
             configurable: true,
-            enumerable: responseText.enumerable,
+            enumerable: responseTextDescriptor.enumerable,
             get: function () {
-                const value = responseText.get.call(this);
+                const value = responseTextDescriptor.get.call(this);
                 return players.has(this) && this.readyState === 4 ? cleanText(value) : value;
             }
         });

@@ -235,8 +235,8 @@
         return item;
     }
     function itemOf(id) { return list ? list.querySelector('li[data-id="' + id + '"]') : null; }
-    const home = byId('home-widgets');
-    if (home && library) home.addEventListener('click', () => { library.open = !library.open; });
+    const widgetsButton = byId('home-widgets');
+    if (widgetsButton && library) widgetsButton.addEventListener('click', () => { library.open = !library.open; });
     if (list && library) {
         (library.dataset.order || '').split(',').forEach(id => { if (id && names[id] && !itemOf(id)) list.appendChild(entry(id)); });
         Array.prototype.forEach.call(document.querySelectorAll('[data-toggle]'), button => {
