@@ -266,8 +266,8 @@ internal sealed partial class Browser : Window {
         // Private windows never open the workspace settings.
         if (privateWindow) return;
         OpenSettings();
-        var settings = (FrameworkElement)settingsTab.Content;
-        var sections = (ListBox)settings.FindName("Sections");
+        var settingsPage = (FrameworkElement)settingsTab.Content;
+        var sections = (ListBox)settingsPage.FindName("Sections");
         // Index 6 relies on the order in which settings sections are built.
         sections.SelectedIndex = 6;
         var section = (SettingsSection)((ListBoxItem)sections.SelectedItem).Tag;
